@@ -1,0 +1,29 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+
+namespace DalroTia.Resources.Helper
+{
+    public static class JsonOperation
+    {
+        public static T? DeserializeObject<T>(string value)
+        {
+            if (value == null)
+            {
+                return default;
+            }
+
+            return JsonConvert.DeserializeObject<T>(value, new JsonSerializerSettings()
+            {
+                Error = HandleDeserializationError
+            });
+        }
+
+        private static void HandleDeserializationError(object sender, ErrorEventArgs errorArgs)
+        {
+            var currentError = errorArgs.ErrorContext.Error.Message;
+            errorArgs.ErrorContext.Handled = true;
+        }
+    }
+
+}

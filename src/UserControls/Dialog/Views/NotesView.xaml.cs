@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace DalroTia.Resources.UserControls.Dialog.Views;
+
+public partial class NotesView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; any dialog behaviour sits in the markup.
+    /// </summary>
+    public NotesView()
+    {
+        InitializeComponent();
+    }
+}

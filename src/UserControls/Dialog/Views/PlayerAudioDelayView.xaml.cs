@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace DalroTia.Resources.UserControls.Dialog.Views;
+
+public partial class PlayerAudioDelayView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; any dialog behaviour sits in the markup.
+    /// </summary>
+    public PlayerAudioDelayView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DalroTia.Resources.UserControls.FirstLevel.Views
+{
+    /// <summary>
+    /// NewsCenterView.xaml 的交互逻辑
+    /// </summary>
+    public partial class NewsCenterView : UserControl
+    {
+        /// <summary>
+        /// Placeholder page with an empty grid and no code-behind logic.
+        /// </summary>
+        public NewsCenterView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Prism.Mvvm;
+
+namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels;
+
+internal partial class PlayerViewModel : BindableBase
+{
+}
