@@ -1,0 +1,28 @@
+// Stand-in for LiveCharts' series and value collections (package not served): observable
+// collections the stand-in chart draws from.
+using System.Collections;
+using System.Collections.ObjectModel;
+using LiveCharts.Definitions.Series;
+
+namespace LiveCharts
+{
+    public interface IChartValues : IList
+    {
+    }
+
+    public class ChartValues<T> : ObservableCollection<T>, IChartValues
+    {
+    }
+
+    public class SeriesCollection : ObservableCollection<ISeriesView>
+    {
+    }
+}
+
+namespace LiveCharts.Definitions.Series
+{
+    public interface ISeriesView
+    {
+        IChartValues Values { get; set; }
+    }
+}
