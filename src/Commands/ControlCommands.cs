@@ -1,20 +1,12 @@
-using Downloader;
-using HandyControl.Data;
-using DalroTia.Resources.Common;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.Models.APIModel;
-using DalroTia.Resources.Views.Control;
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Prism.Commands;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static DalroTia.Resources.Common.Enum;
 using System.Diagnostics;
-using FlyleafLib;
 using HandyControl.Tools;
 
 namespace DalroTia.Resources.Commands

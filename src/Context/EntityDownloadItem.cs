@@ -1268,7 +1268,7 @@ namespace DalroTia.Resources.Context
             App.Context.ContextSave();
         }
 
-        private void Downloader_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void Downloader_DownloadProgressChanged(object sender, Downloader.DownloadProgressChangedEventArgs e)
         {
             if (sender is DownloadService service)
             {
@@ -1308,7 +1308,7 @@ namespace DalroTia.Resources.Context
             }
         }
 
-        private void Downloader_ChunkDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void Downloader_ChunkDownloadProgressChanged(object sender, Downloader.DownloadProgressChangedEventArgs e)
         {
         }
         #endregion

@@ -543,7 +543,7 @@ public partial class App : PrismApplication
                         var jObj = JObject.Parse(settingValue);
                         bool isFlyleaf = jObj["IsFlyleaf"]?.Value<bool>() ?? false;
                         GlobalVariable.SettingConstant.Engine =
-                            isFlyleaf ? PlayerEngine.Flyleaf : PlayerEngine.Vlc;
+                            isFlyleaf ? PlayerEngine.FFmpeg : PlayerEngine.Vlc;
                         AppLogger.Info($"[App] Migrated legacy player setting: IsFlyleaf={isFlyleaf} -> Engine={GlobalVariable.SettingConstant.Engine}", "App");
                     }
                     catch (Exception ex)

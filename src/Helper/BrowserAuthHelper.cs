@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Interface;
-using Prism.Common;
 using Prism.Services.Dialogs;
 
 namespace DalroTia.Resources.Helper;

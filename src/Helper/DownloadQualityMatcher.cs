@@ -1,4 +1,5 @@
 using DalroTia.Resources.Models;
+using System.IO;
 
 namespace DalroTia.Resources.Helper
 {

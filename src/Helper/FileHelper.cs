@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using RestSharp;
-using App;
+using static DalroTia.App;
 
 namespace DalroTia.Resources.Helper
 {

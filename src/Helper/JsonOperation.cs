@@ -6,7 +6,7 @@ namespace DalroTia.Resources.Helper
 {
     public static class JsonOperation
     {
-        public static T? DeserializeObject<T>(string value)
+        public static T? DeserializeObject<T>(this string value)
         {
             if (value == null)
             {

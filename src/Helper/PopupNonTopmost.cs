@@ -83,8 +83,8 @@ namespace DalroTia.Resources.Helper
             }
             // The z-order is restored right away and again at ContextIdle. The second call takes
             // effect after any activation changes still in the queue.
-            DialogOwnerHelper.RestoreZOrder(host, restoreInput: false);
-            popup.Dispatcher.BeginInvoke(() => DialogOwnerHelper.RestoreZOrder(host, restoreInput: false),
+            DialogOwnerHelper.RestoreZOrder(host, activate: false);
+            popup.Dispatcher.BeginInvoke(() => DialogOwnerHelper.RestoreZOrder(host, activate: false),
                 DispatcherPriority.ContextIdle);
         }
 

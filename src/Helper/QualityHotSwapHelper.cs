@@ -90,6 +90,11 @@ namespace DalroTia.Resources.Helper
             return $"Switching to {FormatQualityLabel(item)}...";
         }
 
+        public static string FormatSwitchedNote(string? label)
+        {
+            return $"Switched to {label}";
+        }
+
         public static string FormatSuccessNote()
         {
             return "Switched successfully";

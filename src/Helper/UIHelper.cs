@@ -13,7 +13,7 @@ internal static class UIHelper
     /// Collects the topmost matches only: the search does not descend into an element that is
     /// already a T.
     /// </summary>
-    internal static IList<T> FindChildren<T>(DependencyObject element) where T : FrameworkElement
+    internal static IList<T> FindChildren<T>(this DependencyObject element) where T : FrameworkElement
     {
         List<T> list = new List<T>();
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
@@ -33,7 +33,7 @@ internal static class UIHelper
         return list;
     }
 
-    internal static T? FindParent<T>(DependencyObject element) where T : FrameworkElement
+    internal static T? FindParent<T>(this DependencyObject element) where T : FrameworkElement
     {
         // Returns the nearest ancestor of type T; the walk stops at the first parent that is not a
         // FrameworkElement.
@@ -52,7 +52,7 @@ internal static class UIHelper
         return null;
     }
 
-    internal static bool IsScrollToBottomOrHasSpace(object p)
+    internal static bool IsScrollToBottomOrHasSpace(this object p)
     {
         if (p is System.Windows.Controls.ScrollChangedEventArgs e && e.OriginalSource is ScrollViewer sv)
         {

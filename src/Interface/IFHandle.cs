@@ -11,7 +11,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Kveer.XmlRPC;
 using DalroTia.Resources.Context;
 using DalroTia.Resources.Helper;
 using Newtonsoft.Json;
@@ -958,7 +957,7 @@ namespace DalroTia.Resources.Interface
             return dic;
         }
 
-        public static T? Analyze<T>(string strJson, out CodeMsgModel codeMsg, string name = "")
+        public static T? Analyze<T>(this string strJson, out CodeMsgModel codeMsg, string name = "")
         {
             // A body that parses to null is turned into code -1 with the raw text as msg, so
             // callers always get a CodeMsgModel.

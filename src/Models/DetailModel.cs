@@ -781,6 +781,12 @@ public class HLSGroupedFile : BindableBase
     [JsonProperty("hls_audio_list")]
     public List<M3U8Item> audioList { get; set; }
 
+    /// <summary>文件ID。</summary>
+    public int fid { get; set; }
+
+    /// <summary>文件ID。</summary>
+    public int mmfid { get; set; }
+
     private bool _isExpanded;
 
     public bool isExpanded

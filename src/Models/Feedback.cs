@@ -1,4 +1,3 @@
-using Prism.Mvvm;
 
 namespace DalroTia.Resources.Models
 {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Prism.Mvvm;
 
 namespace DalroTia.Resources.Models
 {

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Prism.Mvvm;
 using System;
 using System.Collections.Generic;

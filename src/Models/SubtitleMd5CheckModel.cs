@@ -1,4 +1,3 @@
-using Prism.Mvvm;
 using System;
 using System.Text.Json.Nodes;
 using JsonException = System.Text.Json.JsonException;

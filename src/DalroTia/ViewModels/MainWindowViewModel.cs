@@ -14,7 +14,6 @@ using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.Views.Window;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;

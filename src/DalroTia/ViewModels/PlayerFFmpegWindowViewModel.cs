@@ -3,7 +3,6 @@ using Prism.Common;
 using Prism.Events;
 using Prism.Mvvm;
 using FlyleafLib;
-using FlyleafLib.MediaFramework.MediaDemuxer;
 using FlyleafLib.MediaFramework.MediaStream;
 using FlyleafLib.MediaPlayer;
 using Gma.System.MouseKeyHook;

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using DalroTia.Resources.Extensions;
 using DalroTia.ViewModels;
 using DalroTia.Resources.Helper;
-using MaterialDesignThemes.Wpf;
 using HandyControl.Data;
 
 namespace DalroTia.Views

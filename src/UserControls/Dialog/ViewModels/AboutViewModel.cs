@@ -1,6 +1,5 @@
 using DalroTia.Resources.Extensions;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using System;

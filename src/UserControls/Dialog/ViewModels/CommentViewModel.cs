@@ -2,7 +2,6 @@ using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.Services;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
@@ -293,7 +292,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
             {
                 if (p.Equals("Close"))
                 {
-                    RequestClose?.Invoke(new DialogResult(ButtonResult.No));
+                    RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
                 }
                 else if (p.Equals("Return"))
                 {
@@ -308,13 +307,13 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                 {
                     _dialog.ShowDialog(PrismManager.CommentWriteView, new DialogParameters { { "Detail", Detail }, { "Comment", Comment } }, args =>
                     {
-                        if (args.Result == ButtonResult.Yes)
+                        if (args.Result == ButtonResult.OK)
                         {
                             CommentLoad();
                         }
                         else if (args.Parameters.GetValue<string>("value") is not null)
                         {
-                            RequestClose?.Invoke(new DialogResult(ButtonResult.No));
+                            RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
                         }
                     });
                 }
@@ -322,7 +321,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                 {
                     _dialog.ShowDialog(PrismManager.CommentWriteView, new DialogParameters { { "Detail", Detail }, { "Comment", comment } }, args =>
                     {
-                        if (args.Result == ButtonResult.Yes)
+                        if (args.Result == ButtonResult.OK)
                         {
                             // After replying to a specific row, the thread is reloaded around that
                             // row instead of the current comment.
@@ -330,7 +329,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         }
                         else if (args.Parameters.GetValue<string>("value") is not null)
                         {
-                            RequestClose?.Invoke(new DialogResult(ButtonResult.No));
+                            RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
                         }
                     });
                 }

@@ -1,7 +1,3 @@
-using HandyControl.Controls;
-using HandyControl.Data;
-using DalroTia.Pages.ViewModels;
-using DalroTia.Resources.Behaviors.Command;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
@@ -82,7 +78,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     if (str.Length > 0)
                         _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters { { "value", "discard the content being edited" }, }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                                 RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
                         });
                     else
@@ -188,7 +184,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     if (Images?.Count > 0)
                         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", Images.Cast<string>().Select(path => MbpInterface.Comment_uploadAsync(Detail, new FileInfo(path))).ToArray() } }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 // A single failed upload shows its code and stops processing the
                                 // rest of the results.
@@ -241,7 +237,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     // is sent for a top-level comment.
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.CommentAsync(Detail, str, Comment?.comment_id ?? 0, img_ids) } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             // A parsed CommentModel is returned to the opener. A failure shows the
                             // code and then cancels, so the draft is not kept.

@@ -7,10 +7,11 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using static App;
 
 namespace DalroTia.Resources.UserControls.Dialog.ViewModels
 {
+    using static DalroTia.App;
+
     internal class DetailDownloadViewModel : BindableBase, IDialogAware
     {
         private MTDetailModel? _mTDetail;

@@ -7,7 +7,6 @@ using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
 using Newtonsoft.Json;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Path = System.IO.Path;

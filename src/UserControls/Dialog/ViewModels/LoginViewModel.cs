@@ -73,7 +73,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels {
                                                 // No response JSON is passed here, so the session
                                                 // store is not updated from a login response on this
                                                 // path.
-                                                await CompleteLoginAsync(userInfoModel);
+                                                await CompleteLoginAsync(userInfoModel, null);
                                             }
                                         });
                                         return;

@@ -232,9 +232,9 @@ internal class MovielistsSearchViewModel : BindableBase, IDialogAware
             reults = MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20);
         }
         if (reults is null) { return; }
-        _dialog.ShowDialog(PrismManager.LoadingView, new() { { "task", reults } }, args =>
+        _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", reults } }, args =>
         {
-            if (args.Result == ButtonResult.OK)
+            if (args.Result == ButtonResult.Yes)
             {
                 var lst = IFHandle.Analyze<ObservableCollection<MTDetailModel>>(args.Parameters.GetValue<string>("request"), out var msg);
                 if (lst != null)
@@ -251,7 +251,7 @@ internal class MovielistsSearchViewModel : BindableBase, IDialogAware
                     // On a failed parse the page counter is rolled back so the same page is
                     // requested again. A cancelled loading dialog does not roll it back.
                     Loading.IndexPage--;
-                    _dialog.ShowDialog(PrismManager.TooltipView, new() { { "Msg", msg } });
+                    _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters { { "Msg", msg } });
                 }
             }
         });

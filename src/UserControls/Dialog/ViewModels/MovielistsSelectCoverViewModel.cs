@@ -6,6 +6,7 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Microsoft.Win32;
+using System.Collections.ObjectModel;
 
 namespace DalroTia.Resources.UserControls.Dialog.ViewModels;
 /// <summary>
@@ -33,14 +34,14 @@ internal class MovielistsSelectCoverViewModel : BindableBase, IDialogAware
                 };
                 if (openFileDialog.ShowDialog() == true)
                 {
-                    RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new() { { "value", openFileDialog.FileName } }));
+                    RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters { { "value", openFileDialog.FileName } }));
                     return;
                 }
             }
             else if (p is MTDetailModel model)
             {
                 // Returns the cached local path for the poster URL, not the URL itself.
-                RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new() { { "value", FileHelper.CacheImagePathFind(model.poster) } }));
+                RequestClose?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters { { "value", FileHelper.CacheImagePathFind(model.poster) } }));
             }
         });
         MovieTvMoreCommand = new DelegateCommand<object>(p =>
@@ -53,9 +54,9 @@ internal class MovielistsSelectCoverViewModel : BindableBase, IDialogAware
                 {
                     // IndexPage is advanced before the request. Every outcome except success falls
                     // through to the decrement below, so a failure can be retried.
-                    _dialog.ShowDialog(PrismManager.LoadingView, new() { { "task", MbpInterface.Playlists_getAsync(Playlist.lid, ++Loading.IndexPage, 20) } }, args =>
+                    _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Playlists_getAsync(Playlist.lid, ++Loading.IndexPage, 20) } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             var obj = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out var msg);
                             if (obj != null)
@@ -68,7 +69,7 @@ internal class MovielistsSelectCoverViewModel : BindableBase, IDialogAware
                             }
                             else
                             {
-                                _dialog.ShowDialog(PrismManager.TooltipView, new() { { "Msg", msg } });
+                                _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters { { "Msg", msg } });
                             }
                         }
                         Loading.IndexPage--;
@@ -102,9 +103,9 @@ internal class MovielistsSelectCoverViewModel : BindableBase, IDialogAware
         if (model != null)
         {
             // Starts from a new Loading, so ++ requests page 1 first.
-            _dialog.ShowDialog(PrismManager.LoadingView, new() { { "task", MbpInterface.Playlists_getAsync(model.lid, ++Loading.IndexPage, 20) } }, args =>
+            _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Playlists_getAsync(model.lid, ++Loading.IndexPage, 20) } }, args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     var obj = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out var msg);
                     if (obj != null)
@@ -117,7 +118,7 @@ internal class MovielistsSelectCoverViewModel : BindableBase, IDialogAware
                     }
                     else
                     {
-                        _dialog.ShowDialog(PrismManager.TooltipView, new() { { "Msg", msg } });
+                        _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters { { "Msg", msg } });
                     }
                 }
                 Loading.IndexPage--;

@@ -4,7 +4,7 @@ using Prism.Services.Dialogs;
 
 namespace DalroTia.Resources.UserControls.Dialog.ViewModels;
 /// <summary>
-/// Short message dialog. Confirm returns OK and Close returns Abort.
+/// Short message dialog. Confirm returns Yes and Close returns Abort.
 /// </summary>
 internal class NotesViewModel : BindableBase, IDialogAware
 {
@@ -12,7 +12,7 @@ internal class NotesViewModel : BindableBase, IDialogAware
     {
         ConfirmCommand = new DelegateCommand(() =>
         {
-            RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+            RequestClose?.Invoke(new DialogResult(ButtonResult.Yes));
         });
 
         CloseCommand = new DelegateCommand(() =>

@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using DalroTia.Resources.Api;
 using DalroTia.Resources.Models;
 using DalroTia.Resources.UserControls.Dialog.ViewModels;
-using Prism.Events;
 
 namespace DalroTia.Resources.UserControls.Dialog.Views;
 

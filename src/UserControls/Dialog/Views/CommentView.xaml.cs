@@ -1,13 +1,8 @@
-using HandyControl.Data;
-using DalroTia.Adapters;
-using DalroTia.Resources.Api;
-using DalroTia.Resources.Component;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Models;
 using DalroTia.Resources.UserControls.Dialog.ViewModels;
 using Prism.Events;
-using Prism.Ioc;
 using System.Windows;
 using System.Windows.Controls;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;

@@ -1,6 +1,3 @@
-using HandyControl.Controls;
-using DalroTia.Resources.Api;
-using DalroTia.Resources.Component;
 using DalroTia.Resources.Helper;
 using System.Windows;
 using System.Windows.Controls;

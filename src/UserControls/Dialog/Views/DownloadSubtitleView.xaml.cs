@@ -1,4 +1,3 @@
-using DalroTia.Resources.Api;
 using DalroTia.Resources.Helper;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,3 @@
-using DalroTia.Resources.Api;
-using DalroTia.Resources.Component;
 using DalroTia.Resources.Helper;
 using System.Windows.Controls;
 

@@ -340,7 +340,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                 Application.Current.Dispatcher.Invoke(() =>
                                     _dialog.ShowDialog(PrismManager.LoadingView, dialogPlayParameters, arg =>
                                     {
-                                        if (arg.Result == ButtonResult.OK)
+                                        if (arg.Result == ButtonResult.Yes)
                                         {
                                             if (arg.Parameters is DialogParameters parameters)
                                             {
@@ -413,7 +413,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                     _dialog.ShowDialog(PrismManager.DetailDownloadView, new DialogParameters { { "BrowserDownload", dicDw } },
                                         arg =>
                                         {
-                                            if (arg.Result == ButtonResult.OK)
+                                            if (arg.Result == ButtonResult.Yes)
                                             {
                                                 if (arg.Parameters.GetValue<QualityItemModel>("value") is { } qualityItem)
                                                 {
@@ -442,7 +442,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                     // use the new sign-in.
                                     _dialog.ShowDialog(PrismManager.LoginView, arg =>
                                     {
-                                        if (arg.Result == ButtonResult.OK)
+                                        if (arg.Result == ButtonResult.Yes)
                                         {
                                             App.GlobalVariable.UserInfo = arg.Parameters.GetValue<UserInfoModel>("value");
                                         }

@@ -1,11 +1,9 @@
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
-using DalroTia.Resources.Helper.Lifetimes;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
 using Prism.Commands;
 using Prism.Events;
-using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
@@ -73,7 +71,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                     Loading.IsLoadingMore = true;
                     // The page index is advanced before the request, so a failed request must step
                     // it back (see the else branch) to retry the same page on the next scroll.
-                    if (IFHandle.Analyze(await MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20), out CodeMsgModel cmm) is ObservableCollection<MTDetailModel> models)
+                    if (IFHandle.Analyze<ObservableCollection<MTDetailModel>>(await MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20), out CodeMsgModel cmm) is ObservableCollection<MTDetailModel> models)
                     {
                         if (models.Count > 0)
                             LstMovies.AddRange(models);
@@ -122,7 +120,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                 Loading.IsLoading = true;
                 // 24 placeholder items show a skeleton until the first page of 20 replaces them.
                 LstMovies = new ObservableCollection<MTDetailModel>(Enumerable.Repeat(new MTDetailModel { IsSkeletonScreen = true }, 24));
-                if (IFHandle.Analyze(await MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20), out CodeMsgModel cmm) is ObservableCollection<MTDetailModel> lsts)
+                if (IFHandle.Analyze<ObservableCollection<MTDetailModel>>(await MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20), out CodeMsgModel cmm) is ObservableCollection<MTDetailModel> lsts)
                 {
                     LstMovies = lsts;
                     Loading.IsLoading = false;

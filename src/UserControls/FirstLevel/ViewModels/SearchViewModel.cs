@@ -134,7 +134,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
             if (p is "Actor")
             {
                 // The page index is raised before the request so it names the page being fetched.
-                // Every failure path (empty result, parse error, dialog not OK) lowers it again,
+                // Every failure path (empty result, parse error, dialog not Yes) lowers it again,
                 // so the next attempt retries that same page.
                 var dic = new DialogParameters
                 {
@@ -142,7 +142,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                 };
                 _dialog.ShowDialog(PrismManager.LoadingView, dic, result =>
                 {
-                    if (result.Result == ButtonResult.OK)
+                    if (result.Result == ButtonResult.Yes)
                     {
                         var lst = IFHandle.Analyze<ObservableCollection<ActorModel>>(result.Parameters.GetValue<string>("request"), out var code);
                         if (lst != null)
@@ -188,7 +188,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                 };
                 _dialog.ShowDialog(PrismManager.LoadingView, dic, result =>
                 {
-                    if (result.Result == ButtonResult.OK)
+                    if (result.Result == ButtonResult.Yes)
                     {
                         var lst = IFHandle.Analyze<ObservableCollection<PlaylistDetailModel>>(result.Parameters.GetValue<string>("request"), out var code);
                         if (lst != null)
@@ -519,7 +519,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
             };
             _dialog.ShowDialog(PrismManager.LoadingView, dic, result =>
             {
-                if (result.Result == ButtonResult.OK)
+                if (result.Result == ButtonResult.Yes)
                 {
                     var lst = IFHandle.Analyze<ObservableCollection<MTDetailModel>>(result.Parameters.GetValue<string>("request"), out _);
                     if (lst != null)

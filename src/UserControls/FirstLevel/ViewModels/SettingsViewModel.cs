@@ -125,7 +125,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                 var dialogResult = folderBrowserDialog.ShowDialog();
 
                 // A cancelled dialog or an empty selection leaves the current path unchanged.
-                if (dialogResult == DialogResult.OK && !string.IsNullOrEmpty(folderBrowserDialog.SelectedPath))
+                if (dialogResult == System.Windows.Forms.DialogResult.OK && !string.IsNullOrEmpty(folderBrowserDialog.SelectedPath))
                 {
                     SettingConstant.DownloadPath = folderBrowserDialog.SelectedPath;
                 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Prism.Regions;
-using Prism.Commands;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Extensions;
 using System.Windows.Threading;
@@ -33,12 +31,12 @@ public partial class CefBrowserView : UserControl
 
         // Custom context menu and request handling replace the browser defaults.
         CefBrowser.MenuHandler = new MenuHandler();
-        CefBrowser.RequestHandler = new IRequest();
+        CefBrowser.RequestHandler = new Helper.IRequest();
 
         _eventAggregator = eventAggregator;
         // Only messages keyed to this view are handled, on the publishing thread.
         _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(OnMessageReceived, ThreadOption.PublisherThread, false,
-            (msg) => msg.Key.Equals(CefBrowserView));
+            (msg) => msg.Key.Equals(PrismManager.CefBrowserView));
 
 
     }

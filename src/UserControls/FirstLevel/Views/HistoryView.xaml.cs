@@ -10,7 +10,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Views
     public partial class HistoryView : UserControl
     {
         /// <summary>
-        /// Placeholder page with an empty grid; no view model logic lives here.
+        /// The layout and its bindings to HistoryViewModel are in the XAML; no view model logic lives here.
         /// </summary>
         public HistoryView()
         {

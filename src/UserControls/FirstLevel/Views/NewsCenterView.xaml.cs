@@ -9,7 +9,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Views
     public partial class NewsCenterView : UserControl
     {
         /// <summary>
-        /// Placeholder page with an empty grid and no code-behind logic.
+        /// The layout and its bindings to NewsCenterViewModel are in the XAML; there is no code-behind logic.
         /// </summary>
         public NewsCenterView()
         {

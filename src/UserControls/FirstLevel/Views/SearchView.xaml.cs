@@ -9,7 +9,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Views
     public partial class SearchView : UserControl
     {
         /// <summary>
-        /// Placeholder page; the layout is only an empty grid.
+        /// The layout and its bindings to SearchViewModel are in the XAML.
         /// </summary>
         public SearchView()
         {

@@ -96,7 +96,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                     // The page index goes up before the request. On a failed parse it is stepped
                     // back below, so the same page is asked for again on the next scroll.
                     List<MTDetailModel>? model = (await MbpInterface.User_recommend_listAsync(++Loading.IndexPage, 20))
-                        .Analyze<List<MTDetailModel>>(out _, key: "list");
+                        .Analyze<List<MTDetailModel>>(out _, name: "list");
                     if (model is not null)
                     {
                         // An empty but valid page is the only thing that marks the end. A failed
@@ -131,7 +131,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                 // the filter's effect shows up in the new results.
                 await MbpInterface.User_recommend_reloadAsync();
                 List<MTDetailModel>? model = (await MbpInterface.User_recommend_listAsync(++Loading.IndexPage, 20))
-                    .Analyze<List<MTDetailModel>>(out _, key: "list");
+                    .Analyze<List<MTDetailModel>>(out _, name: "list");
                 if (model is not null)
                 {
                     // On failure the old items stay on screen and only the page index is restored.
@@ -173,7 +173,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
             // from there. If the request faults, t.Result throws inside the continuation.
             MbpInterface.User_recommend_listAsync(++Loading.IndexPage, 20).ContinueWith(t =>
             {
-                List<MTDetailModel>? model = t.Result.Analyze<List<MTDetailModel>>(out _, key: "list");
+                List<MTDetailModel>? model = t.Result.Analyze<List<MTDetailModel>>(out _, name: "list");
                 if (model is not null)
                 {
                     LstMovies = new ObservableCollection<MTDetailModel>(model);

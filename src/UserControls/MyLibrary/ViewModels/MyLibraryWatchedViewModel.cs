@@ -202,7 +202,7 @@ class MyLibraryWatchedViewModel : BindableBase, INavigationAware, IRegionMemberL
                     { "task", MbpInterface.User_watch_plan_markAsync(mTDetailWatched.box_type,mTDetailWatched.id,0) }
                 }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         CodeMsgModel code;
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out code);
@@ -230,7 +230,7 @@ class MyLibraryWatchedViewModel : BindableBase, INavigationAware, IRegionMemberL
                     { "task", MbpInterface.User_watched_deleteAsync(mTDetailWatched.watched_id) }
                 }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         CodeMsgModel code;
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out code);

@@ -89,7 +89,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                     };
                     _dialog.ShowDialog(PrismManager.LoadingView, parameter,
                         (arg) => {
-                            if (arg.Result == ButtonResult.OK && arg.Parameters is DialogParameters parameters)
+                            if (arg.Result == ButtonResult.Yes && arg.Parameters is DialogParameters parameters)
                             {
                                 var data = parameters.GetValue<MTDetailModel>("MTDetail");
                                 var episode = parameters.GetValue<EpisodeItem>("Episode");
@@ -140,7 +140,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                             // last_episode) as watched.
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.TV_over_v2Async(1, watchedMovie.id, watchedMovie.last_episode.season, watchedMovie.last_episode.episode) } },
                                (arg) => {
-                                   if (arg.Result == ButtonResult.OK)
+                                   if (arg.Result == ButtonResult.Yes)
                                    {
                                        IFHandle.Analyze<object>(arg.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                        if (data.code == 1)
@@ -163,7 +163,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                             // marked as watched.
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.TV_over_v2Async(1, watchedMovie.id, watchedMovie.last_episode.season) } },
                                (arg) => {
-                                   if (arg.Result == ButtonResult.OK)
+                                   if (arg.Result == ButtonResult.Yes)
                                    {
                                        IFHandle.Analyze<object>(arg.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                        if (data.code == 1)
@@ -183,7 +183,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                             // marks it watched; either way it leaves this list on success.
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.User_watch_plan_markAsync(watchedMovie.box_type, watchedMovie.id, 0) } },
                                (arg) => {
-                                   if (arg.Result == ButtonResult.OK)
+                                   if (arg.Result == ButtonResult.Yes)
                                    {
                                        IFHandle.Analyze<object>(arg.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                        if (data.code == 1)
@@ -201,7 +201,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                         {
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.User_watch_plan_markAsync(watchedMovie.box_type, watchedMovie.id, 1) } },
                                (arg) => {
-                                   if (arg.Result == ButtonResult.OK)
+                                   if (arg.Result == ButtonResult.Yes)
                                    {
                                        IFHandle.Analyze<object>(arg.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                        if (data.code == 1)
@@ -219,7 +219,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                         {
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.User_watch_plan_delAsync(watchedMovie.box_type, watchedMovie.id) } },
                                (arg) => {
-                                   if (arg.Result == ButtonResult.OK)
+                                   if (arg.Result == ButtonResult.Yes)
                                    {
                                        IFHandle.Analyze<object>(arg.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                        if (data.code == 1)
@@ -242,7 +242,7 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                 {
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.User_watch_plan_markAsync(item.box_type, item.id, 1) } },
                        (args) => {
-                           if (args.Result == ButtonResult.OK)
+                           if (args.Result == ButtonResult.Yes)
                            {
                                IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel data, "");
                                if (data.code == 1)

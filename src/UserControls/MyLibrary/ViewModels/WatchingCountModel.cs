@@ -6,12 +6,6 @@ using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
-using Prism.Commands;
-using Prism.Common;
-using Prism.Events;
-using Prism.Mvvm;
-using Prism.Regions;
-using Prism.Services.Dialogs;
 
 namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels;
 

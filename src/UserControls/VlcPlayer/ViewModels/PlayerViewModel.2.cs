@@ -1,7 +1,5 @@
-using DryIoc.ImTools;
 using LibVLCSharp.Shared;
 using Microsoft.EntityFrameworkCore;
-using DalroTia.Resources.Application;
 using DalroTia.Resources.Context;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
@@ -471,7 +469,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             var engineOption = item.Equals("FFmpeg")
                                 ? PlayerEngine.FFmpeg
-                                : item.Equals("MPV") ? PlayerEngine.MPV : PlayerEngine.VLC;
+                                : item.Equals("MPV") ? PlayerEngine.Mpv : PlayerEngine.Vlc;
                             // Choosing the engine already in use does nothing.
                             if (engineOption != Engine)
                             {
@@ -646,7 +644,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             _dialog.ShowDialog(PrismManager.SpeedTestView, (args) =>
                             {
-                                if (args.Result == ButtonResult.Yes)
+                                if (args.Result == ButtonResult.Cancel)
                                 {
                                     MbpInterface.MovieTV_downloadurl_v4Async(MTDetail.box_type, MTDetail.id, Episode?.season ?? 0, Episode?.episode ?? 0, "play").ContinueWith(t =>
                                     {

@@ -2,9 +2,7 @@ using FlyleafLib.MediaFramework.MediaStream;
 using LibVLCSharp.Shared;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
-using DalroTia.Resources.Helper.MPV;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.UserControls.YCDialog.ViewModels;
 using Newtonsoft.Json.Linq;
 using Prism.Events;
 using Prism.Ioc;
@@ -253,13 +251,12 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                     string selectedContent;
                     if (_hotSwapTarget != null)
                     {
-                        SelectedQuality = _hotSwapTarget;
-                        selectedContent = _hotSwapTarget.title;
+                        selectedContent = QualityHotSwapHelper.FormatQualityLabel(_hotSwapTarget);
                         VideoInfo = _hotSwapTarget;
                     }
                     else
                     {
-                        selectedContent = QualityItems?.FirstOrDefault(x => x.IsSelected)?.title;
+                        selectedContent = QualityHotSwapHelper.FormatQualityLabel(QualityLst?.list?.FirstOrDefault(x => x.IsSelected));
                         if (string.IsNullOrWhiteSpace(selectedContent))
                         {
                             selectedContent = "已切换";
@@ -272,15 +269,8 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         MediaPlayerSwitch.IsPlaying = wasPlaying;
                     }
 
-                    // 2. 动态恢复音轨或多码率外挂字幕/音频 (HLS)
-                    ApplyHlsAudioSelection(null);
-
                     _hotSwapPrevious = null;
                     _hotSwapTarget = null;
-
-                    // 4. 播放器实例切换完毕后立即写入元数据与进度
-                    DbHistoryHelper.UpddateRecordLog(Episode);
-                    WriteQualityLog(_hotSwapTarget, true);
 
                     ShowQualitySwitchNote(QualityHotSwapHelper.FormatSwitchedNote(selectedContent), double.NaN);
                     return;
@@ -299,49 +289,15 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                     }
                 }
 
-                // The previous quality is restored only when playback stays in this player; on a
-                // browser fallback, the failed selection is what gets handed over.
-                if (_hotSwapPrevious != null && !QualityHotSwapStrategy.ShouldFallbackToBrowser(reason))
+                // The previous quality is restored, in the quality list and for playback.
+                if (_hotSwapPrevious != null)
                 {
-                    SelectedQuality = _hotSwapPrevious;
+                    SelectQualityItem(_hotSwapPrevious);
                     VideoInfo = _hotSwapPrevious;
                 }
 
                 _hotSwapPrevious = null;
                 ShowQualitySwitchNote(QualityHotSwapHelper.FormatFailedNote(reason), 4);
-                WriteQualityLog(SelectedQuality, false);
-
-                if (QualityHotSwapStrategy.ShouldFallbackToBrowser(reason))
-                {
-                    // Playback is moved back 4 s before the handoff, so the browser resumes a
-                    // little earlier than where the failure hit.
-                    SeekBackwardForHotSwap(4);
-
-                    // Netflix 加载需要时间 (2.5秒)，原生需要 500 毫秒
-                    var delayMs = reason == "NetflixTimeout" ? 2500 : 500;
-                    // The close and handoff run after the delay on a pool thread, so the failure
-                    // note is shown before the window closes.
-                    _ = Task.Run(async () =>
-                    {
-                        await Task.Delay(delayMs);
-                        MediaPlayerSwitch.IsBuffering = false;
-                        MediaPlayerSwitch.Paused();
-
-                        WindowPublish(new Dictionary<string, object>
-                        {
-                            { "Close", null },
-                            { "FallbackBrowser", new Dictionary<string, object>
-                                {
-                                    { "torrent_url", SelectedQuality?.m3u8_url ?? _hotSwapTarget?.m3u8_url },
-                                    { "bt_m3u8_url", SelectedQuality?.m3u8_url ?? _hotSwapTarget?.m3u8_url },
-                                    { "video_model", SelectedQuality },
-                                    { "seekBackwardSeconds", _hotSwapHasSeekBackward ? 4d : 0d },
-                                    { "MT_detail", mTDetail }
-                                }
-                            }
-                        });
-                    });
-                }
             }
 
             // Without an application dispatcher, Apply runs on the calling thread; otherwise it is
@@ -414,6 +370,42 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
             }
 
             dispatcher.Invoke(Apply);
+        }
+
+        private async Task AutoHideQualityNoteAsync(int token, double seconds)
+        {
+            // 0 or less keeps the note until the next note replaces it.
+            if (seconds <= 0)
+            {
+                return;
+            }
+
+            await Task.Delay(TimeSpan.FromSeconds(seconds)).ConfigureAwait(false);
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+            {
+                return;
+            }
+
+            await dispatcher.InvokeAsync(() =>
+            {
+                // Only the note this timer was started for is hidden; a newer note stays.
+                if (token == _qualitySwitchNoteToken)
+                {
+                    QualitySwitchNote = null;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Marks the item as the selected quality in the quality list (VideoQualityLstViewModel).
+        /// </summary>
+        private void SelectQualityItem(QualityItemModel item)
+        {
+            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.VideoQualityLstViewModel, new Dictionary<string, object>
+            {
+                { nameof(SelectQualityItem), item }
+            }));
         }
 
         private void WindowViewModelPublish(Dictionary<string, object> dic)

@@ -1,19 +1,12 @@
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using LiveCharts.Wpf;
-using DalroTia.Commands;
-using DalroTia.Controllers;
-using DalroTia.Resources.Constant;
 using DalroTia.Resources.Context;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.Views;
-using DalroTia.Resources.Views.ViewModels;
-using DalroTia.UserContrls;
 using DalroTia.Views;
-using DalroTia.Views.ViewModels;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
@@ -262,22 +255,17 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                         JsonOperation
                                                             .DeserializeObject<Family_playing_feedbackModel>(
                                                                 $"{codeMsg.data}");
-                                                    // A user with family == 1 gets an information dialog
-                                                    // naming the family member and title. Everyone else
-                                                    // gets the request dialog with a Switch button.
+                                                    // A user with family == 1 gets the family casting dialog.
+                                                    // Everyone else gets the dialog for the device limit.
+                                                    // Both list the devices playing and can stop one.
                                                     if (App.GlobalVariable.UserInfo.family == 1)
                                                     {
-                                                        // The dialog is created on the dispatcher, because
+                                                        // The dialog is shown on the dispatcher, because
                                                         // the await above may resume off the UI thread.
                                                         Application.Current.Dispatcher.InvokeAsync(() =>
                                                         {
                                                             // 家长模式
-                                                            var dialog = new DialogView()
-                                                            {
-                                                                code = 1,
-                                                                msg = $"19({family.name})\"{family.title}\"无限制播放！"
-                                                            };
-                                                            dialog.ShowDialog();
+                                                            _dialog.ShowDialog(PrismManager.ScreenFamilyView, new DialogParameters() { { "value", family.device_list } }, (args) => { });
                                                         }
                                                         , DispatcherPriority.Normal);
                                                     }
@@ -286,17 +274,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                         Application.Current.Dispatcher.InvokeAsync(() =>
                                                         {
                                                             // 请求家长模式
-                                                            var dialog = new DialogView()
-                                                            {
-                                                                code = -88,
-                                                                msg = video_history,
-                                                                DialogButton = DialogButtonEnum.Switch,
-                                                                button_count = 2,
-                                                                button_close = true,
-                                                                button_disable = false,
-                                                                button_cancel = true
-                                                            };
-                                                            dialog.ShowDialog();
+                                                            _dialog.ShowDialog(PrismManager.ScreenMaximumView, new DialogParameters() { { "value", family.device_list } }, (args) => { });
                                                         }
                                                         , DispatcherPriority.Normal);
                                                     }
@@ -1022,6 +1000,18 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                         // before the cached lookup reads IsDownloaded.
                                         MatchDownloadedItemsWithQualityList(qualityLstModel, mTDetail, episode);
 
+                                        // The quality popup is filled with this list; the
+                                        // SelectQualityItem messages below then mark the source
+                                        // that plays.
+                                        _eventAggregator.GetEvent<MessageSentEvent>()
+                                            .Publish(new KeyDictionary(PrismManager.PlayerView,
+                                                new Dictionary<string, object>
+                                                {
+                                                    { "CtrVideoQuality", qualityLstModel },
+                                                    { "MTDetail", mTDetail },
+                                                    { "Episode", episode }
+                                                }));
+
                                         // 优先从已下载的列表里找（按画质匹配）
                                         QualityItemModel cachedItem = null;
                                         if (qualityLstModel.list != null && qualityLstModel.list.Count > 0)
@@ -1672,12 +1662,12 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             // end, error, start and position state. Otherwise the source is
                             // replaced with a normal play.
                             if (QualityHotSwapHelper.CanHotSwapPlayback(
-                                    hasPreviousSource: true,
-                                    isEnded: MediaPlayerSwitch.IsEnd,
+                                    engineSupportsHotSwap: true,
+                                    isEnd: MediaPlayerSwitch.IsEnd,
                                     isError: MediaPlayerSwitch.IsError,
                                     isStart: MediaPlayerSwitch.IsStart,
-                                    currentSeconds: MediaPlayerSwitch.MediaTime.TotalSeconds,
-                                    resolvedNewUrl: newUri))
+                                    mediaSeconds: MediaPlayerSwitch.MediaTime.TotalSeconds,
+                                    url: newUri))
                             {
                                 BeginQualityHotSwap(previous, videoInfo, newUri);
                             }

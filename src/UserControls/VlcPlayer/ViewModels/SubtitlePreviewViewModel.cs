@@ -11,10 +11,11 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using static App;
 
 namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 {
+    using static DalroTia.App;
+
     /// <summary>
     /// Preview panel. Property holds the subtitle being previewed and edited. SubtitleProperty is
     /// the model of the playing video, and it receives Property's values only when the preview is

@@ -191,10 +191,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 {
                     this.SubtitleItem = item;
                     // Loading the encoding list runs through the loading dialog; the result is
-                    // parsed only on OK.
+                    // parsed only on Yes.
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Encoding_listAsync() } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             string result = args.Parameters.GetValue<string>("request");
                             SubtitleEncodingModel? res = IFHandle.Analyze<SubtitleEncodingModel>(result, out CodeMsgModel codes);
@@ -242,10 +242,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                     string file_path = SubtitleItem.Type == SubtitleType.OpenSubtitle ? FileHelper.CacheSubtitlePathFind(SubtitleItem.file_path) : SubtitleItem.file_path;
                                     // The conversion task is created here and handed to the
                                     // loading dialog, which is expected to await it and return its
-                                    // text under "request" with an OK result.
+                                    // text under "request" with a Yes result.
                                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Srt_convert_encodingAsync(subtitleEncodingItem.language, "zip_file", file_path) } }, convertArgs =>
                                     {
-                                        if (convertArgs.Result == ButtonResult.OK)
+                                        if (convertArgs.Result == ButtonResult.Yes)
                                         {
                                             string convertResult = convertArgs.Parameters.GetValue<string>("request");
                                             SubtitleConvertModel? convertRes = IFHandle.Analyze<SubtitleConvertModel>(convertResult, out _);

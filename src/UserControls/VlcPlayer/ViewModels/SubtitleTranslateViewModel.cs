@@ -1,4 +1,3 @@
-using DalroTia.App.GlobalVariable;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
@@ -23,7 +22,7 @@ internal class SubtitleTranslateViewModel : BindableBase
     private static SubtitleTranslateViewModel? _activeInstance;
     private static readonly object ActiveLock = new();
 
-    public List<KeyValuePair<string, string>> Country { get; set; } = SettingConstant.Country;
+    public List<KeyValuePair<string, string>> Country { get; set; } = App.GlobalVariable.SettingConstant.Country;
     private readonly object _prepareLock = new();
     private List<SrtModel> _originalContent = new();
     private readonly IEventAggregator _eventAggregator;
@@ -184,7 +183,7 @@ internal class SubtitleTranslateViewModel : BindableBase
             _sourceItem = item;
         }
 
-        var defaultKey = SettingConstant.Country[SettingConstant.CountryIndexSubtitle].Key;
+        var defaultKey = App.GlobalVariable.SettingConstant.Country[App.GlobalVariable.SettingConstant.CountryIndexSubtitle].Key;
         To = SubtitleTranslateRules.ResolveInitialTargetLanguage(_alreadyTranslated, item.language, defaultKey) ?? defaultKey;
 
         // When no parsed lines are supplied, the text is parsed. A null ContentText is stored back
@@ -399,7 +398,7 @@ internal class SubtitleTranslateViewModel : BindableBase
         {
             if (arg.Result == ButtonResult.Yes)
             {
-                BrowserAuthHelper.OpenAuthenticated(_dialog, ServerVariable.url_vip);
+                BrowserAuthHelper.OpenAuthenticated(_dialog, App.GlobalVariable.ServerVariable.url_vip);
             }
         });
         return true;

@@ -68,7 +68,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                     SubtitleProperty.ContentText = Property.ContentText;
                     SubtitleProperty.Content = Property.Content;
                     //更改ListView选中状态
-                    _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(VideoSubtitleLstViewModel, new() { { "SubtitleItem", SubtitleProperty.Item } }));
+                    _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(DalroTia.Resources.Extensions.PrismManager.VideoSubtitleLstViewModel, new() { { "SubtitleItem", SubtitleProperty.Item } }));
 
                 }
             });
@@ -76,7 +76,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
             {
                 // Sends the vote with the previewed item's sid, which is null when nothing has
                 // been previewed yet.
-                _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(SubtitleContentViewModel, new() { { "SubtitleVote", p }, { "sid", Property.Item?.sid } }));
+                _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(DalroTia.Resources.Extensions.PrismManager.SubtitleContentViewModel, new() { { "SubtitleVote", p }, { "sid", Property.Item?.sid } }));
             });
         }
         private void OnMessageReceived(Helper.KeyDictionary message)

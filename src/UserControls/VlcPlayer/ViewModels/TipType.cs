@@ -9,6 +9,12 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
         Hoppy,
         Ending,
         Opening,
-        Recommended
+        Recommended,
+        /// <summary>
+        /// The intro was skipped to the user's own mark (start_type "my"); WholeStory is any other
+        /// mark.
+        /// </summary>
+        Remember,
+        WholeStory
     }
 }

@@ -47,7 +47,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         // Exactly one track stays selected: the clicked one.
                         item.IsSelected = item == a;
                     }
-                    _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(PlayerViewModel, new() { { "AudioInfo", a } }));
+                    _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(DalroTia.Resources.Extensions.PrismManager.PlayerViewModel, new() { { "AudioInfo", a } }));
                 }
             });
         }
@@ -96,7 +96,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             item.IsSelected = item == audioItem;
                         }
-                        _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(PlayerViewModel, new() { { "AudioInfo", audioItem } }));
+                        _eventAggregator.GetEvent<Helper.MessageSentEvent>().Publish(new Helper.KeyDictionary(DalroTia.Resources.Extensions.PrismManager.PlayerViewModel, new() { { "AudioInfo", audioItem } }));
                     }
                 }
             }

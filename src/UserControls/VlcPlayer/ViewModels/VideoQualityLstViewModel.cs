@@ -1,7 +1,6 @@
 using DalroTia.Resources.Context;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
-using DalroTia.Resources.Language;
 using DalroTia.Resources.Models;
 using Downloader;
 using Microsoft.Win32;
@@ -10,7 +9,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using System.IO;
 using System.Reflection.PortableExecutable;
-using DalroTia.Properties;
 using Prism.Services.Dialogs;
 using System.Linq;
 using System.Windows;
@@ -302,7 +300,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 
                         var playbackQualityTier = qualityItem.PlaybackQualityTier;
                         // 如果是原始画质，记录选择
-                        if (playbackQualityTier == VideoQualityTier.Original)
+                        if (playbackQualityTier == VideoQualityEnum.ORG)
                         {
                             // The Original tier is recorded only when both "remember quality" and
                             // the separate "remember ORG" setting are on. Every other tier needs

@@ -1,5 +1,3 @@
-using DalroTia.Resources.ApiExtend.Event;
-using DalroTia.Resources.Constant;
 using DalroTia.Resources.Context;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
@@ -9,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Prism.Commands;
 using Prism.Events;
-using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using System;

@@ -347,7 +347,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.Views
                     if (!isOpen)
                     {
                         DialogOwnerHelper.RememberFromVisual(this);
-                        DialogOwnerHelper.RestoreZOrder(Window.GetWindow(this), topmost: false);
+                        DialogOwnerHelper.RestoreZOrder(Window.GetWindow(this), activate: false);
                     }
                     return;
                 }

@@ -1,4 +1,3 @@
-using DalroTia.Resources.ApplicationFiles;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;

@@ -1,14 +1,8 @@
-using CefSharp;
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
-using DalroTia.Resources.Behaviors;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
 using DalroTia.Resources.Interface;
 using DalroTia.Resources.Models;
-using DalroTia.Resources.UserControls.SecondLevel.Player.Models.Danmu;
-using DalroTia.Resources.UserControls.SecondLevel.Player.Models.SwitchModel;
-using DalroTia.Views.UserControls.SecondLevel.Player.ViewModels;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -16,6 +10,7 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Http;
 using System.Windows.Threading;
@@ -131,7 +126,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         {"task",MbpInterface.Comment_listAsync(Detail,IsAsc?"dateline_asc":"update_time_desc",++Loading.IndexPage)},
                     }, ((Action<IDialogResult>)(args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             if (IFHandle.Analyze<CommentLstModel>(args.Parameters.GetValue<string>("request"), out var msg, "") is { } lst)
                             {
@@ -218,7 +213,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         {"task",MbpInterface.Comment_supportAsync(Detail,comment.comment_id,comment.support_status==0?1:0)},
                     }, ((Action<IDialogResult>)((args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                             if (msg.code == 1)
@@ -257,7 +252,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         {"task",MbpInterface.Comment_deleteAsync(Detail,comment.comment_id)},
                     }, ((Action<IDialogResult>)((args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                             if (msg.code == 1)
@@ -286,7 +281,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         {"task",MbpInterface.User_comment_blockAsync(comment.uid,comment.blocked==1?"delete":"add")},
                     }, ((Action<IDialogResult>)((args) =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                             if (msg.code == 1)
@@ -311,12 +306,12 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             {
                 if (p is CommentModel comment)
                 {
-                    // The report runs in two dialogs: the first picks a reason, and only an OK
+                    // The report runs in two dialogs: the first picks a reason, and only a Yes
                     // with a selected reason sends the report; the result message is shown
                     // whatever code it carries.
                     _dialog.ShowDialog(PrismManager.CommentReportView, ((Action<IDialogResult>)(args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             if (args.Parameters.GetValue<CommentReportTypeItemModel>("value") is { } value)
                             {
@@ -325,7 +320,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                                     {"task",MbpInterface.Comment_reportAsync(Detail,value.id,value.reason,comment.comment_id)},
                                 }, ((Action<IDialogResult>)((args) =>
                                 {
-                                    if (args.Result == ButtonResult.OK)
+                                    if (args.Result == ButtonResult.Yes)
                                     {
                                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                                         _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters()
@@ -393,7 +388,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 { "task",MbpInterface.Comment_listAsync(Detail,IsAsc?"dateline_asc":"update_time_desc", ++Loading.IndexPage)},
             }, ((Action<IDialogResult>)((args) =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     if (IFHandle.Analyze<CommentLstModel>(args.Parameters.GetValue<string>("request"), out var msg, "") is { } lst)
                     {
@@ -427,7 +422,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 { "task",MbpInterface.Comment_listAsync(Detail,IsAsc?"dateline_asc":"update_time_desc", ++Loading.IndexPage)},
             }, (args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                 {
                     if (IFHandle.Analyze<CommentLstModel>(args.Parameters.GetValue<string>("request"), out var msg, "") is { } lst)
                     {

@@ -10,6 +10,7 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -104,7 +105,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     };
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", task } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             // The loading dialog returns the raw response text under "request".
                             // Analyze yields null on failure and fills codeMsg for the tooltip.
@@ -163,7 +164,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         };
                         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", task } }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 PlaylistDetailModel? result = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel codeMsg);
                                 if (result != null)
@@ -202,7 +203,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     };
                     _dialog.ShowDialog(PrismManager.LoadingView, globalParams, arg =>
                     {
-                        if (arg.Result == ButtonResult.OK && arg.Parameters is DialogParameters param)
+                        if (arg.Result == ButtonResult.Yes && arg.Parameters is DialogParameters param)
                         {
                             var _mtDetail = param.GetValue<MTDetailModel>("MTDetail");
                             var _episode = param.GetValue<EpisodeItem>("Episode");
@@ -324,10 +325,10 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 else if (p.Equals("Watch"))
                 {
                     // Queuing every title needs explicit confirmation in the ask dialog. Nothing
-                    // is sent unless it returns OK.
+                    // is sent unless it returns Yes.
                     _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters { { "value", "add all movies and tv shows of this movielist to waiting to watch" } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             MbpInterface.User_watch_plan_add_from_playlistAsync(Playlist.lid, 1);
                         }

@@ -187,7 +187,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
 
             #region 事件
             _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(OnMessageReceived,
-                predicate: msg => msg.Key.Equals(PrismManager.TVDetailViewModel));
+                filter: msg => msg.Key.Equals(PrismManager.TVDetailViewModel));
             #endregion
 
             #region 命令
@@ -919,7 +919,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             parameters.Add("MTDetail", MTDetail);
             _dialog.ShowDialog(PrismManager.LoadingView, parameters, (arg) =>
             {
-                if (arg.Result == ButtonResult.OK)
+                if (arg.Result == ButtonResult.Yes)
                 {
                     if (arg.Parameters is DialogParameters pr)
                     {
@@ -962,7 +962,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 {
                     _dialog.ShowDialog(PrismManager.DetailFeedbackView, new DialogParameters() { { "Title", "problems" } }, async (arg) =>
                     {
-                        if (arg.Result == ButtonResult.OK)
+                        if (arg.Result == ButtonResult.Yes)
                         {
                             string value = arg.Parameters.GetValue<string>("value");
                             var result = await MbpInterface.Movie_feedbackAsync(0, MTDetail.box_type, MTDetail.id, value);
@@ -1039,7 +1039,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             {
                 _dialog.ShowDialog(PrismManager.DetailNewPlaylistView, new DialogParameters() { { "Title", "New Playlist" } }, async (arg) =>
                 {
-                    if (arg.Result == ButtonResult.OK)
+                    if (arg.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(await MbpInterface.PlaylistsAsync(arg.Parameters.GetValue<string>("value"), [new() { box_type = MTDetail.box_type, mid = MTDetail.id }]), out var msg, "");
                         _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } });
@@ -1086,7 +1086,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         { "MTDetail", MTDetail }, {"Episode",item }
                     }, arg =>
                     {
-                        if (arg.Result == ButtonResult.OK)
+                        if (arg.Result == ButtonResult.Yes)
                         {
                             var rsf = arg.Parameters.GetValue<QualityItemModel>("value");
                             if(rsf != null)
@@ -1109,7 +1109,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 {
                     _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters() { { "value", "cancel download" } }, args =>
                     {
-                        if(args.Result == ButtonResult.OK)
+                        if(args.Result == ButtonResult.Yes)
                         {
                             // The local reference is cleared first, and the stored entry is
                             // removed only if one was found.
@@ -1266,7 +1266,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 await Task.Delay(100);
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", task } }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         var data = IFHandle.Analyze<List<EpisodeItem>>(args.Parameters.GetValue<string>("request"), out var msg, "");
                         if (data != null)
@@ -1379,7 +1379,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 parameters.Add("Episode", item);
                 _dialog.ShowDialog(PrismManager.LoadingView, parameters, (arg) =>
                 {
-                    if (arg.Result == ButtonResult.OK)
+                    if (arg.Result == ButtonResult.Yes)
                     {
                         if (arg.Parameters is DialogParameters pr)
                         {
@@ -1421,7 +1421,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 // Clicking the current plan index removes the plan.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters() { { "task", MbpInterface.User_watch_plan_delAsync(MTDetail.box_type, MTDetail.id) } }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                         if (msg.code == 1)
@@ -1440,7 +1440,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     MTDetail.plan_watched == null ? MbpInterface.User_watch_plan_addAsync(MTDetail.box_type, MTDetail.id, index):
                     MbpInterface.User_watch_plan_markAsync(MTDetail.box_type, MTDetail.id, index) } }, (args) =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out var msg, "");
                         if (msg.code == 1)

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using DalroTia.Resources.Helper;
 using Prism.Events;
 using System.Collections.Generic;

@@ -15,11 +15,8 @@ using Prism.Ioc;
 using System.Collections.ObjectModel;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
-using HandyControl.Tools;
 using Downloader;
 using DalroTia.Resources.Interface;
-using HandyControl.Controls;
-using DalroTia.Resources.KVEeror;
 
 namespace DalroTia.Resources.UserControls.FirstLevel.Downloads.ViewModels
 {

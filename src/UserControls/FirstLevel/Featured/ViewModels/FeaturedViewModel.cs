@@ -1,5 +1,4 @@
 using DalroTia.Resources.Extensions;
-using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using System.Windows;

@@ -16,11 +16,9 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using DalroTia.Resources.Extensions;
-using DryIoc;
 using static System.Net.Mime.MediaTypeNames;
 using System.Xml.Linq;
 using System.Runtime.Intrinsics.Arm;
-using Downloader;
 
 namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
 {
@@ -107,7 +105,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                             }
                         }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 var playlist = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel model);
                                 if (playlist != null)
@@ -140,7 +138,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                                 } ).ToList(), DeleteList) }
                         }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel model);
                                 // A code of 1 is treated as success. Any other code is shown to
@@ -164,7 +162,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                     // back to the Mine list.
                     _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Playlists_updateAsync(Playlist.lid, "del") } }, args =>
                     {
-                        if (args.Result == ButtonResult.OK)
+                        if (args.Result == ButtonResult.Yes)
                         {
                             IFHandle.Analyze<object>(args.Parameters.GetValue<string>("request"), out CodeMsgModel model);
                             if (model.code == 1)
@@ -224,7 +222,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                         // that fires during the load asks for the following page.
                         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Playlists_getAsync(Playlist.lid, ++Loading.IndexPage, 20) } }, args =>
                         {
-                            if (args.Result == ButtonResult.OK)
+                            if (args.Result == ButtonResult.Yes)
                             {
                                 var playlist = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel model);
                                 if (playlist != null)
@@ -332,7 +330,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                 // replaced as a whole by the server result.
                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", MbpInterface.Playlists_getAsync(message.lid, ++Loading.IndexPage, 20) } }, args =>
                 {
-                    if (args.Result == ButtonResult.OK)
+                    if (args.Result == ButtonResult.Yes)
                     {
                         var playlist = IFHandle.Analyze<PlaylistDetailModel>(args.Parameters.GetValue<string>("request"), out CodeMsgModel model);
                         if (playlist != null)

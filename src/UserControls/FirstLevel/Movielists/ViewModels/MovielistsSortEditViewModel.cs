@@ -296,7 +296,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
             // Only asks for confirmation when the order differs from the baseline.
             _dialog.ShowDialog(PrismManager.AskAboutView, new DialogParameters { { "value", "discard your editing content" } }, args =>
             {
-                if (args.Result == ButtonResult.OK)
+                if (args.Result == ButtonResult.Yes)
                     NavigateBackToMine();
             });
         }
@@ -319,7 +319,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
             var parameters = new DialogParameters { { "task", MbpInterface.Playlists_sort_v3Async(lstmodel) } };
             _dialog.ShowDialog(PrismManager.LoadingView, parameters, args =>
             {
-                if (args.Result != ButtonResult.OK)
+                if (args.Result != ButtonResult.Yes)
                     return;
                 IFHandle.Analyze<dynamic>(args.Parameters.GetValue<string>("request"), out var msg);
                 if (msg.code == 1)

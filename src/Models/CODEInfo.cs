@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace DalroTia.Resources.Models
+{
+    /// <summary>
+    /// Article_list 返回的 data
+    /// </summary>
+    class CODEInfo
+    {
+        public List<ArticleModel> article_list { get; set; }
+    }
+}

@@ -1,0 +1,34 @@
+using System.IO;
+using DalroTia.Resources.Helper;
+using Xunit;
+
+namespace DalroTia.Tests;
+
+/// <summary>AppLogger is process-wide: it is started once, in a fresh folder that already holds
+/// a log of the old format, and the tests that read its file share this collection.</summary>
+public sealed class LogFixture
+{
+    public string Directory { get; } = Path.Combine(Path.GetTempPath(), "DalroTia.Tests." + Guid.NewGuid().ToString("N"));
+    public string LegacyLog { get; }
+
+    public LogFixture()
+    {
+        System.IO.Directory.CreateDirectory(Directory);
+        LegacyLog = Path.Combine(Directory, "DalroTia_20200101.log");
+        File.WriteAllText(LegacyLog, "request body with token");
+        AppLogger.Initialize(Directory);
+    }
+
+    public string Text => File.Exists(AppLogger.GetLogFilePath()) ? File.ReadAllText(AppLogger.GetLogFilePath()!) : string.Empty;
+
+    /// <summary>Waits for the background writer to put <paramref name="marker"/> in the file.</summary>
+    public string WaitFor(string marker)
+    {
+        for (var i = 0; i < 100 && !Text.Contains(marker); i++)
+            Thread.Sleep(50);
+        return Text;
+    }
+}
+
+[CollectionDefinition("AppLogger")]
+public class LogCollection : ICollectionFixture<LogFixture> { }
