@@ -34,7 +34,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
 
         public DelegateCommand<object> ComfirmCommand { get; set; }
 
-        public string Title { get; set; } = string.Empty;
+        public string Title { get => _title; set => SetProperty(ref _title, value); } string _title = string.Empty;
 
         public event Action<IDialogResult> RequestClose;
 
@@ -42,8 +42,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
         public void OnDialogClosed() { }
         public void OnDialogOpened(IDialogParameters parameters)
         {
-            // Title has no change notification, so it must be set before the view reads it, which
-            // OnDialogOpened does.
+            // The question text; Title notifies, so the open view shows it.
             Title = parameters.GetValue<string>("value");
         }
     }
