@@ -168,15 +168,15 @@ namespace DalroTia.Resources.Models
             }
             set
             {
-                // Values 0..2 are taken as already 0-based and stored as they are. Only 3 reaches
-                // the next branch, and it is stored as 2, so it reads back as 3.
-                if(value >= 0 && value <= 2)
-                {
-                    _downloadCount = value;
-                }
-                else if(value >= 1 && value <= 3)
+                // Values 1..3 are counts, as the getter reports them and the saved settings hold
+                // them, and are stored as the 0-based slot. Only 0 reaches the next branch.
+                if(value >= 1 && value <= 3)
                 {
                     _downloadCount = value - 1;
+                }
+                else if(value >= 0 && value <= 2)
+                {
+                    _downloadCount = value;
                 }
                 else
                 {

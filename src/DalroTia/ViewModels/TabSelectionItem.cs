@@ -22,12 +22,12 @@ namespace DalroTia.ViewModels
                     "Featured"  => "pack://application:,,,/Resources/Images/CefMain/Featured.png",
                     "Movies"    => "pack://application:,,,/Resources/Images/CefMain/Movies.png",
                     "TV Shows"  => "pack://application:,,,/Resources/Images/CefMain/Tv Shows.png",
-                    "MovieList" => "pack://application:,,,/Resources/Images/CefMain/MovieList.png",
+                    "Movielist" => "pack://application:,,,/Resources/Images/CefMain/MovieList.png",
                     "Search"    => "pack://application:,,,/Resources/Images/CefMain/Search.png",
                     "Favorites" => "pack://application:,,,/Resources/Images/CefMain/Favorites.png",
                     "History"   => "pack://application:,,,/Resources/Images/CefMain/History.png",
                     "My List"   => "pack://application:,,,/Resources/Images/CefMain/My List.png",
-                    "Download"  => "pack://application:,,,/Resources/Images/CefMain/Download.png",
+                    "Downloads" => "pack://application:,,,/Resources/Images/CefMain/Download.png",
                     _           => "pack://application:,,,/Resources/Images/CefMain/Featured.png",
                 };
             }

@@ -228,6 +228,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels {
             }));
             if (activateMain) {
                 _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MainWindow, new Dictionary<string, object> { { "Activate", default! } }));
+                _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MainCefWindow, new Dictionary<string, object> { { "Activate", default! } }));
             }
         }
 

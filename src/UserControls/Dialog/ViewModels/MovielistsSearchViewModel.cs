@@ -212,12 +212,11 @@ internal class MovielistsSearchViewModel : BindableBase, IDialogAware
 
         if (Title.Equals("Search"))
         {
-            // Post-increment sends the current page and then advances it. From a new model this
-            // requests the starting IndexPage and leaves IndexPage one higher, so the next call
-            // asks for the following page.
-            if (SelectedIndex == 0) { reults = MbpInterface.Search5Async(StrSearch, "all", Loading.IndexPage++, 20); }
-            else if (SelectedIndex == 1) { reults = MbpInterface.Search5Async(StrSearch, "movie", Loading.IndexPage++, 20); }
-            else if (SelectedIndex == 2) { reults = MbpInterface.Search5Async(StrSearch, "tv", Loading.IndexPage++, 20); }
+            // Pre-increment, as in the History branch: from a new model this requests page 1, and
+            // the next call asks for the following page.
+            if (SelectedIndex == 0) { reults = MbpInterface.Search5Async(StrSearch, "all", ++Loading.IndexPage, 20); }
+            else if (SelectedIndex == 1) { reults = MbpInterface.Search5Async(StrSearch, "movie", ++Loading.IndexPage, 20); }
+            else if (SelectedIndex == 2) { reults = MbpInterface.Search5Async(StrSearch, "tv", ++Loading.IndexPage, 20); }
         }
         else if (Title.Equals("Favourites"))
         {

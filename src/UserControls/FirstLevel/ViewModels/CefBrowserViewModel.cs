@@ -85,7 +85,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
 
         public bool HasSkeletonScreen
         {
-            get => _isLoading;
+            get => _hasSkeletonScreen;
             set => SetProperty(ref _hasSkeletonScreen, value);
         }
 

@@ -11,10 +11,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
         Opening,
         Recommended,
         /// <summary>
-        /// The intro was skipped to the user's own mark (start_type "my"); WholeStory is any other
-        /// mark.
+        /// The intro was skipped to the user's own mark (start_type "my"), shown as the Opening
+        /// tip; WholeStory is any other mark, shown as the Recommended tip.
         /// </summary>
-        Remember,
-        WholeStory
+        Remember = Opening,
+        WholeStory = Recommended
     }
 }

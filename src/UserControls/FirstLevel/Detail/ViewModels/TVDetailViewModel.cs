@@ -1017,8 +1017,8 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         {
             if (p is PlaylistDetailModel item)
             {
-                // Closes the playlist popup through the movie detail view key.
-                _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MovieDetailView, new Dictionary<string, object>() { { "PopupMovielist", false } }));
+                // Closes the playlist popup before the request.
+                _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.TVDetailView, new Dictionary<string, object>() { { "PopupMovielist", false } }));
 
                 IFHandle.Analyze<object>(await MbpInterface.Playlists_video_addAsync(item.lid, MTDetail.id, MTDetail.box_type), out var msg, "");
                 _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } });
