@@ -38,7 +38,7 @@ public class AppLoggerTests(LogFixture log)
     public void LogsOfTheOldFormatAreWipedOnceAtStart()
     {
         Assert.False(File.Exists(log.LegacyLog));
-        Assert.True(File.Exists(Path.Combine(log.Directory, ".privacy-v1")));
+        Assert.True(File.Exists(Path.Combine(log.Folder, ".privacy-v1")));
     }
 
     [Fact]

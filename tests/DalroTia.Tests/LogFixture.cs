@@ -6,17 +6,17 @@ namespace DalroTia.Tests;
 
 /// <summary>AppLogger is process-wide: it is started once, in a fresh folder that already holds
 /// a log of the old format, and the tests that read its file share this collection.</summary>
-public sealed class LogFixture
+public sealed class LogFixture : IDisposable
 {
-    public string Directory { get; } = Path.Combine(Path.GetTempPath(), "DalroTia.Tests." + Guid.NewGuid().ToString("N"));
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "DalroTia.Tests." + Guid.NewGuid().ToString("N"));
     public string LegacyLog { get; }
 
     public LogFixture()
     {
-        System.IO.Directory.CreateDirectory(Directory);
-        LegacyLog = Path.Combine(Directory, "DalroTia_20200101.log");
+        Directory.CreateDirectory(Folder);
+        LegacyLog = Path.Combine(Folder, "DalroTia_20200101.log");
         File.WriteAllText(LegacyLog, "request body with token");
-        AppLogger.Initialize(Directory);
+        AppLogger.Initialize(Folder);
     }
 
     public string Text => File.Exists(AppLogger.GetLogFilePath()) ? File.ReadAllText(AppLogger.GetLogFilePath()!) : string.Empty;
@@ -27,6 +27,12 @@ public sealed class LogFixture
         for (var i = 0; i < 100 && !Text.Contains(marker); i++)
             Thread.Sleep(50);
         return Text;
+    }
+
+    public void Dispose()
+    {
+        AppLogger.Shutdown();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
 

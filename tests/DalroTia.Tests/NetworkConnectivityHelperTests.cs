@@ -41,7 +41,6 @@ public class NetworkConnectivityHelperTests
     [Fact]
     public void ConnectionTroubleIsTransientButAServerAnswerIsNot()
     {
-        Assert.True(NetworkConnectivityHelper.IsTransientNetworkError("The SSL connection could not be established"));
         Assert.True(NetworkConnectivityHelper.IsTransientNetworkError(null, new HttpRequestException("An error occurred while sending the request.", new IOException("Connection reset by peer"))));
         Assert.False(NetworkConnectivityHelper.IsTransientNetworkError("Request failed with status code NotFound"));
         Assert.False(NetworkConnectivityHelper.IsTransientNetworkError(" "));

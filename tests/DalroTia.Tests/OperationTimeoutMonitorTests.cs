@@ -23,10 +23,11 @@ public class OperationTimeoutMonitorTests(LogFixture log)
     [Fact]
     public async Task OperationDoneOrAbandonedInTimeLogsNoHang()
     {
-        using (var monitor = new OperationTimeoutMonitor("quick-download", 0.2))
-            monitor.Complete();
+        var done = new OperationTimeoutMonitor("quick-download", 0.2);
+        done.Complete();
         new OperationTimeoutMonitor("dropped-download", 0.2).Dispose();
         await Task.Delay(500);
+        done.Dispose();
         AppLogger.Error("after-quick-download");
 
         var text = log.WaitFor("after-quick-download");

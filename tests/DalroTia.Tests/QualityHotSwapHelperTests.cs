@@ -50,11 +50,11 @@ public class QualityHotSwapHelperTests
     }
 
     [Fact]
-    public void LabelIsOrgForOriginalOrUnlabelledItemsAndAutoForAdaptiveOnes()
+    public void LabelIsOrgForOriginalOrUnlabelledItemsAndAutoForUnknownOnes()
     {
         Assert.Equal("ORG", QualityHotSwapHelper.FormatQualityLabel(new QualityItemModel { quality = "1080p", original = 1 }));
         Assert.Equal("ORG", QualityHotSwapHelper.FormatQualityLabel(new QualityItemModel()));
-        Assert.Equal("AUTO", QualityHotSwapHelper.FormatQualityLabel(new QualityItemModel { quality = "Auto" }));
+        Assert.Equal("AUTO", QualityHotSwapHelper.FormatQualityLabel(new QualityItemModel { quality = "1440p" }));
         Assert.Equal(string.Empty, QualityHotSwapHelper.FormatQualityLabel(null));
     }
 

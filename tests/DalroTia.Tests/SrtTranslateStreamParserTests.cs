@@ -7,7 +7,7 @@ public class SrtTranslateStreamParserTests
 {
     // As SubtitleTranslateViewModel reads each streamed line.
     private static SrtTranslateEvent? Read(string line)
-        => SrtTranslateStreamParser.ParseLine(line) ?? SrtTranslateStreamParser.ParseEnvelope(line);
+        => SrtTranslateStreamParser.ParseLine(line);
 
     // J75: the translation stream gives the total, the translated cues, then the finished file.
     [Fact]
@@ -30,7 +30,7 @@ public class SrtTranslateStreamParserTests
     public void ErrorCodesErrorEventsAndADoneWithoutLinkAreFailures()
     {
         var coded = SrtTranslateStreamParser.ParseLine("""{"event":"cues","code":-3,"msg":"quota"}""");
-        var error = SrtTranslateStreamParser.ParseLine("""{"event":"error","message":"busy"}""");
+        var error = SrtTranslateStreamParser.ParseLine("""{"type":"error","message":"busy"}""");
         var done = SrtTranslateStreamParser.ParseLine("""{"event":"done","srt_url":" ","total":3}""");
 
         Assert.Equal((SrtTranslateEventKind.Failed, "quota"), (coded!.Kind, coded.Message));
@@ -41,8 +41,8 @@ public class SrtTranslateStreamParserTests
     [Fact]
     public void PaddingAndUnreadableLinesYieldNoEvent()
     {
-        Assert.Null(SrtTranslateStreamParser.ParseLine("""{"event":"_pad","pad":"    "}"""));
-        Assert.Null(SrtTranslateStreamParser.ParseLine("""{"type":"_PAD"}"""));
+        Assert.Null(Read("""{"event":"_pad","pad":"    "}"""));
+        Assert.Null(Read("""{"type":"_PAD"}"""));
         Assert.Null(Read("data: {\"event\":"));
         Assert.Null(Read(" "));
     }
@@ -63,13 +63,13 @@ public class SrtTranslateStreamParserTests
     [Fact]
     public void LegacyEnvelopeNeedsCodeOneAndReportsCuesBeforeTheLink()
     {
-        var cues = SrtTranslateStreamParser.ParseEnvelope("""{"code":1,"data":{"url":"https://cdn.test/1.srt","cues":[{"num":1,"content":"a"}]}}""");
-        var link = SrtTranslateStreamParser.ParseEnvelope("""{"code":"1","data":{"url":"https://cdn.test/1.srt","sid":"8"}}""");
-        var noCode = SrtTranslateStreamParser.ParseEnvelope("""{"data":{"url":"https://cdn.test/1.srt"}}""");
+        var cues = Read("""{"code":1,"data":{"url":"https://cdn.test/1.srt","cues":[{"num":1,"content":"a"}]}}""");
+        var link = Read("""{"code":"1","data":{"url":"https://cdn.test/1.srt","sid":"8"}}""");
+        var refused = Read("""{"code":0,"msg":"quota"}""");
 
         Assert.Equal(SrtTranslateEventKind.Cues, cues!.Kind);
         Assert.Equal((SrtTranslateEventKind.Done, 8, "https://cdn.test/1.srt"), (link!.Kind, link.SrtId, link.SrtUrl));
-        Assert.Equal(SrtTranslateEventKind.Failed, noCode!.Kind);
-        Assert.Equal(SrtTranslateEventKind.Done, SrtTranslateStreamParser.ParseLine("""{"data":{"url":"https://cdn.test/1.srt"}}""")!.Kind);
+        Assert.Equal(SrtTranslateEventKind.Failed, refused!.Kind);
+        Assert.Equal(SrtTranslateEventKind.Done, Read("""{"data":{"url":"https://cdn.test/1.srt"}}""")!.Kind);
     }
 }

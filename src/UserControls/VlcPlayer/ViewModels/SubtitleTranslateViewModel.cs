@@ -549,7 +549,7 @@ internal class SubtitleTranslateViewModel : BindableBase
                     {
                         return;
                     }
-                    var parsed = SrtTranslateStreamParser.ParseLine(line) ?? SrtTranslateStreamParser.ParseEnvelope(line);
+                    var parsed = SrtTranslateStreamParser.ParseLine(line);
                     if (parsed == null)
                     {
                         return;
