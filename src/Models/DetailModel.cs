@@ -781,11 +781,11 @@ public class HLSGroupedFile : BindableBase
     [JsonProperty("hls_audio_list")]
     public List<M3U8Item> audioList { get; set; }
 
-    /// <summary>文件ID。</summary>
-    public int fid { get; set; }
+    /// <summary>文件ID（org_file 的 fid）。</summary>
+    public int fid => orgFile?.fid ?? 0;
 
-    /// <summary>文件ID。</summary>
-    public int mmfid { get; set; }
+    /// <summary>文件ID（org_file 的 mmfid）。</summary>
+    public int mmfid => orgFile?.mmfid ?? 0;
 
     private bool _isExpanded;
 

@@ -23,7 +23,7 @@ namespace CefSharp
 
         public static ICookieManager GetCookieManager(this IWebBrowser browser)
         {
-            return MemoryCookieManager.Global;
+            return CookieManager.Global;
         }
     }
 

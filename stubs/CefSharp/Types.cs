@@ -1,5 +1,5 @@
 // Stand-in for CefSharp's Cef, settings base, cookie and event-argument types (package not
-// served): no browser engine is started, cookies are kept in memory.
+// served): no browser engine is started and no cookie is kept.
 namespace CefSharp
 {
     public abstract class CefSettingsBase
@@ -37,20 +37,14 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// One cookie store for every browser, as the engine keeps one per process.
+    /// With no engine, nothing reads cookies: a cookie is accepted and dropped.
     /// </summary>
-    internal sealed class MemoryCookieManager : ICookieManager
+    internal sealed class CookieManager : ICookieManager
     {
-        public static readonly MemoryCookieManager Global = new();
-
-        private readonly Dictionary<(string Url, string Name), Cookie> _cookies = new();
+        public static readonly CookieManager Global = new();
 
         public bool SetCookie(string url, Cookie cookie)
         {
-            lock (_cookies)
-            {
-                _cookies[(url, cookie.Name)] = cookie;
-            }
             return true;
         }
     }

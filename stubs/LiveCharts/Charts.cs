@@ -1,5 +1,5 @@
-// Stand-in for LiveCharts' series and value collections (package not served): observable
-// collections the stand-in chart draws from.
+// Stand-in for LiveCharts' series and value collections (package not served): the collections the
+// speed test fills and the stand-in chart holds.
 using System.Collections;
 using System.Collections.ObjectModel;
 using LiveCharts.Definitions.Series;

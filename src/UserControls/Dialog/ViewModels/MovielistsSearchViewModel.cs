@@ -226,8 +226,7 @@ internal class MovielistsSearchViewModel : BindableBase, IDialogAware
         }
         else if (Title.Equals("History"))
         {
-            // History pre-increments instead, so it requests IndexPage+1. The page number sent
-            // therefore differs from the Search branch for the same starting value.
+            // History pre-increments too, so it requests IndexPage+1.
             reults = MbpInterface.Movie_play_recordAsync("get", ++Loading.IndexPage, 20);
         }
         if (reults is null) { return; }
