@@ -370,6 +370,7 @@ public partial class App : PrismApplication
     // 加载全局参数
     public static void GlobalVariableLoad()
     {
+        GlobalVariable.UserAgent = StringOperation.DeleteChineseWord($"MBP/Windows/{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}");
         ContextCreate();
 
         // 恢复上次的 session
@@ -395,7 +396,7 @@ public partial class App : PrismApplication
                 cefSettings.IgnoreCertificateErrors = false;
                 cefSettings.WindowlessRenderingEnabled = true;
                 cefSettings.Locale = GlobalVariable.SettingConstant.Country[GlobalVariable.SettingConstant.CountryIndex].Value;
-                cefSettings.UserAgent = StringOperation.DeleteChineseWord($"MBP/Windows/{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}");
+                cefSettings.UserAgent = GlobalVariable.UserAgent;
                 cefSettings.PersistSessionCookies = false;
                 cefSettings.SetOffScreenRenderingBestPerformanceArgs();
                 cefSettings.CefCommandLineArgs.Add("no-proxy-server", "1");
