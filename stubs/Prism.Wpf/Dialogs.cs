@@ -1,6 +1,7 @@
 // Stand-in for Prism.Services.Dialogs (package not served here): ShowDialog(name, ...) shows the view
 // registered under that name in a modal DialogWindow, with its registered IDialogAware view model as
-// DataContext, and hands the view model's IDialogResult to the callback when the window closes.
+// DataContext, calls OnDialogOpened before the window is shown, and hands the view model's
+// IDialogResult to the callback when the window closes.
 using System.Collections;
 using System.Windows;
 using System.Windows.Data;
@@ -176,20 +177,27 @@ namespace Prism.Services.Dialogs
             }
 
             // The result asked for by RequestClose counts only if the view model lets the window
-            // close; a window closed any other way gives ButtonResult.None.
+            // close; a window closed any other way gives ButtonResult.None. A close asked for before
+            // the window has loaded is carried out once it has.
             IDialogResult? requested = null;
             IDialogResult? result = null;
             Action<IDialogResult> requestClose = r =>
             {
                 requested = r;
-                window.Close();
+                if (window.IsLoaded)
+                {
+                    window.Close();
+                }
             };
 
             RoutedEventHandler? loaded = null;
             loaded = (_, _) =>
             {
                 window.Loaded -= loaded;
-                viewModel.OnDialogOpened(parameters);
+                if (requested is not null)
+                {
+                    window.Close();
+                }
             };
             window.Loaded += loaded;
             window.Closing += (_, e) =>
@@ -214,6 +222,8 @@ namespace Prism.Services.Dialogs
             };
             viewModel.RequestClose += requestClose;
 
+            // As in Prism: the view model gets its parameters before the window is shown and laid out.
+            viewModel.OnDialogOpened(parameters);
             window.ShowDialog();
         }
     }
