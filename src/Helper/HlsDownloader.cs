@@ -113,7 +113,9 @@ namespace DalroTia.Resources.Helper
                         ? HlsPlaybackUrlResolver.PickPreferredAudioByLanguagePriority(resolved.MasterAudios, audioLanguagePriority)
                         : null);
                     var audioUri = spec != null ? HlsPlaybackUrlResolver.FindMasterAudioUri(resolved.MasterAudios, spec) : null;
-                    audio = resolved.MasterAudios.FirstOrDefault(x => x.Uri == audioUri)
+                    // The track picked is the one downloaded: its exact URL first, then the lookups.
+                    audio = resolved.MasterAudios.FirstOrDefault(x => x.Uri == spec?.Url)
+                        ?? resolved.MasterAudios.FirstOrDefault(x => x.Uri == audioUri)
                         ?? resolved.MasterAudios.FirstOrDefault(x => x.GroupId == resolved.VariantAudioGroup);
                 }
 

@@ -365,7 +365,7 @@ namespace DalroTia.Resources.UserControls.ViewModels
                         "8K" => "8k",
                         _ => string.Empty
                     };
-                    int[] category = MTFilter.CatList?.Count(x => x.IsSelected) > 0 ? MTFilter.CatList.Cast<CatListItem>().Where(item => item.IsSelected).Select(item => item.id).ToArray() : Array.Empty<int>();
+                    int[] category = CatListItem != null ? [CatListItem.id] : MTFilter.CatList?.Count(x => x.IsSelected) > 0 ? MTFilter.CatList.Cast<CatListItem>().Where(item => item.IsSelected).Select(item => item.id).ToArray() : Array.Empty<int>();
                     // A country filter is sent only when the first selected country is not "All".
                     // Otherwise the array stays empty.
                     string[] country = MTFilter.CountryList?.country_list?.FirstOrDefault(x => x.IsSelected)?.country.Equals("All") == false ? (MTFilter.CountryList.country_list.Cast<Country_listItem>().Where(item => item.IsSelected).Select(item => item.country).ToArray()) : Array.Empty<string>();

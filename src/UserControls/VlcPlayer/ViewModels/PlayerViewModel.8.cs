@@ -886,6 +886,19 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                         { "seconds", (double)(MTDetail.box_type == 1 ? MTDetail.seconds : seconds) }
                                     });
 
+                                    // An HLS download's own audio track, saved beside the video as
+                                    // <name>.<lang>.m4a or .ts, joins it as an extra input.
+                                    var audioPath = string.IsNullOrWhiteSpace(downloadItem.AudioLanguage) ? null
+                                        : new[] { ".m4a", ".ts" }.Select(ext => Path.ChangeExtension(uri, "." + downloadItem.AudioLanguage + ext)).FirstOrDefault(File.Exists);
+                                    if (audioPath != null)
+                                    {
+                                        WindowViewModelPublish(new Dictionary<string, object>
+                                        {
+                                            { "MediaPlayer", "AddSlave" },
+                                            { "Uri", audioPath }
+                                        });
+                                    }
+
                                     AppLogger.Info($"已发送播放命令 - URL: {uri}", "PlayerViewModel");
 
                                     // The title gets a season/episode suffix only for series. For

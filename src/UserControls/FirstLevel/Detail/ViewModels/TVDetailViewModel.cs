@@ -396,7 +396,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             // the same single instance in every slot.
             MTDetail = new MTDetailModel() { 
                 id = id, 
-                box_type = 1, 
+                box_type = 2, 
                 IsSkeletonScreen = true, 
                 poster=poster,
                 banner_mini=banner_mini,
