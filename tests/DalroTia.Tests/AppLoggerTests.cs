@@ -7,7 +7,7 @@ namespace DalroTia.Tests;
 [Collection("AppLogger")]
 public class AppLoggerTests(LogFixture log)
 {
-    // J03: an unhandled exception reported by App reaches the day's log file with its cause.
+    // An unhandled exception reported by App reaches the day's log file with its cause.
     [Fact]
     public void UnhandledExceptionIsWrittenToTheDaysLogFile()
     {

@@ -8,7 +8,7 @@ namespace DalroTia.Tests;
 
 public class DownloadQualityMatcherTests
 {
-    // J58: a download whose KEY2 link has run out gets the item of the fresh list that matches
+    // A download whose KEY2 link has run out gets the item of the fresh list that matches
     // its quality (EntityDownloadItem: Analyze -> ParseHLSFromList -> First(Matches)).
     [Fact]
     public void ExpiredDownloadLinkIsReplacedByTheMatchingItemOfTheFreshList()

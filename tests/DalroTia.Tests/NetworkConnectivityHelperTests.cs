@@ -8,7 +8,7 @@ namespace DalroTia.Tests;
 
 public class NetworkConnectivityHelperTests
 {
-    // J11: a request that failed on an unusable local proxy makes the retries go direct; only the
+    // A request that failed on an unusable local proxy makes the retries go direct; only the
     // first such failure is logged and counts as a network change (IFHandle's retry loop).
     [Fact]
     public void ProxyFailureSwitchesToDirectConnectionOnce()

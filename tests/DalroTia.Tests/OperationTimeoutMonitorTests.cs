@@ -7,7 +7,7 @@ namespace DalroTia.Tests;
 [Collection("AppLogger")]
 public class OperationTimeoutMonitorTests(LogFixture log)
 {
-    // J58: an HLS download that outlives its monitor's limit is logged as a possible hang.
+    // An HLS download that outlives its monitor's limit is logged as a possible hang.
     [Fact]
     public async Task OperationOutlivingItsLimitIsLoggedAsAPossibleHang()
     {

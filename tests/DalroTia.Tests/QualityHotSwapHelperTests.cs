@@ -6,7 +6,7 @@ namespace DalroTia.Tests;
 
 public class QualityHotSwapHelperTests
 {
-    // J66: a quality picked during playback is swapped in place to the HLS stream, the pending
+    // A quality picked during playback is swapped in place to the HLS stream, the pending
     // player is committed after a steady second (window poll every 250 ms), and the note names it.
     [Fact]
     public void QualitySwitchGoesInPlaceToTheNewStreamAndNamesTheQuality()

@@ -28,7 +28,7 @@ public class QualityLstModelTests
         return model;
     }
 
-    // J61: the play reply's HLS groups give the variants the player picks from by stored quality
+    // The play reply's HLS groups give the variants the player picks from by stored quality
     // (PlayerViewModel: hasValidURL, then LastOrDefault(fileQuality == stored)).
     [Fact]
     public void PlayReplyGroupsHlsVariantsForThePlayersQualityPick()

@@ -9,7 +9,7 @@ public class SrtTranslateStreamParserTests
     private static SrtTranslateEvent? Read(string line)
         => SrtTranslateStreamParser.ParseLine(line);
 
-    // J75: the translation stream gives the total, the translated cues, then the finished file.
+    // The translation stream gives the total, the translated cues, then the finished file.
     [Fact]
     public void TranslationStreamYieldsMetaCuesAndTheFinishedFile()
     {

@@ -7,7 +7,7 @@ namespace DalroTia.Tests;
 
 public class SubtitleItemModelTests
 {
-    // J73/J74: the subtitle list reply gives each language's subtitles with the delay the player
+    // The subtitle list reply gives each language's subtitles with the delay the player
     // applies, whether the server sends it as text or as a number.
     [Fact]
     public void SubtitleListReplyGivesLanguagesWithTheirSubtitlesAndDelays()
