@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Threading;
 using DalroTia.Resources.Extensions;
 using DalroTia.Resources.Helper;
@@ -31,6 +32,7 @@ namespace DalroTia.Views
         private readonly IEventAggregator _eventAggregator;
         private CancellationTokenSource _topmostWatchdogCts;
         private bool _forceClose;
+        private readonly Window _chrome;
 
         public PlayerMpvWindow(
             IContainerExtension container,
@@ -46,6 +48,25 @@ namespace DalroTia.Views
             _regionManager = regionManager;
             _eventAggregator = eventAggregator;
             _dialog = dialog;
+
+            // The native mpv child is drawn over any WPF content of this window, so the player
+            // controls live in a borderless transparent window owned by this one and laid over the
+            // client area. Its background is almost, not fully, transparent so the video area still
+            // takes the clicks the player view handles instead of letting them fall through.
+            ((Grid)Content).Children.Remove(CtrPlayerView);
+            _chrome = new Window
+            {
+                WindowStyle = WindowStyle.None,
+                AllowsTransparency = true,
+                Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)),
+                ShowInTaskbar = false,
+                ShowActivated = false,
+                Content = CtrPlayerView
+            };
+            // Keys pressed while the controls have focus still reach this window's handler.
+            _chrome.PreviewKeyDown += PlayerMpvWindow_PreviewKeyDown;
+            LocationChanged += (_, _) => PlaceChrome();
+            SizeChanged += (_, _) => PlaceChrome();
 
             // Only messages keyed to this window are delivered. Handlers run on the publisher's
             // thread, so UI work further down is queued onto the dispatcher.
@@ -81,6 +102,10 @@ namespace DalroTia.Views
                     vm.RecycleRetiredVideoHwnd = () => mpvView.RecycleRetiredHwnd();
                     vm.EnsureClientFromView();
                 }
+
+                _chrome.Owner = this;
+                PlaceChrome();
+                _chrome.Show();
  
                 // Deferred to Loaded priority so activation happens after the content has finished
                 // loading.
@@ -97,6 +122,7 @@ namespace DalroTia.Views
                 catch
                 {
                 }
+                CloseChrome();
 
                 ReleaseTopmost();
                 StopTopmostHangWatchdog();
@@ -209,7 +235,36 @@ namespace DalroTia.Views
             catch
             {
             }
+            CloseChrome();
             ReleaseTopmost();
+        }
+
+        /// <summary>
+        /// Closes the control window. It may already be closed or never shown, or this may run off
+        /// the UI thread, so a failure is ignored.
+        /// </summary>
+        private void CloseChrome()
+        {
+            try
+            {
+                _chrome.Close();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>Lays the control window over this window's client area, taken from the video view.</summary>
+        private void PlaceChrome()
+        {
+            if (PresentationSource.FromVisual(mpvView) is not HwndSource source)
+                return;
+            // PointToScreen gives device pixels; Left and Top are device-independent units.
+            var topLeft = source.CompositionTarget.TransformFromDevice.Transform(mpvView.PointToScreen(new Point(0, 0)));
+            _chrome.Left = topLeft.X;
+            _chrome.Top = topLeft.Y;
+            _chrome.Width = mpvView.ActualWidth;
+            _chrome.Height = mpvView.ActualHeight;
         }
 
         /// <summary>Пока окно живо — снимать Topmost, если UI-поток перестал отвечать.</summary>
