@@ -146,7 +146,7 @@ namespace DalroTia.Resources.Helper
                 return new HLSDownloadResult
                 {
                     AudioSizeBytes = _knownAudioBytes,
-                    AudioLanguage = audio?.Language ?? audio?.Name,
+                    AudioLanguage = audio == null ? null : audio.Language ?? "audio",
                 };
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)

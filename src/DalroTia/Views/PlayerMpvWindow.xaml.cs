@@ -33,6 +33,7 @@ namespace DalroTia.Views
         private CancellationTokenSource _topmostWatchdogCts;
         private bool _forceClose;
         private readonly Window _chrome;
+        private bool _chromeClosing;
 
         public PlayerMpvWindow(
             IContainerExtension container,
@@ -65,6 +66,12 @@ namespace DalroTia.Views
             };
             // Keys pressed while the controls have focus still reach this window's handler.
             _chrome.PreviewKeyDown += PlayerMpvWindow_PreviewKeyDown;
+            // Closing the controls (Alt+F4) closes the player, unless this window closes them.
+            _chrome.Closed += (_, _) =>
+            {
+                if (!_chromeClosing)
+                    Close();
+            };
             LocationChanged += (_, _) => PlaceChrome();
             SizeChanged += (_, _) => PlaceChrome();
 
@@ -245,6 +252,7 @@ namespace DalroTia.Views
         /// </summary>
         private void CloseChrome()
         {
+            _chromeClosing = true;
             try
             {
                 _chrome.Close();
@@ -520,7 +528,7 @@ namespace DalroTia.Views
                 {
                     // A missing HideCursor value counts as hide. The cursor is hidden only while
                     // the window is maximized and active.
-                    if ((dic.GetValueOrDefault("HideCursor", null) is not bool hide || hide) && WindowState == WindowState.Maximized && IsActive)
+                    if ((dic.GetValueOrDefault("HideCursor", null) is not bool hide || hide) && WindowState == WindowState.Maximized && (IsActive || _chrome.IsActive))
                     {
                         Mouse.OverrideCursor = Cursors.None;
                     }
@@ -540,7 +548,7 @@ namespace DalroTia.Views
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     //如果当前窗口是活动窗口,则发送通知(不是活动窗口,跳过)
-                    if (IsActive)
+                    if (IsActive || _chrome.IsActive)
                     {
                         _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.PlayerViewModel, new Dictionary<string, object>
                         {
