@@ -103,7 +103,10 @@ namespace DalroTia.Resources.BoxControls.CacheImage
                     image.EndInit();
                     image.Freeze();
 
-                    img.Source = image;
+                    if (img.BoxSource == box)
+                    {
+                        img.Source = image;
+                    }
                 }
                 catch { }
             }
@@ -121,7 +124,10 @@ namespace DalroTia.Resources.BoxControls.CacheImage
                     image.EndInit();
                     image.Freeze();
 
-                    img.Source = image;
+                    if (img.BoxSource == box)
+                    {
+                        img.Source = image;
+                    }
                 }
                 catch { }
             }
