@@ -132,6 +132,7 @@ namespace DalroTia.Resources.Context
             set
             {
                 SetProperty(ref _subtitles, value);
+                JsonSubtitles = JsonConvert.SerializeObject(_subtitles);
             }
         }
         public string JsonSubtitles { get; set; }
@@ -398,7 +399,7 @@ namespace DalroTia.Resources.Context
                             var currentTimestamp = (long)(DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds;
                             if (expireTime < currentTimestamp)
                             {
-                                MbpInterface.MovieTV_downloadurl_v2Async(MTDetail.box_type, MTDetail.id, Episode?.season ?? 0, Episode?.episode ?? 0).ContinueWith(task =>
+                                Task.Run(() => MbpInterface.MovieTV_downloadurl_v2Async(MTDetail.box_type, MTDetail.id, Episode?.season ?? 0, Episode?.episode ?? 0)).ContinueWith(task =>
                                 {
                                     var qualityLst = IFHandle.Analyze<Models.QualityLstModel>(task.Result, out _);
                                     if (qualityLst != null)
@@ -410,7 +411,7 @@ namespace DalroTia.Resources.Context
                                             QualityItem = qualityLst.list.First(x => DownloadQualityMatcher.Matches(x, currentQuality));
                                         }
                                     }
-                                });
+                                }).Wait();
                             }
                         }
                     }
@@ -1244,6 +1245,10 @@ namespace DalroTia.Resources.Context
                         AppLogger.Exception(ex, "停止HLS下载时发生异常", "EntityDownloadItem");
                     }
                 });
+
+                var nextDownload = App.Context.DownloadLstGet()
+                    .FirstOrDefault(x => x.Status == DownloadStatus.Created);
+                nextDownload?.DownloadStart();
             }
             else
             {
