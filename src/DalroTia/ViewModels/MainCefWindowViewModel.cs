@@ -111,9 +111,9 @@ namespace DalroTia.ViewModels
                             {
                                 App.GlobalVariable.UserInfo = User = persistedUser;
 
-                                // Without a session key the user must sign in again. The early
-                                // return also skips the browser navigation and the version check
-                                // below.
+                                // Without a session key the user must sign in again. The browser
+                                // navigation follows once the modal login dialog has closed, and the
+                                // early return skips the version check below.
                                 if (string.IsNullOrEmpty(SessionStore.SessionKey))
                                 {
                                     _dialog.ShowDialog(PrismManager.LoginView, new Action<IDialogResult>(arg =>
@@ -129,6 +129,13 @@ namespace DalroTia.ViewModels
                                             _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MainCefWindow, new Dictionary<string, object>() { { "Close", null } }));
                                         }
                                     }));
+                                    BrowserAuthHelper.NavigateAuthenticated(_dialog, App.GlobalVariable.ServerVariable.url, url =>
+                                    {
+                                        _regionManager.RequestNavigate(PrismManager.CefMainViewRegionName, PrismManager.CefBrowserView, arg =>
+                                        {
+                                            _journal = arg.Context.NavigationService.Journal;
+                                        }, new NavigationParameters() { { "Address", url } });
+                                    });
                                     return;
                                 }
                                 else
@@ -264,7 +271,7 @@ namespace DalroTia.ViewModels
             {
                 // Downloads is a native view rather than a web page, so it skips the URL lookup
                 // below.
-                if (p.Equals("Downloads"))
+                if ($"{p}".Equals("Downloads"))
                 {
                     Title = "Downloads";
                     // Index 8 is the position of "Downloads" in TabSelection, counting from zero.
