@@ -347,7 +347,7 @@ namespace DalroTia.ViewModels
                         if (MediaPlayer is not null)
                         {
                             var rateValue = dic.GetValueOrDefault("rate") as string;
-                            if (rateValue is not null && double.TryParse(rateValue, out double rate))
+                            if (rateValue is not null && double.TryParse(rateValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double rate))
                             {
                                 MediaPlayer.Speed = rate;
                             }
