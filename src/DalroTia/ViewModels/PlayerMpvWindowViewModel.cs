@@ -85,6 +85,7 @@ internal class PlayerMpvWindowViewModel : BindableBase
     private Action? _pendingErrorHandler;
     private Action? _pendingFileLoadedHandler;
     private MpvClient? _retiredClient;
+    private string? _pendingPlayUrl;
 
     private static readonly HttpClient _probeHttp = new(new HttpClientHandler
     {
@@ -1472,6 +1473,7 @@ internal class PlayerMpvWindowViewModel : BindableBase
         }
 
         _pendingClient = pending;
+        _pendingPlayUrl = url;
         _pendingFileLoaded = false;
         _pendingFileLoadedAt = null;
         _pendingPlayingSince = null;
@@ -1897,6 +1899,11 @@ internal class PlayerMpvWindowViewModel : BindableBase
         // Events are wired only now; before this point the pending client had only the error and
         // file-loaded handlers, so none of its state reached the player screen.
         WireClientEvents(pending);
+        if (_pendingPlayUrl != null)
+        {
+            _currentPlayPath = _pendingPlayUrl;
+            _hlsSourceMasterUrl = IsHttpUrl(_pendingPlayUrl) ? _pendingPlayUrl : null;
+        }
         _tracksPublished = false;
         _bufferingCleared = false;
         _lastPublishedAudioCount = 0;
