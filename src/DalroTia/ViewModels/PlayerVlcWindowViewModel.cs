@@ -1230,6 +1230,9 @@ namespace DalroTia.ViewModels
                 // different track list.
                 _tracksPublished = false;
                 MediaPlayer = pending;
+                // The new foreground player starts with the video adjust filter off.
+                _videoAdjustEnabled = false;
+                _appliedBrightness = float.NaN;
 
                 // DetachPlayerEvents already removed the pending-only handlers above, so the new
                 // foreground player ends up with exactly the foreground set and no duplicates.
