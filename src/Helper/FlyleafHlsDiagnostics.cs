@@ -105,7 +105,9 @@ namespace DalroTia.Resources.Helper
             // The token is taken here, before Task.Run. The loop keeps a working token after
             // CancelWatchdog sets the field to null. Passing the same token to Task.Run means a
             // source that is already cancelled never starts the loop.
-            var token = _watchdogCts!.Token;
+            CancelWatchdog();
+            _watchdogCts = new CancellationTokenSource();
+            var token = _watchdogCts.Token;
 
             _ = Task.Run(async () =>
             {
