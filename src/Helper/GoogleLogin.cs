@@ -147,6 +147,7 @@ namespace DalroTia.Resources.Helper
             {
                 // Every WebException yields null; only protocol errors get their body read.
                 // Exceptions of any other type propagate to the caller.
+                Debug.WriteLine($"Token exchange failed: {ex.Status} {ex.Message}");
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
                     var response = ex.Response as HttpWebResponse;
@@ -155,6 +156,7 @@ namespace DalroTia.Resources.Helper
                         using (var reader = new StreamReader(response.GetResponseStream()))
                         {
                             var responseText = await reader.ReadToEndAsync();
+                            Debug.WriteLine(responseText);
                         }
                     }
                 }
