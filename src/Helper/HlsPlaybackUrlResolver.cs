@@ -280,14 +280,16 @@ namespace DalroTia.Resources.Helper
         }
 
         /// <summary>
-        /// URI of the first track matching the preference; null when none matches.
+        /// URI of the track with exactly the preferred URL, else of the first track matching the
+        /// preference; null when none matches.
         /// </summary>
         public static string? FindMasterAudioUri(IReadOnlyList<MasterAudioTrack>? audios, PreferredAudioSpec preferredAudio)
         {
             // A null preference returns null instead of throwing, despite the parameter being
             // non-nullable.
             if (audios == null || audios.Count == 0 || preferredAudio == null) return null;
-            var hit = audios.FirstOrDefault(a => MatchesPreferredAudio(a.Uri, a.Name, preferredAudio));
+            var hit = audios.FirstOrDefault(a => string.Equals(a.Uri, preferredAudio.Url, StringComparison.OrdinalIgnoreCase))
+                ?? audios.FirstOrDefault(a => MatchesPreferredAudio(a.Uri, a.Name, preferredAudio));
             return hit?.Uri;
         }
 
@@ -510,7 +512,8 @@ namespace DalroTia.Resources.Helper
         {
             if (preferredAudio == null || audios.Count == 0) return null;
 
-            return audios.FirstOrDefault(a => MatchesPreferredAudio(a.Uri, a.Name, preferredAudio));
+            return audios.FirstOrDefault(a => string.Equals(a.Uri, preferredAudio.Url, StringComparison.OrdinalIgnoreCase))
+                ?? audios.FirstOrDefault(a => MatchesPreferredAudio(a.Uri, a.Name, preferredAudio));
         }
 
         private static bool MatchesPreferredAudio(string? uri, string? name, PreferredAudioSpec preferredAudio)
