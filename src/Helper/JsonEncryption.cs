@@ -134,7 +134,7 @@ namespace DalroTia.Resources.Helper
                 readFile.Close();
 
 
-                return Md5EncryptByte(retVal);
+                return Convert.ToHexString(retVal).ToLowerInvariant();
             }
             catch (Exception ex)
             {
