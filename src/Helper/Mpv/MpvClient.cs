@@ -125,10 +125,9 @@ internal sealed class MpvClient : IDisposable
 
         // 允许本地 m3u8 播放列表引用网络分片。
         setOptionString.Invoke(_handle, "load-unsafe-playlists", "yes");
-        // demuxer-lavf-o is set twice. If libmpv replaces the key-value list each time, the second
-        // call drops protocol_whitelist, so check this before reordering or adding entries.
-        setOptionString.Invoke(_handle, "demuxer-lavf-o", "protocol_whitelist=[file,http,https,tcp,tls,crypto,data,httpproxy]");
-        setOptionString.Invoke(_handle, "demuxer-lavf-o", "allowed_extensions=ALL");
+        // demuxer-lavf-o is set once with both entries, because each set replaces the whole
+        // key-value list.
+        setOptionString.Invoke(_handle, "demuxer-lavf-o", "protocol_whitelist=[file,http,https,tcp,tls,crypto,data,httpproxy],allowed_extensions=ALL");
         setOptionString.Invoke(_handle, "stream-lavf-o", "protocol_whitelist=[file,http,https,tcp,tls,crypto,data,httpproxy]");
 
         // Options set with mpv_set_option_string take effect only when applied before this call;
@@ -326,13 +325,14 @@ internal sealed class MpvClient : IDisposable
         if (IsLocalM3u8(url))
         {
             // Forcing the hls format stays set until the next Load; a non-m3u8 load clears demuxer
-            // back to automatic selection.
+            // and the lavf format back to automatic selection.
             try { SetProperty("demuxer", "lavf"); SetProperty("demuxer-lavf-format", "hls"); } catch { }
             loadUrl = NormalizeLocalFileUrl(url);
         }
         else
         {
             try { SetProperty("demuxer", ""); } catch { }
+            try { SetProperty("demuxer-lavf-format", ""); } catch { }
         }
 
         Command("loadfile", loadUrl, "replace");
