@@ -324,7 +324,12 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         if (args.Result == ButtonResult.OK)
                         {
                             // After replying to a specific row, the thread is reloaded around that
-                            // row instead of the current comment.
+                            // row, which becomes the current comment.
+                            if (comment.CommentType != 2)
+                            {
+                                Comment = comment;
+                                Comments.Add(comment);
+                            }
                             CommentLoad(comment);
                         }
                         else if (args.Parameters.GetValue<string>("value") is not null)
