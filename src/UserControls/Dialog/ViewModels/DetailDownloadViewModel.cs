@@ -158,7 +158,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
             {
                 Title = "Browser";
                 var dic = parameters.GetValue<Dictionary<string, string>>("BrowserDownload");
-                // Without both id and box_type no detail is loaded, and MTDetail stays null for
+                // Without both id and box_type no detail is loaded, and the dialog closes before
                 // the download request below.
                 if (dic.TryGetValue("id", out string? id) && dic.TryGetValue("box_type", out string? box_type))
                 {
@@ -199,6 +199,11 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         return;
                     }
                 }
+            }
+            if (MTDetail == null)
+            {
+                RequestClose?.Invoke(new DialogResult(ButtonResult.No));
+                return;
             }
             // The loading dialog awaits the download URL request; season and episode are 0 when no
             // episode is set.
