@@ -29,7 +29,11 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                             {
                                 // Setting Uri to null and back forces bindings to reload the image
                                 // after a resize, since an equal Uri raises no change.
-                                string value = Uri?.ToString() ?? string.Empty;
+                                if (Uri == null)
+                                {
+                                    break;
+                                }
+                                string value = Uri.OriginalString;
                                 this.Uri = null;
                                 this.Uri = new Uri(value);
                                 break;
@@ -51,7 +55,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     {
                         // FindIndex returns -1 when the current image is not in the list; with
                         // Paths null the index is null and nothing happens.
-                        var index = Paths?.FindIndex(x => x == Uri?.ToString());
+                        var index = Paths?.FindIndex(x => x == Uri?.OriginalString);
                         if (index.HasValue)
                         {
                             // Adding Count before subtracting keeps the index non-negative: with 5
@@ -61,7 +65,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     }
                     else if(command.Equals("Next"))
                     {
-                        var index = Paths?.FindIndex(x => x == Uri?.ToString());
+                        var index = Paths?.FindIndex(x => x == Uri?.OriginalString);
                         if (index.HasValue)
                         {
                             // Wraps to the first image after the last: with 5 paths, index 4 goes
