@@ -331,6 +331,7 @@ class LibraryExportViewModel : BindableBase, IDialogAware
             return;
         }
         IsPlaylistLoading = true;
+        var tab = PlaylistTab;
         // Six placeholder rows show a skeleton while loading. Enumerable.Repeat yields the same
         // instance six times, which is fine only because these rows are never edited.
         PlaylistList = new ObservableCollection<MovielistItem>(Enumerable.Repeat(
@@ -339,17 +340,25 @@ class LibraryExportViewModel : BindableBase, IDialogAware
         {
             // Any tab other than "collect" is requested as "mine". Page 1 with size 500 means
             // lists beyond the first 500 are not offered.
-            var result = await MbpInterface.Playlists_list_v4Async(PlaylistTab == "collect" ? "collect" : "mine", 1, 500, 0, null);
+            var result = await MbpInterface.Playlists_list_v4Async(tab == "collect" ? "collect" : "mine", 1, 500, 0, null);
             var analyzed = IFHandle.Analyze<ObservableCollection<MovielistItem>>(result, out _);
             // A failed or empty parse leaves an empty list rather than null, so bindings and the
             // Count check in SelectPlaylistCommand keep working.
             PlaylistList = analyzed ?? new ObservableCollection<MovielistItem>();
+        }
+        catch (Exception)
+        {
+            PlaylistList = new ObservableCollection<MovielistItem>();
         }
         finally
         {
             // In finally, so a thrown request cannot leave the loading guard stuck on and block
             // every later load.
             IsPlaylistLoading = false;
+        }
+        if (tab != PlaylistTab)
+        {
+            await LoadPlaylistsAsync(true);
         }
     }
 
