@@ -96,15 +96,15 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                 {
                     // Task.WhenAll completes only after every task in the array has finished.
                     // ContinueWith resumes on a pool thread, so the close is marshalled back to
-                    // the UI dispatcher. If any task faulted, reading t.Result rethrows inside the
-                    // dispatcher call, and the dialog stays open.
+                    // the UI dispatcher. If any task faulted or was cancelled, the dialog closes
+                    // with No.
                     await Task.WhenAll<string>(tasks).ContinueWith(t =>
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
                             // The logout flag is checked after the work finishes, because the
                             // background calls may have set it while the dialog was waiting.
-                            if (IFHandle.IsDeviceLoggedOut)
+                            if (IFHandle.IsDeviceLoggedOut || t.IsFaulted || t.IsCanceled)
                                 RequestClose?.Invoke(new DialogResult(ButtonResult.No));
                             else
                                 RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters() { { "requests", t.Result } }));
@@ -120,7 +120,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         {
                             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                             {
-                                if (IFHandle.IsDeviceLoggedOut)
+                                if (IFHandle.IsDeviceLoggedOut || t.IsFaulted || t.IsCanceled)
                                     RequestClose?.Invoke(new DialogResult(ButtonResult.No));
                                 else
                                     RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters() { { "request", t.Result } }));
