@@ -136,9 +136,10 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                                 // back empty.
                                 Loading.IsLastPage = lst.list.Count < 20;
                                 // Appends to the existing list rather than replacing it, so
-                                // comments already shown keep their place; CommentLst must already
-                                // be set by the first load before this runs.
-                                CommentLst.list.AddRange(lst.list);
+                                // comments already shown keep their place; if no page has been
+                                // loaded yet, this page becomes the list.
+                                if (CommentLst is null) CommentLst = lst;
+                                else CommentLst.list.AddRange(lst.list);
                             }
                             else
                             {
