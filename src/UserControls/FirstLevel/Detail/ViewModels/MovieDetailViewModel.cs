@@ -201,7 +201,7 @@ class MovieDetailViewModel : BindableBase, INavigationAware
         }
         // The page loads nothing again if the title is already shown. A parameter that yields no
         // id leaves id at 0, so it is compared as 0.
-        if (MTDetail?.id == id)
+        if (MTDetail?.id == id && MTDetail?.IsSkeletonScreen != true)
         {
             return;
         }
@@ -687,6 +687,7 @@ class MovieDetailViewModel : BindableBase, INavigationAware
                 if (IFHandle.Analyze<MTDetailModel>(await MbpInterface.MovieTV_detailAsync(1, MTDetail.id, item.lang), out var msg) is MTDetailModel model)
                 {
                     Lang = item.lang;
+                    model.DownloadItem = App.Context.DownloadLstGet().FirstOrDefault(x => x.MTDetail?.id == model.id);
                     MTDetail = model;
                 }
                 else
@@ -947,8 +948,8 @@ class MovieDetailViewModel : BindableBase, INavigationAware
                         {
                             Loading.IsLastPage = true;
                         }
-                        Loading.IsLoading = false;
                     }
+                    Loading.IsLoading = false;
                 });
             }
         }
