@@ -196,6 +196,10 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     }
                     else
                     {
+                        if (Playlist.list.Count == 0)
+                        {
+                            return;
+                        }
                         // Next(Count) returns an index from 0 to Count - 1. For example, with 5
                         // loaded entries it picks 0 to 4. Only entries already loaded can be
                         // chosen.
