@@ -124,7 +124,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Downloads.ViewModels
                             var count = App.GlobalVariable.SettingConstant.DownloadCount;
                             // The list is copied with ToList so that status changes during the
                             // loop cannot alter the sequence being enumerated.
-                            foreach (var _item in DownloadingItems.Where(x => x.Status != DownloadStatus.Completed).ToList())
+                            foreach (var _item in DownloadingItems.Where(x => x.Status != DownloadStatus.Completed && x.Status != DownloadStatus.Running).ToList())
                             {
                                 // The running count is read again for every item, so with a limit
                                 // of 3 and 1 already running, only 2 more are started.
