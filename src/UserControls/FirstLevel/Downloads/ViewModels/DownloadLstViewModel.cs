@@ -218,7 +218,7 @@ internal class DownloadLstViewModel : BindableBase, INavigationAware, IRegionMem
         {
             // Removes every download record of the series, including any that are unfinished. Each
             // removal notifies the TV detail view with its episode id.
-            foreach (var downloadItem in App.Context.DownloadLstGet().Where(x => x.MTDetail.id == item.MTDetail.id).ToList())
+            foreach (var downloadItem in App.Context.DownloadLstGet().Where(x => x.MTDetail?.id == id && (id != null || x.Episode != null)).ToList())
             {
                 var eid = downloadItem.Episode?.id;
 
