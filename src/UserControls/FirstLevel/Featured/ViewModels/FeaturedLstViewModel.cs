@@ -426,9 +426,9 @@ class FeaturedLstViewModel : BindableBase, INavigationAware
 						}
 						
 						// Only the box_type 4 rows are compared. The online list replaces the
-						// whole collection only when that row differs, so changes in other rows
-						// alone do not replace the cached list.
-						if (JsonConvert.SerializeObject(LstFetured?.FirstOrDefault((x) => x.box_type == 4)) != JsonConvert.SerializeObject(lstFeturedOnline.FirstOrDefault((x) => x.box_type == 4)))
+						// whole collection when that row differs or placeholders remain, so changes
+						// in other rows alone do not replace the cached list.
+						if (LstFetured?.Any((x) => x.box_type == -1) != false || JsonConvert.SerializeObject(LstFetured?.FirstOrDefault((x) => x.box_type == 4)) != JsonConvert.SerializeObject(lstFeturedOnline.FirstOrDefault((x) => x.box_type == 4)))
 						{
 							LstFetured = lstFeturedOnline;
 							AppLogger.Info("首页数据已更新", nameof(FeaturedLstViewModel));
@@ -454,9 +454,21 @@ class FeaturedLstViewModel : BindableBase, INavigationAware
 						
 						// Here only the box_type 4 row is swapped in place, and the other rows
 						// stay as they are.
-						if (JsonConvert.SerializeObject(LstFetured?.FirstOrDefault((x) => x.box_type == 4)) != JsonConvert.SerializeObject(returnData.FirstOrDefault((x) => x.box_type == 4)))
+						if (LstFetured == null)
 						{
-							LstFetured![LstFetured.ToList().FindIndex((x) => x.box_type == 4)] = returnData.First((x) => x.box_type == 4);
+							LstFetured = new ObservableCollection<FeaturedLstModel>(returnData);
+							AppLogger.Info("首页数据已更新", nameof(FeaturedLstViewModel));
+						}
+						else if (JsonConvert.SerializeObject(LstFetured.FirstOrDefault((x) => x.box_type == 4)) != JsonConvert.SerializeObject(returnData.FirstOrDefault((x) => x.box_type == 4)))
+						{
+							int idx = LstFetured.ToList().FindIndex((x) => x.box_type == 4);
+							var newRow = returnData.FirstOrDefault((x) => x.box_type == 4);
+							if (idx < 0)
+								LstFetured.Add(newRow!);
+							else if (newRow == null)
+								LstFetured.RemoveAt(idx);
+							else
+								LstFetured[idx] = newRow;
 							AppLogger.Info("首页数据已更新", nameof(FeaturedLstViewModel));
 						}
 					}
