@@ -482,12 +482,8 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                     var lst = IFHandle.Analyze<ObservableCollection<ActorModel>>(x.Result, out _);
                     if (lst != null)
                     {
-                        if (lst.Count > 0)
-                        {
-                            // An empty result leaves the previous list in place rather than
-                            // replacing it with an empty one.
-                            LstActors = lst;
-                        }
+                        // An empty result replaces the previous list with an empty one.
+                        LstActors = lst;
                     }
                 });
 
@@ -497,10 +493,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                     var lst = IFHandle.Analyze<ObservableCollection<PlaylistDetailModel>>(x.Result, out _);
                     if (lst != null)
                     {
-                        if (lst.Count > 0)
-                        {
-                            LstPlaylists = lst;
-                        }
+                        LstPlaylists = lst;
                     }
                 });
             }
@@ -533,8 +526,9 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
         }
         else
         {
-            LoadingMovies.IsLoadingMore = true;
-            TextSearch.Search5Async(type, ++LoadingMovies.IndexPage, 20, orderby, year, genre, country, quality, rating).ContinueWith(x =>
+            var loading = LoadingMovies;
+            loading.IsLoadingMore = true;
+            TextSearch.Search5Async(type, ++loading.IndexPage, 20, orderby, year, genre, country, quality, rating).ContinueWith(x =>
             {
                 var lst = IFHandle.Analyze<ObservableCollection<MTDetailModel>>(x.Result, out var code);
                 if (lst != null)
@@ -543,13 +537,14 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                     // through the dispatcher.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        LstMovies.AddRange(lst);
+                        if (loading == LoadingMovies)
+                            LstMovies.AddRange(lst);
                     });
                     // A page with fewer than 20 items is taken as the last page, which stops
                     // further paging.
                     if (lst.Count < 20)
                     {
-                        LoadingMovies.IsLastPage = true;
+                        loading.IsLastPage = true;
                     }
 
                 }
@@ -557,7 +552,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                 {
                     // Failure rolls the page index back so the next scroll requests the same page
                     // again.
-                    --LoadingMovies.IndexPage;
+                    --loading.IndexPage;
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         var dic = new DialogParameters
@@ -569,7 +564,7 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
                 }
                 // Cleared on both success and failure; otherwise the guard in ItemsLoadMoreCommand
                 // would block all further paging.
-                LoadingMovies.IsLoadingMore = false;
+                loading.IsLoadingMore = false;
             });
         }
     }
