@@ -89,7 +89,14 @@ namespace DalroTia.Resources.UserControls.Movielists.ViewModels
                     {
                         if (lstMov.Count > 0)
                         {
-                            LstMovielist.AddRange(lstMov);
+                            if (LstMovielist == null)
+                            {
+                                LstMovielist = lstMov;
+                            }
+                            else
+                            {
+                                LstMovielist.AddRange(lstMov);
+                            }
                         }
                         else
                         {
