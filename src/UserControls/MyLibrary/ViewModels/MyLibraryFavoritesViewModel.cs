@@ -316,12 +316,18 @@ namespace DalroTia.Resources.UserControls.MyLibrary.ViewModels
                     };
                 }
 
-                List<MTDetailModel>? favorites = IFHandle.Analyze<List<MTDetailModel>>(await MbpInterface.Movie_collect_listAsync(box_type, sort, year, cat_id, country, filter, rating), out _);
-                // If the response cannot be parsed, IsLoading stays true and the skeleton list
-                // remains, so every later call returns at the guard above.
-                if (favorites != null)
+                try
                 {
-                    LstMovies = favorites;
+                    List<MTDetailModel>? favorites = IFHandle.Analyze<List<MTDetailModel>>(await MbpInterface.Movie_collect_listAsync(box_type, sort, year, cat_id, country, filter, rating), out _);
+                    // If the response cannot be parsed, the skeleton list remains until the next
+                    // reload.
+                    if (favorites != null)
+                    {
+                        LstMovies = favorites;
+                    }
+                }
+                finally
+                {
                     Loading.IsLoading = false;
                 }
             }
