@@ -340,9 +340,9 @@ namespace DalroTia.Resources.UserControls.ViewModels
                     {
                         "Released" => "released",
                         "Added" => "add",
-                        "Imdb" => "tomato_meter",
-                        "RottenTomatoes" => "view",
-                        "View" => "rating",
+                        "Imdb" => "rating",
+                        "RottenTomatoes" => "tomato_meter",
+                        "View" => "view",
                         _ => "released"
                     };
                     // The "Not Rated" option is sent as "empty". Only the first selected rating
@@ -390,6 +390,7 @@ namespace DalroTia.Resources.UserControls.ViewModels
                 else --Loading.IndexPage;
 
                 if (isMore) Loading.IsLoadingMore = false;
+                else Loading.IsLoading = false;
             }
         }
     }
