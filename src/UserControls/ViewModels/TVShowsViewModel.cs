@@ -191,9 +191,9 @@ namespace DalroTia.Resources.UserControls.ViewModels
             var orderby = MTFilter.Orderby?.FirstOrDefault(x => x.IsSelected)?.Name switch
             {
                 "Added" => "add",
-                "Imdb" => "tomato_meter",
-                "RottenTomatoes" => "view",
-                "View" => "rating",
+                "Imdb" => "rating",
+                "RottenTomatoes" => "tomato_meter",
+                "View" => "view",
                 _ => "add",
             };
             //指定model欄位預設值
@@ -257,6 +257,7 @@ namespace DalroTia.Resources.UserControls.ViewModels
             else
             {
                 Loading.IndexPage--;
+                Loading.IsLoading = false;
             }
             if (isMore)
             {
