@@ -109,15 +109,15 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 item.MTDetail.seconds = seconds;
                                 App.Context.ContextSave();
                             }
-                            else if (lst.FirstOrDefault(x => x.Episode?.id == Episode?.id) != null)
+                            else if (lst.FirstOrDefault(x => x.Episode?.id == Episode?.id) is var ep && ep != null)
                             {
-                                if (item.Episode != null)
+                                if (ep.Episode != null)
                                 {
-                                    if (item.Episode.play_progress == null)
+                                    if (ep.Episode.play_progress == null)
                                     {
-                                        item.Episode.play_progress = new Play_progress();
+                                        ep.Episode.play_progress = new Play_progress();
                                     }
-                                    item.Episode.play_progress.seconds = seconds;
+                                    ep.Episode.play_progress.seconds = seconds;
                                     App.Context.ContextSave();
                                 }
                             }
