@@ -268,7 +268,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 {
                     if (desc.Contains("aac"))
                         audioInfo.format = "aac";
-                    else if (desc.Contains("ac3"))
+                    else if (desc.Contains("ac3") && !desc.Contains("eac3"))
                         audioInfo.format = "ac3";
                     else if (desc.Contains("dts"))
                         audioInfo.format = "dts";
