@@ -1098,28 +1098,27 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                 // non-boolean stored value makes bool.Parse throw.
                                                 if (episode_skip == null || bool.Parse(episode_skip))
                                                 {
-                                                    _ = MbpInterface.TV_episode_title_getAsync(mTDetail.id, episode.season,
-                                                        episode.episode).ContinueWith(titleTask =>
+                                                    var titleTask = MbpInterface.TV_episode_title_getAsync(mTDetail.id, episode.season,
+                                                        episode.episode);
+                                                    try { await titleTask; } catch { }
+                                                    if (titleTask.IsCompletedSuccessfully)
                                                     {
-                                                        if (titleTask.IsCompletedSuccessfully)
+                                                        var episode_title =
+                                                            IFHandle.Analyze<EpisodeTitleModel>(titleTask.Result,
+                                                                out CodeMsgModel codeMsgModel, "");
+                                                        if (episode_title != null)
                                                         {
-                                                            var episode_title =
-                                                                IFHandle.Analyze<EpisodeTitleModel>(titleTask.Result,
-                                                                    out CodeMsgModel codeMsgModel, "");
-                                                            if (episode_title != null)
+                                                            EpisodeTitle = episode_title;
+                                                            if (seconds < episode_title.start)
                                                             {
-                                                                EpisodeTitle = episode_title;
-                                                                if (seconds < episode_title.start)
-                                                                {
-                                                                    seconds = episode_title.start;
-                                                                    MediaPlayerSwitch.HasTip =
-                                                                        episode_title.start_type.Equals("my")
-                                                                            ? TipType.Remember
-                                                                            : TipType.WholeStory;
-                                                                }
+                                                                seconds = episode_title.start;
+                                                                MediaPlayerSwitch.HasTip =
+                                                                    episode_title.start_type.Equals("my")
+                                                                        ? TipType.Remember
+                                                                        : TipType.WholeStory;
                                                             }
                                                         }
-                                                    });
+                                                    }
                                                 }
                                             }
 
@@ -1511,6 +1510,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                     {
                                                         {"Msg", new CodeMsgModel(){code = 0, msg = "NOT AVAILABLE"}}
                                                     });
+                                                return;
                                             }
 
                                             // 获取剧集的播放进度
