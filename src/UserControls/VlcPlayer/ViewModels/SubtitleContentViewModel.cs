@@ -162,7 +162,12 @@ internal class SubtitleContentViewModel : BindableBase
             _eventAggregator.GetEvent<MessageSentEvent>()
                 .Publish(new KeyDictionary(PrismManager.SubtitleContentView,
                     new Dictionary<string, object> { ["Unsubscribe"] = null }));
-            if (_subtitleProperty != null) _subtitleProperty.ContentChanged -= SubtitleContentChanged;
+            if (_subtitleProperty != null)
+            {
+                _subtitleProperty.ContentChanged -= SubtitleContentChanged;
+                _subtitleProperty.PropertyChanged -= OnSubtitlePropertyDelayChanged;
+                _subtitleDelayPersistenceSubscribed = false;
+            }
             // Saving runs in the background after the handler has been detached. The delay map is
             // serialized under its lock so a delay change cannot modify it during serialization.
             Task.Run(() =>
@@ -243,6 +248,8 @@ internal class SubtitleContentViewModel : BindableBase
     }
 
     private List<SubtitleDelayItemModel>? DelayItems { get; set; }
+
+    private string? _delayItemsKey;
 
     private void TrySubscribeDelayPersistence()
     {
@@ -407,8 +414,12 @@ internal class SubtitleContentViewModel : BindableBase
                     };
                     if (values.GetValueOrDefault("SubtitleItem") is SubtitleItemModel subtitleItem)
                         eventMessage["SubtitleItem"] = subtitleItem;
-                    // Recommended delays are fetched once and cached in DelayItems; later openings
-                    // send the cached list with the switch message.
+                    // Recommended delays are fetched once per subtitle and file and cached in
+                    // DelayItems; later openings send the cached list with the switch message.
+                    var delayKey =
+                        $"{MTDetail.box_type}_{SubtitleProperty.Item?.sid ?? 0}_{VideoInfo?.fid ?? 0}";
+                    if (subtitleSwitch == PrismManager.SubtitleDelayRecommendView && delayKey != _delayItemsKey)
+                        DelayItems = null;
                     if (subtitleSwitch == PrismManager.SubtitleDelayRecommendView && DelayItems != null)
                         eventMessage["DelayItems"] = DelayItems;
                     _eventAggregator.GetEvent<MessageSentEvent>()
@@ -425,6 +436,7 @@ internal class SubtitleContentViewModel : BindableBase
                             if (result != null)
                             {
                                 DelayItems = result.list;
+                                _delayItemsKey = delayKey;
                                 _eventAggregator.GetEvent<MessageSentEvent>()
                                     .Publish(new KeyDictionary(PrismManager.SubtitleDelayRecommendViewModel,
                                         new Dictionary<string, object>
