@@ -69,7 +69,7 @@ internal class SubtitleDelayRecommendViewModel : BindableBase
                             {
                                 // 5 * 60 = 300 puts item 5 at the left edge, so index 300 / 60 + 5
                                 // = 10, the middle of 21 items, matches the current delay.
-                                HorizontalOffsetSeconds = HorizontalOffsetSeconds + (5 * 60);
+                                HorizontalOffsetSeconds = 5 * 60;
                                 Seconds[10].IsSelected = true;
                                 SVSeconds.ScrollToHorizontalOffset(HorizontalOffsetSeconds);
                             }
@@ -170,9 +170,9 @@ internal class SubtitleDelayRecommendViewModel : BindableBase
                 Seconds = new ObservableCollection<SubtitleDelayItemModel>(Enumerable.Range((int)SubtitleProperty.Delay.TotalSeconds - 10, 21).Select(second => new SubtitleDelayItemModel { delay = second }).ToList());
                 if (SVSeconds != null)
                 {
-                    // The offset is added to, not set. A second SubtitleProperty message moves it
-                    // another 300 past the middle.
-                    HorizontalOffsetSeconds = HorizontalOffsetSeconds + (5 * 60);
+                    // The offset is set, not added to, so index 300 / 60 + 5 = 10 is the middle
+                    // of the rebuilt strip whatever the earlier scroll.
+                    HorizontalOffsetSeconds = 5 * 60;
                     Seconds[10].IsSelected = true;
                     SVSeconds.ScrollToHorizontalOffset(HorizontalOffsetSeconds);
                 }
