@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -96,7 +97,17 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             // transcode uploads this text as it is instead of re-encoding the
                             // original.
                             if (Property.Item != null && !string.IsNullOrWhiteSpace(Property.ContentText))
-                                await EnsureUploadTempFromContentAsync(Property.Item, Property.ContentText);
+                            {
+                                try
+                                {
+                                    await EnsureUploadTempFromContentAsync(Property.Item, Property.ContentText);
+                                }
+                                catch (Exception)
+                                {
+                                    // The subtitle list is still updated below; the upload temp
+                                    // file keeps its earlier state.
+                                }
+                            }
 
                             // Published last, so the subtitle list receives the item after its
                             // srt_name and upload_file_path may have been filled in.
