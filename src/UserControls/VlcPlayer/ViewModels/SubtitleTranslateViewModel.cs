@@ -594,11 +594,14 @@ internal class SubtitleTranslateViewModel : BindableBase
         }
         finally
         {
-            // Only the run that is both current and the gate owner clears IsTranslating and
-            // releases the gate. A replaced run leaves both to its successor.
-            if (version == _translationVersion && version == _lockOwnerVersion)
+            // Only the gate owner releases the gate, and it clears IsTranslating only while still
+            // current. A run replaced by a newer streamed run leaves both to its successor.
+            if (version == _lockOwnerVersion)
             {
-                RunOnUi(Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher, () => IsTranslating = false);
+                if (version == _translationVersion)
+                {
+                    RunOnUi(Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher, () => IsTranslating = false);
+                }
                 if (acquired)
                 {
                     SubtitleTranslateRules.EndTranslate();
