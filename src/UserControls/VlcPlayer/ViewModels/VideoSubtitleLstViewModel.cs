@@ -192,6 +192,12 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
             _eventAggregator = eventAggregator;
             _dialog = dialog;
 
+            // 标记为当前活动实例
+            lock (ActiveLock)
+            {
+                _activeInstance = this;
+            }
+
             // 先取消订阅，避免重复订阅
             _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.VideoSubtitleLstViewModel, new Dictionary<string, object>
             {
@@ -200,12 +206,6 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
             // 订阅消息总线，接收语言选择消息
             _eventAggregator.GetEvent<MessageSentEvent>().Subscribe(OnMessageReceived, ThreadOption.PublisherThread, false,
                 message => message.Key.Equals(PrismManager.VideoSubtitleLstViewModel));
-
-            // 标记为当前活动实例
-            lock (ActiveLock)
-            {
-                _activeInstance = this;
-            }
 
             // Intentionally empty. Unloading the control must not reset the selection, because the
             // instance outlives the view.
@@ -1597,7 +1597,8 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 // 我的字幕：已下载的字幕 + 服务端个人字幕
                 var srtList = new List<SubtitleItemModel>();
                 var downloads = App.Context.DownloadLstGet();
-                var download = downloads.FirstOrDefault(x => x.MTDetail.id == started.Item1);
+                var download = downloads.FirstOrDefault(x => x.MTDetail.id == started.Item1 &&
+                    (x.MTDetail.box_type == 1 || x.Episode?.id == started.Item2));
                 if (download != null)
                 {
                     // For box_type 1 every subtitle of the download is used. For other box types
