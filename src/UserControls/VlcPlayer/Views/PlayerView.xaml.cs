@@ -920,9 +920,11 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.Views
                     return true;
                 }
 
-                // Only the visual tree is walked here. A non-Visual source would make GetParent
-                // throw.
-                current = VisualTreeHelper.GetParent(current);
+                // Visual elements are walked up the visual tree. Text runs and other non-Visual
+                // elements fall back to the logical parent.
+                current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
             }
 
             return false;
