@@ -5,3 +5,25 @@ namespace DalroTia.Resources.Models
 {
     public class MTDetailModel { }
 }
+
+// Compile-only placeholder, not tested: Helper/HlsPlaybackUrlResolver.cs and HlsAudioTrackMatcher.cs
+// read the user agent and the audio language settings from App, which is WPF.
+namespace DalroTia
+{
+    public static class App
+    {
+        public static GlobalVariableModel GlobalVariable { get; } = new();
+    }
+
+    public class GlobalVariableModel
+    {
+        public string UserAgent { get; set; } = "";
+        public SettingModel? SettingConstant { get; set; }
+    }
+
+    public class SettingModel
+    {
+        public List<KeyValuePair<string, string>>? AudioDownloadLanguagePriority { get; set; }
+        public string? CountryCode { get; set; }
+    }
+}
