@@ -1650,7 +1650,7 @@ namespace DalroTia.ViewModels
                                 Alt = playPauseKeys.Keys.Contains(Key.RightAlt) || playPauseKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = playPauseKeys.Keys.Contains(Key.LeftShift) || playPauseKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = playPauseKeys.Keys.Contains(Key.LeftCtrl) || playPauseKeys.Keys.Contains(Key.RightCtrl),
-                                Key = playPauseKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = playPauseKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1663,7 +1663,7 @@ namespace DalroTia.ViewModels
                                 Alt = volumeUpKeys.Keys.Contains(Key.RightAlt) || volumeUpKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = volumeUpKeys.Keys.Contains(Key.LeftShift) || volumeUpKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = volumeUpKeys.Keys.Contains(Key.LeftCtrl) || volumeUpKeys.Keys.Contains(Key.RightCtrl),
-                                Key = volumeUpKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = volumeUpKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1676,7 +1676,7 @@ namespace DalroTia.ViewModels
                                 Alt = volumeDownKeys.Keys.Contains(Key.RightAlt) || volumeDownKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = volumeDownKeys.Keys.Contains(Key.LeftShift) || volumeDownKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = volumeDownKeys.Keys.Contains(Key.LeftCtrl) || volumeDownKeys.Keys.Contains(Key.RightCtrl),
-                                Key = volumeDownKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = volumeDownKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1691,7 +1691,7 @@ namespace DalroTia.ViewModels
                                 Alt = fastForwardKeys.Keys.Contains(Key.RightAlt) || fastForwardKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = fastForwardKeys.Keys.Contains(Key.LeftShift) || fastForwardKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = fastForwardKeys.Keys.Contains(Key.LeftCtrl) || fastForwardKeys.Keys.Contains(Key.RightCtrl),
-                                Key = fastForwardKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = fastForwardKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1705,7 +1705,7 @@ namespace DalroTia.ViewModels
                                 Alt = rewindKeys.Keys.Contains(Key.RightAlt) || rewindKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = rewindKeys.Keys.Contains(Key.LeftShift) || rewindKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = rewindKeys.Keys.Contains(Key.LeftCtrl) || rewindKeys.Keys.Contains(Key.RightCtrl),
-                                Key = rewindKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = rewindKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1718,7 +1718,7 @@ namespace DalroTia.ViewModels
                                 Alt = fullScreenKeys.Keys.Contains(Key.RightAlt) || fullScreenKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = fullScreenKeys.Keys.Contains(Key.LeftShift) || fullScreenKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = fullScreenKeys.Keys.Contains(Key.LeftCtrl) || fullScreenKeys.Keys.Contains(Key.RightCtrl),
-                                Key = fullScreenKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = fullScreenKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
@@ -1731,7 +1731,7 @@ namespace DalroTia.ViewModels
                                 Alt = exitFullScreenKeys.Keys.Contains(Key.RightAlt) || exitFullScreenKeys.Keys.Contains(Key.LeftAlt),
                                 Shift = exitFullScreenKeys.Keys.Contains(Key.LeftShift) || exitFullScreenKeys.Keys.Contains(Key.RightShift),
                                 Ctrl = exitFullScreenKeys.Keys.Contains(Key.LeftCtrl) || exitFullScreenKeys.Keys.Contains(Key.RightCtrl),
-                                Key = exitFullScreenKeys.Keys.First(x => (int)x < 116 || (int)x > 121),
+                                Key = exitFullScreenKeys.Keys.First(x => x < Key.LeftShift || x > Key.RightAlt),
                             });
                         }
 
