@@ -1637,14 +1637,14 @@ namespace DalroTia.ViewModels
                 if (App.GlobalVariable.SettingConstant.IsEnableKeys)
                 {
                     //加载快捷键绑定
-                    var Keys = App.GlobalVariable.SettingConstant.ShortcutKeys;
-                    if (Keys != null)
+                    var shortcutKeys = App.GlobalVariable.SettingConstant.ShortcutKeys;
+                    if (shortcutKeys != null)
                     {
-                        var BindingKeys = new List<KeyBinding>();
-                        if (Keys.Any(x => x.Title == "Play/Pause"))
+                        var keyBindings = new List<KeyBinding>();
+                        if (shortcutKeys.Any(x => x.Title == "Play/Pause"))
                         {
-                            ShortcutKeyModel playPauseKeys = Keys.First(x => x.Title == "Play/Pause");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel playPauseKeys = shortcutKeys.First(x => x.Title == "Play/Pause");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.TogglePlayPause,
                                 Alt = playPauseKeys.Keys.Contains(Key.RightAlt) || playPauseKeys.Keys.Contains(Key.LeftAlt),
@@ -1654,10 +1654,10 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Volume Up"))
+                        if (shortcutKeys.Any(x => x.Title == "Volume Up"))
                         {
-                            ShortcutKeyModel volumeUpKeys = Keys.First(x => x.Title == "Volume Up");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel volumeUpKeys = shortcutKeys.First(x => x.Title == "Volume Up");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.VolumeUp,
                                 Alt = volumeUpKeys.Keys.Contains(Key.RightAlt) || volumeUpKeys.Keys.Contains(Key.LeftAlt),
@@ -1667,10 +1667,10 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Volume Down"))
+                        if (shortcutKeys.Any(x => x.Title == "Volume Down"))
                         {
-                            ShortcutKeyModel volumeDownKeys = Keys.First(x => x.Title == "Volume Down");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel volumeDownKeys = shortcutKeys.First(x => x.Title == "Volume Down");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.VolumeDown,
                                 Alt = volumeDownKeys.Keys.Contains(Key.RightAlt) || volumeDownKeys.Keys.Contains(Key.LeftAlt),
@@ -1680,12 +1680,12 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Fast Forward"))
+                        if (shortcutKeys.Any(x => x.Title == "Fast Forward"))
                         {
                             // Durations here are in 100ns ticks; 100,000,000 is 10s.
                             config.Player.SeekOffset = 100000000; // 以 10s 为一步
-                            ShortcutKeyModel fastForwardKeys = Keys.First(x => x.Title == "Fast Forward");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel fastForwardKeys = shortcutKeys.First(x => x.Title == "Fast Forward");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.SeekForward,
                                 Alt = fastForwardKeys.Keys.Contains(Key.RightAlt) || fastForwardKeys.Keys.Contains(Key.LeftAlt),
@@ -1695,11 +1695,11 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Rewind"))
+                        if (shortcutKeys.Any(x => x.Title == "Rewind"))
                         {
                             config.Player.SeekOffset = 100000000; // 以 10s 为一步
-                            ShortcutKeyModel rewindKeys = Keys.First(x => x.Title == "Rewind");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel rewindKeys = shortcutKeys.First(x => x.Title == "Rewind");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.SeekBackward,
                                 Alt = rewindKeys.Keys.Contains(Key.RightAlt) || rewindKeys.Keys.Contains(Key.LeftAlt),
@@ -1709,10 +1709,10 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Full Screen"))
+                        if (shortcutKeys.Any(x => x.Title == "Full Screen"))
                         {
-                            ShortcutKeyModel fullScreenKeys = Keys.First(x => x.Title == "Full Screen");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel fullScreenKeys = shortcutKeys.First(x => x.Title == "Full Screen");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.FullScreen,
                                 Alt = fullScreenKeys.Keys.Contains(Key.RightAlt) || fullScreenKeys.Keys.Contains(Key.LeftAlt),
@@ -1722,10 +1722,10 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        if (Keys.Any(x => x.Title == "Exit Full Screen"))
+                        if (shortcutKeys.Any(x => x.Title == "Exit Full Screen"))
                         {
-                            ShortcutKeyModel exitFullScreenKeys = Keys.First(x => x.Title == "Exit Full Screen");
-                            BindingKeys.Add(new KeyBinding()
+                            ShortcutKeyModel exitFullScreenKeys = shortcutKeys.First(x => x.Title == "Exit Full Screen");
+                            keyBindings.Add(new KeyBinding()
                             {
                                 Action = KeyBindingAction.NormalScreen,
                                 Alt = exitFullScreenKeys.Keys.Contains(Key.RightAlt) || exitFullScreenKeys.Keys.Contains(Key.LeftAlt),
@@ -1735,7 +1735,7 @@ namespace DalroTia.ViewModels
                             });
                         }
 
-                        config.Player.KeyBindings = new KeysConfig() { Keys = BindingKeys };
+                        config.Player.KeyBindings = new KeysConfig() { Keys = keyBindings };
                     }
                 }
 
