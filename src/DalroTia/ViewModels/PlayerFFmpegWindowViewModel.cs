@@ -3221,43 +3221,43 @@ namespace DalroTia.ViewModels
                     var shortcutKeys = App.GlobalVariable.SettingConstant.ShortcutKeys;
                     if (shortcutKeys != null)
                     {
-                        var resv = JsonConvert.SerializeObject(keys);
-                        if (resv != null)
+                        var serializedKeys = JsonConvert.SerializeObject(keys);
+                        if (serializedKeys != null)
                         {
-                            if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Play/Pause")?.Keys))
+                            if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Play/Pause")?.Keys))
                             {
                                 // A user toggle cancels any pending hot-swap auto-resume so it
                                 // cannot undo the pause.
                                 CancelHotSwapAutoResume();
                                 MediaPlayer?.TogglePlayPause();
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Volume Up")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Volume Up")?.Keys))
                             {
                                 if (MediaPlayer is not null)
                                 {
                                     MediaPlayer.Audio.Volume += 10;
                                 }
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Volume Down")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Volume Down")?.Keys))
                             {
                                 if (MediaPlayer is not null)
                                 {
                                     MediaPlayer.Audio.Volume -= 10;
                                 }
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Fast Forward")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Fast Forward")?.Keys))
                             {
                                 MediaPlayer?.SeekForward();
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Rewind")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Rewind")?.Keys))
                             {
                                 MediaPlayer?.SeekBackward();
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Full Screen")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Full Screen")?.Keys))
                             {
                                 IsFullScreen = true;
                             }
-                            else if (resv == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Exit Full Screen")?.Keys))
+                            else if (serializedKeys == JsonConvert.SerializeObject(shortcutKeys.FirstOrDefault(x => x.Title == "Exit Full Screen")?.Keys))
                             {
                                 IsFullScreen = false;
                             }
