@@ -372,12 +372,12 @@ internal class PlayerMpvWindowViewModel : BindableBase
     {
         if (dic.GetValueOrDefault("Time") is TimeSpan ts)
             return ts.TotalSeconds;
-        if (dic.GetValueOrDefault("Time") is long ms)
-            return ms;
-        if (dic.GetValueOrDefault("Time") is double dms)
-            return dms;
-        if (dic.GetValueOrDefault("Time") is int imsg)
-            return imsg;
+        if (dic.GetValueOrDefault("Time") is long longSeconds)
+            return longSeconds;
+        if (dic.GetValueOrDefault("Time") is double doubleSeconds)
+            return doubleSeconds;
+        if (dic.GetValueOrDefault("Time") is int intSeconds)
+            return intSeconds;
         if (dic.GetValueOrDefault("Percent") is double pctOnly)
         {
             var dur = client.DurationSeconds;
@@ -1588,7 +1588,7 @@ internal class PlayerMpvWindowViewModel : BindableBase
             {
                 // After 8 s without a ready video output or any progress following FileLoaded, the
                 // swap goes on anyway rather than staying forever on the hidden preview surface.
-                if (_pendingFileLoadedAt is { } pflAt && (DateTime.UtcNow - pflAt).TotalSeconds >= 8)
+                if (_pendingFileLoadedAt is { } fileLoadedAt && (DateTime.UtcNow - fileLoadedAt).TotalSeconds >= 8)
                 {
                     // FileLoaded 后仍无画面 — 升出去等 Ready，不永远卡在预览位
                 }
@@ -1637,9 +1637,9 @@ internal class PlayerMpvWindowViewModel : BindableBase
             return true;
         }
 
-        var fg = CurrentForegroundSeconds();
-        var pend = SafePosition(pending);
-        var diff = fg - pend;
+        var foregroundSeconds = CurrentForegroundSeconds();
+        var pendingSeconds = SafePosition(pending);
+        var diff = foregroundSeconds - pendingSeconds;
 
         // Within 1.5 s of the foreground counts as aligned; any boosted speed or hold-pause is
         // undone before the pending surface is raised.

@@ -237,8 +237,8 @@ namespace DalroTia.ViewModels
                         {
                             if (dic.GetValueOrDefault("Time") is TimeSpan time)
                                 MediaPlayer.Time = (long)time.TotalMilliseconds;
-                            else if (dic.GetValueOrDefault("Time") is long timeInMilliseconds)
-                                MediaPlayer.Time = timeInMilliseconds * 1000;
+                            else if (dic.GetValueOrDefault("Time") is long timeInWholeSeconds)
+                                MediaPlayer.Time = timeInWholeSeconds * 1000;
                             else if (dic.GetValueOrDefault("Time") is double timeInSeconds)
                                 MediaPlayer.Time = (long)(timeInSeconds * 1000);
                             else if (dic.GetValueOrDefault("Time") is int timeInInt)
