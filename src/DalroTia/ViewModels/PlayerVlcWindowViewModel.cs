@@ -707,13 +707,13 @@ namespace DalroTia.ViewModels
 
             if (dic.GetValueOrDefault("Uri") is not string path || string.IsNullOrWhiteSpace(path))
             {
-                PublishHotSwapFailed(ReadToken(dic), "Invalid video URL");
+                PublishHotSwapFailed(ReadHotSwapToken(dic), "Invalid video URL");
                 return;
             }
 
             // The token comes from the request, and the same value is echoed in
             // HotSwapReady/HotSwapFailed. A missing or unreadable token becomes 0.
-            int token = _hotSwapToken = ReadToken(dic);
+            int token = _hotSwapToken = ReadHotSwapToken(dic);
             _hotSwapWasPlaying = dic.GetValueOrDefault("WasPlaying") is bool wasPlaying && wasPlaying;
             double seconds = ReadDouble(dic, "seconds");
             string rate = dic.GetValueOrDefault("rate") as string ?? "1";
@@ -1019,7 +1019,7 @@ namespace DalroTia.ViewModels
             // aligned; for example, a lag of 1.2 is accepted and a lag of 2.0 gets corrected.
             const double deadZone = 1.5;
             const double realignSeconds = 8.0;
-            double lag = PendingIsBehindForeground(pending);
+            double lag = PendingLagSeconds(pending);
 
             if (lag >= -deadZone && lag <= deadZone)
             {
@@ -1096,7 +1096,7 @@ namespace DalroTia.ViewModels
             _pendingClockAdjusted = false;
         }
 
-        double PendingIsBehindForeground(MediaPlayer pending)
+        double PendingLagSeconds(MediaPlayer pending)
         {
             return CurrentForegroundSeconds() - PendingSeconds(pending);
         }
@@ -1449,7 +1449,7 @@ namespace DalroTia.ViewModels
         /// <summary>
         /// A missing, null or unconvertible token reads as 0.
         /// </summary>
-        static int ReadToken(Dictionary<string, object> dic)
+        static int ReadHotSwapToken(Dictionary<string, object> dic)
         {
             if (!dic.TryGetValue("HotSwapToken", out object o) || o == null)
                 return 0;
