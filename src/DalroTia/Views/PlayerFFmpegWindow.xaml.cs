@@ -606,13 +606,13 @@ public partial class PlayerFFmpegWindow : Window
                 WindowState = WindowState.Normal;
             }
         }
-        else if (dic.GetValueOrDefault("PrimaryScreenWidth") is WindowState isFullScreen)
+        else if (dic.GetValueOrDefault("PrimaryScreenWidth") is WindowState requestedState)
         {
-            if (isFullScreen == WindowState.Maximized)
+            if (requestedState == WindowState.Maximized)
             {
                 MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
-                WindowState = isFullScreen;
+                WindowState = requestedState;
             }
             else if (CurrentVideoHost.IsFullScreen)
             {
@@ -620,17 +620,17 @@ public partial class PlayerFFmpegWindow : Window
             }
             else
             {
-                WindowState = isFullScreen;
+                WindowState = requestedState;
             }
         }
         else if (dic.ContainsKey("Hardware"))
         {
-            if ((System.Windows.PresentationSource.FromVisual((Visual)this) as System.Windows.Interop.HwndSource)?.CompositionTarget is { } hardwareTarget)
+            if ((System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource)?.CompositionTarget is { } hardwareTarget)
                 hardwareTarget.RenderMode = System.Windows.Interop.RenderMode.Default;
         }
         else if (dic.ContainsKey("Software"))
         {
-            if ((System.Windows.PresentationSource.FromVisual((Visual)this) as System.Windows.Interop.HwndSource)?.CompositionTarget is { } softwareTarget)
+            if ((System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource)?.CompositionTarget is { } softwareTarget)
                 softwareTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         }
         else if (dic.GetValueOrDefault("WidthHeightRatio") is double ratio)

@@ -436,9 +436,8 @@ namespace DalroTia.Views
                 return;
             }
 
-            object value;
             // 强制修改窗口状态
-            if ((value = dic.GetValueOrDefault("WindowState", null)) is WindowState state)
+            if (dic.GetValueOrDefault("WindowState", null) is WindowState state)
             {
                 WindowState = state;
                 if (WindowState == WindowState.Maximized)
@@ -452,16 +451,16 @@ namespace DalroTia.Views
             {
                 Title = titleStr;
             }
-            else if ((value = dic.GetValueOrDefault("Topmost", null)) is bool ontop)
+            else if (dic.GetValueOrDefault("Topmost", null) is bool ontop)
             {
                 Topmost = ontop;
             }
             // 强制修改窗口跟踪大小
-            else if ((value = dic.GetValueOrDefault("TrackWidth", null)) is WindowState state1)
+            else if (dic.GetValueOrDefault("TrackWidth", null) is WindowState fullScreenState)
             {
                 MaxWidth = SystemParameters.MaximumWindowTrackWidth;
                 MaxHeight = SystemParameters.MaximumWindowTrackHeight;
-                WindowState = state1;
+                WindowState = fullScreenState;
                 if (WindowState == WindowState.Maximized)
                 {
                     Activate();
@@ -469,11 +468,11 @@ namespace DalroTia.Views
                 }
             }
             // 强制修改窗口大小
-            else if ((value = dic.GetValueOrDefault("PrimaryScreenWidth", null)) is WindowState state2)
+            else if (dic.GetValueOrDefault("PrimaryScreenWidth", null) is WindowState maximizedState)
             {
                 MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
-                WindowState = state2;
+                WindowState = maximizedState;
             }
             else if (dic.ContainsKey("Hardware"))
             {
@@ -496,7 +495,7 @@ namespace DalroTia.Views
                     }
                 }
             }
-            else if ((value = dic.GetValueOrDefault("WidthHeightRatio", null)) is double ratio)
+            else if (dic.GetValueOrDefault("WidthHeightRatio", null) is double ratio)
             {
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
@@ -543,7 +542,7 @@ namespace DalroTia.Views
                     }
                 }, DispatcherPriority.Background);
             }
-            else if ((value = dic.GetValueOrDefault("HasTip", null)) is TipType type)
+            else if (dic.GetValueOrDefault("HasTip", null) is TipType type)
             {
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {

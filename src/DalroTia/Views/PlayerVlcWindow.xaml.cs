@@ -656,8 +656,7 @@ public partial class PlayerVlcWindow : Window
                 //拖动窗口
                 DragMove();
             }
-            else if (dic.TryGetValue("WindowState", out var value1)
-                     && value1 is WindowState winState)
+            else if (dic.GetValueOrDefault("WindowState") is WindowState winState)
             {
                 //修改窗口状态
                 WindowState = winState;
@@ -669,26 +668,23 @@ public partial class PlayerVlcWindow : Window
                 }
             }
             //修改窗口标题
-            else if (dic.TryGetValue("Title", out var value2)
-                     && value2 is string title)
+            else if (dic.GetValueOrDefault("Title") is string title)
             {
                 Title = title;
             }
             //设置窗口置顶
-            else if (dic.TryGetValue("Topmost", out var value3)
-                     && value3 is bool isTopmost)
+            else if (dic.GetValueOrDefault("Topmost") is bool isTopmost)
             {
                 Topmost = isTopmost;
             }
             //设置最大化尺寸
-            else if (dic.TryGetValue("TrackWidth", out var value4)
-                     && value4 is WindowState winState2)
+            else if (dic.GetValueOrDefault("TrackWidth") is WindowState fullScreenState)
             {
                 // The maximum track size is used for this state request, and the primary screen's
                 // maximized size for the next one.
                 MaxWidth = SystemParameters.MaximumWindowTrackWidth;
                 MaxHeight = SystemParameters.MaximumWindowTrackHeight;
-                WindowState = winState2;
+                WindowState = fullScreenState;
 
                 if (WindowState == WindowState.Maximized)
                 {
@@ -696,12 +692,11 @@ public partial class PlayerVlcWindow : Window
                     Focus();
                 }
             }
-            else if (dic.TryGetValue("PrimaryScreenWidth", out var value5)
-                     && value5 is WindowState winState3)
+            else if (dic.GetValueOrDefault("PrimaryScreenWidth") is WindowState maximizedState)
             {
                 MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
-                WindowState = winState3;
+                WindowState = maximizedState;
             }
             //使用硬件加速渲染
             else if (dic.ContainsKey("Hardware"))
@@ -730,8 +725,7 @@ public partial class PlayerVlcWindow : Window
                 }
             }
             //动态改变Vlc的渲染区域
-            else if (dic.TryGetValue("WidthHeightRatio", out var value6)
-                     && value6 is double ratio)
+            else if (dic.GetValueOrDefault("WidthHeightRatio") is double ratio)
             {
                 _ = Application.Current.Dispatcher.InvokeAsync(() =>
                 {
@@ -783,8 +777,7 @@ public partial class PlayerVlcWindow : Window
                 }, DispatcherPriority.Background);
             }
             //播放器切换菜单显示方式
-            else if (dic.TryGetValue("HasTip", out var value7)
-                     && value7 is TipType tipType)
+            else if (dic.GetValueOrDefault("HasTip") is TipType tipType)
             {
                 // Forward to the player view model asynchronously, only while
                 // this window is active.
