@@ -119,8 +119,6 @@ namespace DalroTia.ViewModels
                             await Task.Run(() => App.GlobalVariableLoad());
                             IsLoaded = true;
 
-                            var LoadLogin = new Action(ShowLoginDialog);
-
 
                             var userinfo = SessionStore.TryLoadCachedUser();
                             if (userinfo != null)
@@ -130,7 +128,7 @@ namespace DalroTia.ViewModels
                                 // goes straight to sign-in and skips the update checks below.
                                 if (string.IsNullOrEmpty(SessionStore.SessionKey))
                                 {
-                                    LoadLogin();
+                                    ShowLoginDialog();
                                     return;
                                 }
 
@@ -155,12 +153,12 @@ namespace DalroTia.ViewModels
                                     // Login is forced only when the response decodes with code 0
                                     // and no user info; other failures keep the cached user.
                                     if (codeMsg?.code == 0)
-                                        LoadLogin();
+                                        ShowLoginDialog();
                                 }
                             }
                             else
                             {
-                                LoadLogin();
+                                ShowLoginDialog();
                             }
 
                             if (new Version(App.GlobalVariable.ServerVariable.update_min_version) >
@@ -687,13 +685,13 @@ namespace DalroTia.ViewModels
                     }
                         
                 }
-                else if (dic.GetValueOrDefault("HasGlassCover") is bool exec)
+                else if (dic.GetValueOrDefault("HasGlassCover") is bool hasGlassCover)
                 {
                     // Removing the glass cover is ignored while any DialogWindow is still open, so
                     // closing one message source cannot uncover the window behind a dialog that is
                     // still showing.
-                    if (!exec && Application.Current.Windows.OfType<DialogWindow>().Any()) return;
-                    WindowSwitch.HasGlassCover = exec;
+                    if (!hasGlassCover && Application.Current.Windows.OfType<DialogWindow>().Any()) return;
+                    WindowSwitch.HasGlassCover = hasGlassCover;
                 }
             }
         }

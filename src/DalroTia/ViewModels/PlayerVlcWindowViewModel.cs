@@ -287,8 +287,8 @@ namespace DalroTia.ViewModels
                     }
                     else if (dic["MediaPlayer"]?.Equals("AspectRatio") == true)
                     {
-                        dic.TryGetValue("AspectRatio", out string AspecRatio);
-                        MediaPlayer.AspectRatio = AspecRatio;
+                        dic.TryGetValue("AspectRatio", out string aspectRatio);
+                        MediaPlayer.AspectRatio = aspectRatio;
                     }
                     else if (dic["MediaPlayer"]?.Equals("EnableHardwareDecoding") == true)
                     {
