@@ -405,7 +405,6 @@ public partial class App : PrismApplication
         }
 
         // Engine initialization
-        bool ok = false;
         try
         {
             var task = Application.Current.Dispatcher.InvokeAsync(() =>
@@ -429,18 +428,10 @@ public partial class App : PrismApplication
                     return false;
                 }
             }, DispatcherPriority.Normal);
-            if (task.Task.Wait(TimeSpan.FromSeconds(30)))
-            {
-                ok = task.Task.Result;
-            }
-            else
-            {
-                ok = false;
-            }
+            task.Task.Wait(TimeSpan.FromSeconds(30));
         }
         catch (Exception)
         {
-            ok = false;
         }
 
         string? deviceValue = Context.RecordGet("Device");
