@@ -674,7 +674,7 @@ internal partial class PlayerViewModel : BindableBase
         {
             return;
         }
-        if (DateTime.Now - _openingTipShownAt.Value < TimeSpan.FromSeconds(5))
+        if (DateTime.Now - _openingTipShownAt.Value < TimeSpan.FromSeconds(OPENING_TIP_AUTO_HIDE_SECONDS))
         {
             return;
         }

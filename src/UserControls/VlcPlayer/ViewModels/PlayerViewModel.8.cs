@@ -96,7 +96,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 // Refreshes the bound time and progress at most every 100 ms,
                                 // because the engines send time changes far more often than the UI
                                 // needs them.
-                                if (elapsed.TotalMilliseconds >= 100)
+                                if (elapsed.TotalMilliseconds >= TIME_CHANGED_UPDATE_THROTTLE_MS)
                                 {
                                     _lastTimeChangedUpdate = now;
                                     // When this runs on the UI thread, the bindings are updated
