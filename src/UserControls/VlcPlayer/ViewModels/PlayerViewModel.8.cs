@@ -85,12 +85,8 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             TryAutoHideOpeningTip();
                             #endregion
                             var time = dictionary.GetValueOrDefault("CurTime");
-                            if (time is double curt)
+                            if (time is double seconds)
                             {
-                                // The position is copied into a local so the dispatcher lambda
-                                // below keeps the value from this tick.
-                                var seconds = curt;
-
                                 var now = DateTime.Now;
                                 var elapsed = now - _lastTimeChangedUpdate;
                                 // Refreshes the bound time and progress at most every 100 ms,
