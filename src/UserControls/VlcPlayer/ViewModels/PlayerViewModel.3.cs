@@ -318,7 +318,7 @@ internal partial class PlayerViewModel : BindableBase
                         if (a >= 1024)
                         {
                             // 大于等于1024 Kbps，使用MB/s
-                            double mbps = (double)a / 1024.0;
+                            double mbps = a / 1024.0;
                             audioTack.bitstream = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F1}MB/s", mbps);
                         }
                         else

@@ -124,7 +124,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 }
                                 else
                                 {
-                                    value = (double)bytes;
+                                    value = bytes;
                                     unit = "Bytes";
                                 }
                                 // The invariant culture keeps the decimal point as "." whatever
