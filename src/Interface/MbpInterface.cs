@@ -493,8 +493,8 @@ namespace DalroTia.Resources.Interface
                 { "episode", episode },
             });
 
-        /// <summary>文件播放进度；第五个参数（调用方以 boxType 命名）是已看完标记，对应 play_progress.over</summary>
-        public static Task<string> MovieTV_play_progressAsync(int box_type, int mid, int fid, int seconds, int boxType, int season, int episode)
+        /// <summary>文件播放进度；over 是已看完标记，对应 play_progress.over</summary>
+        public static Task<string> MovieTV_play_progressAsync(int box_type, int mid, int fid, int seconds, int over, int season, int episode)
             => IFHandle.ApiCertificateGetRequestAsync(new Dictionary<string, object>
             {
                 { "module", "MovieTV_play_progress" },
@@ -502,7 +502,7 @@ namespace DalroTia.Resources.Interface
                 { "mid", mid },
                 { "fid", fid },
                 { "seconds", seconds },
-                { "over", boxType },
+                { "over", over },
                 { "season", season },
                 { "episode", episode },
             });

@@ -130,21 +130,21 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             // device removal below still runs for VIP users either way.
                             if (seconds > 0 && !App.GlobalVariable.SettingConstant.IsPrivate)
                             {
-                                int q = VideoInfo?.fid ?? 0;
-                                int boxType = 0;
+                                int fid = VideoInfo?.fid ?? 0;
+                                int over = 0;
                                 // 如果视频播放已到末尾，提交已完结代码1，在剧集情况下触发小红点
                                 if (lengthSeconds > 0 && (seconds + 180) > lengthSeconds)
                                 {
-                                    boxType = 1;
+                                    over = 1;
                                 }
-                                var s = Episode?.season ?? 0;
-                                var v = Episode?.episode ?? 0;
+                                var season = Episode?.season ?? 0;
+                                var episode = Episode?.episode ?? 0;
                                 // Both calls run in parallel, and the detail, library and featured
                                 // views refresh only after both finish, so they reload the new
                                 // progress.
                                 Task.WhenAll(
-                                    MbpInterface.MovieTV_playAsync(MTDetail.box_type, MTDetail.id, q, seconds, season: s, episode: v),
-                                    MbpInterface.MovieTV_play_progressAsync(MTDetail.box_type, MTDetail.id, q, seconds, boxType: boxType, season: s, episode: v)
+                                    MbpInterface.MovieTV_playAsync(MTDetail.box_type, MTDetail.id, fid, seconds, season: season, episode: episode),
+                                    MbpInterface.MovieTV_play_progressAsync(MTDetail.box_type, MTDetail.id, fid, seconds, over: over, season: season, episode: episode)
                                     ).ContinueWith(t =>
                                     {
                                         // 详情页刷新
