@@ -700,7 +700,7 @@ internal partial class PlayerViewModel : BindableBase
     }
 
     /// <summary>
-    /// 引擎时间轴更新时，若 Ending 返回窗口仍开着（未 SkipEndingNext / 未关闭去掉），在到片巳结尾前 eun 秒内把 <see cref="TipType.Ending"/> 拉回来——
+    /// 引擎时间轴更新时，若 Ending 返回窗口仍开着（未 SkipEndingNext / 未关闭去掉），在到片巳结尾前 EpisodeTitle.end 秒内把 <see cref="TipType.Ending"/> 拉回来——
     /// 因解码线程连续播放等常会把 <see cref="MediaPlayerSwitch.HasTip"/> 抢覆盖。
     /// </summary>
     private void CheckSkipEndingTip(double timeSeconds)
@@ -712,8 +712,8 @@ internal partial class PlayerViewModel : BindableBase
             return;
         }
 
-        int eunSec = EpisodeTitle.end;
-        if (eunSec <= 0)
+        int endSeconds = EpisodeTitle.end;
+        if (endSeconds <= 0)
         {
             return;
         }
@@ -728,7 +728,7 @@ internal partial class PlayerViewModel : BindableBase
 
         // The window covers the last `end` seconds of the media. For example, with a 1500 s length
         // and end = 90, it starts at 1410 s.
-        bool inEndingWindow = timeSeconds >= totalSec - eunSec;
+        bool inEndingWindow = timeSeconds >= totalSec - endSeconds;
         if (inEndingWindow)
         {
             if (MediaPlayerSwitch.HasTip != TipType.Ending)
