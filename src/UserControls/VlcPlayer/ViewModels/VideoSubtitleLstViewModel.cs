@@ -383,10 +383,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         Subtitle.IsOpenSubtitle = true;
 
                         // 菜单关闭后再按当前语言补选
-                        var preferredLao = GetCurrentLanguageCode();
+                        var preferredLangCode = GetCurrentLanguageCode();
                         _ = Application.Current.Dispatcher.BeginInvoke(() =>
                         {
-                            EnsureDefaultOpenSubtitleLanguageSelected(preferredLao);
+                            EnsureDefaultOpenSubtitleLanguageSelected(preferredLangCode);
                         }, System.Windows.Threading.DispatcherPriority.Loaded);
                         break;
                 }
