@@ -545,7 +545,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             var streams = dictionary.GetValueOrDefault("Streams");
                             // Only a Flyleaf AudioStream collection is handled here. Any other
                             // Streams value is ignored.
-                            if (streams is System.Collections.ObjectModel.ObservableCollection<FlyleafLib.MediaFramework.MediaStream.AudioStream> alsStreams)
+                            if (streams is System.Collections.ObjectModel.ObservableCollection<FlyleafLib.MediaFramework.MediaStream.AudioStream> audioStreams)
                             {
                                 // 如果已经加载过音频列表，不再重复加载
                                 if (MediaPlayerSwitch.IsAudioLoaded)
@@ -567,8 +567,8 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 
                                 // HLS on Flyleaf needs an audio rendition chosen from the streams
                                 // right away, before the server's audio list comes back.
-                                if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && alsStreams.Count > 0)
-                                    ActivateInitialHlsAudioFromStreams(alsStreams);
+                                if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && audioStreams.Count > 0)
+                                    ActivateInitialHlsAudioFromStreams(audioStreams);
 
                                 if (MTDetail == null)
                                 {
@@ -582,7 +582,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 MbpInterface.MovieTV_audioAsync(MTDetail.box_type, MTDetail.id, VideoInfo?.fid ?? 0, Episode?.season ?? 0, Episode?.episode ?? 0)
                                         .ContinueWith(t =>
                                         {
-                                            var audioLst = alsStreams
+                                            var audioLst = audioStreams
                                                 .Cast<FlyleafLib.MediaFramework.MediaStream.AudioStream>()
                                                 .Select(media => vm.MediaToAudioModel(media))
                                                 .ToList();
