@@ -269,8 +269,8 @@ internal partial class PlayerViewModel : BindableBase
                     // Only embedded, non-external tracks are matched against the m3u8 audio
                     // entries. Each matched m3u8 item is recorded so the Mpv surround options do
                     // not add it twice.
-                    var __eps = processedBuiltinTracks.Where(x => !x.IsExternalTrack).ToList();
-                    foreach (var mpvTrack in __eps)
+                    var embeddedTracks = processedBuiltinTracks.Where(x => !x.IsExternalTrack).ToList();
+                    foreach (var mpvTrack in embeddedTracks)
                     {
                         var matchedM3U8 = MatchAudioWithM3U8Item(mpvTrack, m3u8AudioList);
                         if (matchedM3U8 != null)
