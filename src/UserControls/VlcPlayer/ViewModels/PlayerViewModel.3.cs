@@ -374,14 +374,14 @@ internal partial class PlayerViewModel : BindableBase
             if (Engine == PlayerEngine.Mpv)
                 {
                     // MVP：先查找IsSelected的，再找download_url为整数的，最后第一条
-                    var seled = audioList.FirstOrDefault(x => x.IsSelected) ??
+                    var selected = audioList.FirstOrDefault(x => x.IsSelected) ??
                                 audioList.FirstOrDefault(x => x.download_url is int) ??
                                 audioList.FirstOrDefault();
-                    if (seled != null)
+                    if (selected != null)
                     {
                         foreach (var t in audioList)
                         {
-                            t.IsSelected = ReferenceEquals(t, seled);
+                            t.IsSelected = ReferenceEquals(t, selected);
                         }
                     }
                 }
