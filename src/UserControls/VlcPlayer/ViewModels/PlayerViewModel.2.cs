@@ -546,7 +546,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                     catch (System.Exception) { }
                                 });
 
-                                var bs = new DialogParameters()
+                                var loadingParameters = new DialogParameters()
                                 {
                                     { "downloadurl", null },
                                     { "MTDetail", MTDetail },
@@ -555,15 +555,15 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 var resumeSeconds = seconds;
                                 // The new window opens only when loading returns Yes; any other
                                 // result leaves the paused old window open.
-                                _dialog.ShowDialog(PrismManager.LoadingView, bs, new Action<IDialogResult>((arg) =>
+                                _dialog.ShowDialog(PrismManager.LoadingView, loadingParameters, new Action<IDialogResult>((arg) =>
                                 {
                                     if (arg.Result == ButtonResult.Yes)
                                     {
-                                        if (arg.Parameters is DialogParameters disPms)
+                                        if (arg.Parameters is DialogParameters resultParameters)
                                         {
-                                            var MTDetail = disPms.GetValue<MTDetailModel>("MTDetail");
-                                            var Episode = disPms.GetValue<EpisodeItem>("Episode");
-                                            var qualityLst = disPms.GetValue<QualityLstModel>("QualityLst");
+                                            var MTDetail = resultParameters.GetValue<MTDetailModel>("MTDetail");
+                                            var Episode = resultParameters.GetValue<EpisodeItem>("Episode");
+                                            var qualityLst = resultParameters.GetValue<QualityLstModel>("QualityLst");
                                             // The loader returns fresh models, so the resume
                                             // position is copied onto them again. A zero position
                                             // keeps the fresh models' own progress.
