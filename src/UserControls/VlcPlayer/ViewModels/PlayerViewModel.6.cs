@@ -434,13 +434,13 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
         private void WindowPublishTo(PlayerEngine engine, Dictionary<string, object> dic)
         {
             // Window-level messages such as Close go to the window itself, not to its view model.
-            var viewModelName = engine switch
+            var windowName = engine switch
             {
                 PlayerEngine.Mpv => PrismManager.PlayerMpvWindow,
                 PlayerEngine.FFmpeg => PrismManager.PlayerFFmpegWindow,
                 _ => PrismManager.PlayerVlcWindow
             };
-            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(viewModelName, dic));
+            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(windowName, dic));
         }
     }
 }
