@@ -548,7 +548,7 @@ internal partial class PlayerViewModel : BindableBase
 
     private List<QualityItemModel> ConvertHLSToQualityList(QualityLstModel qualityLst)
     {
-        var mp4List = new List<QualityItemModel>();
+        var qualityItems = new List<QualityItemModel>();
 
         // 优先处理HLS群组格式
         if (qualityLst.hlsGroupedFiles != null)
@@ -568,7 +568,7 @@ internal partial class PlayerViewModel : BindableBase
                         hlsGroup.orgFile.quality = "org";
                     }
 
-                    mp4List.Add(hlsGroup.orgFile);
+                    qualityItems.Add(hlsGroup.orgFile);
                 }
 
                 // 添加HLS群组中的所有画质选项
@@ -579,7 +579,7 @@ internal partial class PlayerViewModel : BindableBase
                         // Variants without a valid URL are skipped.
                         if (hlsItem.hasValidURL)
                         {
-                            mp4List.Add(new QualityItemModel
+                            qualityItems.Add(new QualityItemModel
                             {
                                 m3u8_url = hlsItem.m3u8_url,
                                 quality = hlsItem.quality,
@@ -600,7 +600,7 @@ internal partial class PlayerViewModel : BindableBase
                 }
             }
         }
-        return mp4List;
+        return qualityItems;
     }
 
     /// <summary>
