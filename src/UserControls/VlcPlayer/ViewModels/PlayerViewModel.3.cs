@@ -258,7 +258,7 @@ internal partial class PlayerViewModel : BindableBase
             lstSnapshot.ForEach(x => x.add_time = VideoInfo?.dateline ?? 0L);
             var processedBuiltinTracks = DeduplicateAudioTracks(lstSnapshot);
 
-            // 🔥 HLS：参考 Android 客户端逻辑，匹配 m3u8 音轨信息
+            // HLS：参考 Android 客户端逻辑，匹配 m3u8 音轨信息
             if (isHls)
             {
                 var m3u8AudioList = GetM3U8AudioList();
@@ -313,7 +313,7 @@ internal partial class PlayerViewModel : BindableBase
                 {
                     if (int.TryParse(audioTack.bitstream, out int a) && a > 0)
                     {
-                        // 不再与视频码率相乘（音频与视频速率无关）
+                        // 音频码率单独换算，不与视频码率相乘（音频与视频速率无关）
                         // 将比特率转换为合适的单位
                         if (a >= 1024)
                         {
@@ -370,7 +370,7 @@ internal partial class PlayerViewModel : BindableBase
         }
         else
         {
-            // 🔥 统一音频选择逻辑：VLC/Flyleaf取第一条，Mpv有IsSelected优先用，没有则download_url为整数的第一个
+            // 统一音频选择逻辑：VLC/Flyleaf取第一条，Mpv有IsSelected优先用，没有则download_url为整数的第一个
             if (Engine == PlayerEngine.Mpv)
                 {
                     // MVP：先查找IsSelected的，再找download_url为整数的，最后第一条
@@ -555,7 +555,7 @@ internal partial class PlayerViewModel : BindableBase
         {
             foreach (var hlsGroup in qualityLst.hlsGroupedFiles)
             {
-                // 🔥 修复：HLS群组的orgFile应该被视为original=1，而不是original=0
+                // HLS 群组的 orgFile 视为原始画质（original=1）
                 // 这样后续的原始源排序和选择逻辑才能正常工作
                 if (hlsGroup.orgFile != null && !string.IsNullOrWhiteSpace(hlsGroup.orgFile.path))
                 {

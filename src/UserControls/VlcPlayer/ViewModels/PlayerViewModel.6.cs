@@ -215,7 +215,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
             // The position is captured before the new source is sent; with 120 s played and
             // playback running, the new stream starts at 121 s.
             var seconds = MediaPlayerSwitch.MediaTime.TotalSeconds;
-            // 1. 补偿网络缓冲损耗：切换往往需要重新加载视频源与缓冲，带来一定时延
+            // 补偿网络缓冲损耗：切换往往需要重新加载视频源与缓冲，带来一定时延
             if (wasPlaying && seconds > 0)
             {
                 // 向前加 1 秒，抵消加载新链接、缓冲、寻址等过程消耗的时间，减少画面底跳
@@ -263,7 +263,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         }
                     }
 
-                    // 1. 提前恢复播放状态
+                    // 提前恢复播放状态
                     if (audioState != null && audioState.TryGetValue("WasPlaying", out var pRaw) && pRaw is bool wasPlaying)
                     {
                         MediaPlayerSwitch.IsPlaying = wasPlaying;

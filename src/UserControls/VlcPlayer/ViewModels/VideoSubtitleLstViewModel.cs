@@ -697,7 +697,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             {
                                 Subtitle.IsLoading = true;
 
-                                // ✅ 调用OpenSubtitles API加载下一页
+                                // 调用OpenSubtitles API加载下一页
                                 var imdbId = GetImdbIdForOpenSubtitles();
                                 if (string.IsNullOrEmpty(imdbId))
                                 {
@@ -737,7 +737,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                         }
                                         else
                                         {
-                                            lang.IsLastPage = true; // ✅ 没有更多数据
+                                            lang.IsLastPage = true; // 没有更多数据
                                             AppLogger.Debug("【OpenSubtitle-分页加载】没有更多数据，标记为最后一页", "VideoSubtitleLstViewModel");
                                         }
                                     }
@@ -2138,7 +2138,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 return;
             }
 
-            // ✅ 根据选中的语言加载对应的字幕
+            // 根据选中的语言加载对应的字幕
             var langCode = GetLanguageCodeFromLanguageName(langItem.language);
 
             AppLogger.Debug($"【OpenSubtitle-语言选择】开始搜索字幕，语言: {langItem.language} (code: {langCode})", "VideoSubtitleLstViewModel");
