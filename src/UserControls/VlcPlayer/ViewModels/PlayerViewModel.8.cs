@@ -489,10 +489,6 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         #region OpenCompleted
                         if (dictionary["FFMediaPlayer"]?.Equals("OpenCompleted") ?? false)
                         {
-                            // Captures this for the ContinueWith below, which runs off the UI
-                            // thread.
-                            var vm = this;
-
                             // OpenCompleted means the source opened, so any buffering indicator
                             // from the load is cleared.
                             if (MediaPlayerSwitch.IsBuffering)
@@ -584,7 +580,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                         {
                                             var audioLst = audioStreams
                                                 .Cast<FlyleafLib.MediaFramework.MediaStream.AudioStream>()
-                                                .Select(media => vm.MediaToAudioModel(media))
+                                                .Select(media => MediaToAudioModel(media))
                                                 .ToList();
 
                                             var list = IFHandle.Analyze<List<AudioInfoModel>>(t.Result, out CodeMsgModel codeMsgModel, "audio_list");
@@ -594,16 +590,16 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                             {
                                                 // Each native track is stamped with the video's
                                                 // dateline as add_time, or 0 without VideoInfo.
-                                                audioLst.ForEach(x => { x.add_time = vm.VideoInfo?.dateline ?? 0; });
+                                                audioLst.ForEach(x => { x.add_time = VideoInfo?.dateline ?? 0; });
 
                                                 // 对原生音轨进行去重
-                                                var deduplicatedNativeAudios = vm.DeduplicateAudioTracks(audioLst);
+                                                var deduplicatedNativeAudios = DeduplicateAudioTracks(audioLst);
 
                                                 // 如果是HLS视频,尝试从m3u8解析获取音频列表来增强信息
-                                                if (vm.VideoInfo?.isHLS ?? false)
+                                                if (VideoInfo?.isHLS ?? false)
                                                 {
                                                     // 获取m3u8音频列表
-                                                    var m3u8AudioList = vm.GetM3U8AudioList();
+                                                    var m3u8AudioList = GetM3U8AudioList();
                                                     // An empty m3u8 audio list leaves the deduplicated
                                                     // native tracks unchanged.
                                                     if (m3u8AudioList.Count > 0)
@@ -613,10 +609,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                         {
                                                             // A native track with no matching m3u8 entry is kept
                                                             // with only its native details.
-                                                            var matchedM3U8 = vm.MatchAudioWithM3U8Item(nativeAudio, m3u8AudioList);
+                                                            var matchedM3U8 = MatchAudioWithM3U8Item(nativeAudio, m3u8AudioList);
                                                             if (matchedM3U8 != null)
                                                             {
-                                                                vm.EnhanceAudioInfoWithM3U8(nativeAudio, matchedM3U8);
+                                                                EnhanceAudioInfoWithM3U8(nativeAudio, matchedM3U8);
                                                             }
                                                         }
                                                     }
@@ -632,7 +628,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                             // The server-side audio list is only merged for
                                             // non-HLS sources. For HLS, the list is built only
                                             // from native streams plus m3u8 details.
-                                            if (vm.VideoInfo?.isHLS != true && list?.Count > 0)
+                                            if (VideoInfo?.isHLS != true && list?.Count > 0)
                                             {
                                                 foreach (var item in list)
                                                 {
@@ -670,7 +666,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 
                                             // The HLS default is only chosen here when the stream
                                             // activation above did not already pick one.
-                                            if (vm.IsFlyleaf && (vm.VideoInfo?.isHLS ?? false) && !vm._initialHlsAudioActivated)
+                                            if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && !_initialHlsAudioActivated)
                                             {
                                                 var defaultTrack = PickDefaultHlsAudioTrack(model.audio_list);
                                                 if (defaultTrack != null)
@@ -679,13 +675,13 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                     // Invoke (not InvokeAsync) waits until the selection
                                                     // is applied, so the published model already matches
                                                     // the engine's audio.
-                                                    Application.Current?.Dispatcher.Invoke(() => vm.ApplyHlsAudioSelection(defaultTrack));
+                                                    Application.Current?.Dispatcher.Invoke(() => ApplyHlsAudioSelection(defaultTrack));
                                                 }
                                             }
 
                                             // The finished list goes to the player view, which
                                             // shows it in the audio menu.
-                                            vm._eventAggregator.GetEvent<MessageSentEvent>()
+                                            _eventAggregator.GetEvent<MessageSentEvent>()
                                                 .Publish(new KeyDictionary(PrismManager.PlayerView,
                                                     new Dictionary<string, object>
                                                     {
