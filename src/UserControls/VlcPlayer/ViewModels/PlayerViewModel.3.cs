@@ -258,7 +258,7 @@ internal partial class PlayerViewModel : BindableBase
             lstSnapshot.ForEach(x => x.add_time = VideoInfo?.dateline ?? 0L);
             var processedBuiltinTracks = DeduplicateAudioTracks(lstSnapshot);
 
-            // 🔥 HLS：参考 Android 客户端逻辑，匹配 m3u8 音轨信息
+            // HLS：参考 Android 客户端逻辑，匹配 m3u8 音轨信息
             if (isHls)
             {
                 var m3u8AudioList = GetM3U8AudioList();
@@ -269,8 +269,8 @@ internal partial class PlayerViewModel : BindableBase
                     // Only embedded, non-external tracks are matched against the m3u8 audio
                     // entries. Each matched m3u8 item is recorded so the Mpv surround options do
                     // not add it twice.
-                    var __eps = processedBuiltinTracks.Where(x => !x.IsExternalTrack).ToList();
-                    foreach (var mpvTrack in __eps)
+                    var embeddedTracks = processedBuiltinTracks.Where(x => !x.IsExternalTrack).ToList();
+                    foreach (var mpvTrack in embeddedTracks)
                     {
                         var matchedM3U8 = MatchAudioWithM3U8Item(mpvTrack, m3u8AudioList);
                         if (matchedM3U8 != null)
@@ -313,12 +313,12 @@ internal partial class PlayerViewModel : BindableBase
                 {
                     if (int.TryParse(audioTack.bitstream, out int a) && a > 0)
                     {
-                        // 不再与视频码率相乘（音频与视频速率无关）
+                        // 音频码率单独换算，不与视频码率相乘（音频与视频速率无关）
                         // 将比特率转换为合适的单位
                         if (a >= 1024)
                         {
                             // 大于等于1024 Kbps，使用MB/s
-                            double mbps = (double)a / 1024.0;
+                            double mbps = a / 1024.0;
                             audioTack.bitstream = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F1}MB/s", mbps);
                         }
                         else
@@ -370,18 +370,18 @@ internal partial class PlayerViewModel : BindableBase
         }
         else
         {
-            // 🔥 统一音频选择逻辑：VLC/Flyleaf取第一条，Mpv有IsSelected优先用，没有则download_url为整数的第一个
+            // 统一音频选择逻辑：VLC/Flyleaf取第一条，Mpv有IsSelected优先用，没有则download_url为整数的第一个
             if (Engine == PlayerEngine.Mpv)
                 {
                     // MVP：先查找IsSelected的，再找download_url为整数的，最后第一条
-                    var seled = audioList.FirstOrDefault(x => x.IsSelected) ??
+                    var selected = audioList.FirstOrDefault(x => x.IsSelected) ??
                                 audioList.FirstOrDefault(x => x.download_url is int) ??
                                 audioList.FirstOrDefault();
-                    if (seled != null)
+                    if (selected != null)
                     {
                         foreach (var t in audioList)
                         {
-                            t.IsSelected = ReferenceEquals(t, seled);
+                            t.IsSelected = ReferenceEquals(t, selected);
                         }
                     }
                 }
@@ -548,14 +548,14 @@ internal partial class PlayerViewModel : BindableBase
 
     private List<QualityItemModel> ConvertHLSToQualityList(QualityLstModel qualityLst)
     {
-        var mp4List = new List<QualityItemModel>();
+        var qualityItems = new List<QualityItemModel>();
 
         // 优先处理HLS群组格式
         if (qualityLst.hlsGroupedFiles != null)
         {
             foreach (var hlsGroup in qualityLst.hlsGroupedFiles)
             {
-                // 🔥 修复：HLS群组的orgFile应该被视为original=1，而不是original=0
+                // HLS 群组的 orgFile 视为原始画质（original=1）
                 // 这样后续的原始源排序和选择逻辑才能正常工作
                 if (hlsGroup.orgFile != null && !string.IsNullOrWhiteSpace(hlsGroup.orgFile.path))
                 {
@@ -568,7 +568,7 @@ internal partial class PlayerViewModel : BindableBase
                         hlsGroup.orgFile.quality = "org";
                     }
 
-                    mp4List.Add(hlsGroup.orgFile);
+                    qualityItems.Add(hlsGroup.orgFile);
                 }
 
                 // 添加HLS群组中的所有画质选项
@@ -579,7 +579,7 @@ internal partial class PlayerViewModel : BindableBase
                         // Variants without a valid URL are skipped.
                         if (hlsItem.hasValidURL)
                         {
-                            mp4List.Add(new QualityItemModel
+                            qualityItems.Add(new QualityItemModel
                             {
                                 m3u8_url = hlsItem.m3u8_url,
                                 quality = hlsItem.quality,
@@ -600,7 +600,7 @@ internal partial class PlayerViewModel : BindableBase
                 }
             }
         }
-        return mp4List;
+        return qualityItems;
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ internal partial class PlayerViewModel : BindableBase
         {
             return;
         }
-        if (DateTime.Now - _openingTipShownAt.Value < TimeSpan.FromSeconds(5))
+        if (DateTime.Now - _openingTipShownAt.Value < TimeSpan.FromSeconds(OPENING_TIP_AUTO_HIDE_SECONDS))
         {
             return;
         }
@@ -700,7 +700,7 @@ internal partial class PlayerViewModel : BindableBase
     }
 
     /// <summary>
-    /// 引擎时间轴更新时，若 Ending 返回窗口仍开着（未 SkipEndingNext / 未关闭去掉），在到片巳结尾前 eun 秒内把 <see cref="TipType.Ending"/> 拉回来——
+    /// 引擎时间轴更新时，若 Ending 返回窗口仍开着（未 SkipEndingNext / 未关闭去掉），在到片巳结尾前 EpisodeTitle.end 秒内把 <see cref="TipType.Ending"/> 拉回来——
     /// 因解码线程连续播放等常会把 <see cref="MediaPlayerSwitch.HasTip"/> 抢覆盖。
     /// </summary>
     private void CheckSkipEndingTip(double timeSeconds)
@@ -712,8 +712,8 @@ internal partial class PlayerViewModel : BindableBase
             return;
         }
 
-        int eunSec = EpisodeTitle.end;
-        if (eunSec <= 0)
+        int endSeconds = EpisodeTitle.end;
+        if (endSeconds <= 0)
         {
             return;
         }
@@ -728,7 +728,7 @@ internal partial class PlayerViewModel : BindableBase
 
         // The window covers the last `end` seconds of the media. For example, with a 1500 s length
         // and end = 90, it starts at 1410 s.
-        bool inEndingWindow = timeSeconds >= totalSec - eunSec;
+        bool inEndingWindow = timeSeconds >= totalSec - endSeconds;
         if (inEndingWindow)
         {
             if (MediaPlayerSwitch.HasTip != TipType.Ending)

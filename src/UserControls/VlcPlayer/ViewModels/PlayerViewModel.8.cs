@@ -85,18 +85,14 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             TryAutoHideOpeningTip();
                             #endregion
                             var time = dictionary.GetValueOrDefault("CurTime");
-                            if (time is double curt)
+                            if (time is double seconds)
                             {
-                                // The position is copied into a local so the dispatcher lambda
-                                // below keeps the value from this tick.
-                                var seconds = curt;
-
                                 var now = DateTime.Now;
                                 var elapsed = now - _lastTimeChangedUpdate;
                                 // Refreshes the bound time and progress at most every 100 ms,
                                 // because the engines send time changes far more often than the UI
                                 // needs them.
-                                if (elapsed.TotalMilliseconds >= 100)
+                                if (elapsed.TotalMilliseconds >= TIME_CHANGED_UPDATE_THROTTLE_MS)
                                 {
                                     _lastTimeChangedUpdate = now;
                                     // When this runs on the UI thread, the bindings are updated
@@ -493,10 +489,6 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         #region OpenCompleted
                         if (dictionary["FFMediaPlayer"]?.Equals("OpenCompleted") ?? false)
                         {
-                            // Captures this for the ContinueWith below, which runs off the UI
-                            // thread.
-                            var vm = this;
-
                             // OpenCompleted means the source opened, so any buffering indicator
                             // from the load is cleared.
                             if (MediaPlayerSwitch.IsBuffering)
@@ -549,7 +541,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             var streams = dictionary.GetValueOrDefault("Streams");
                             // Only a Flyleaf AudioStream collection is handled here. Any other
                             // Streams value is ignored.
-                            if (streams is System.Collections.ObjectModel.ObservableCollection<FlyleafLib.MediaFramework.MediaStream.AudioStream> alsStreams)
+                            if (streams is System.Collections.ObjectModel.ObservableCollection<FlyleafLib.MediaFramework.MediaStream.AudioStream> audioStreams)
                             {
                                 // 如果已经加载过音频列表，不再重复加载
                                 if (MediaPlayerSwitch.IsAudioLoaded)
@@ -571,8 +563,8 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 
                                 // HLS on Flyleaf needs an audio rendition chosen from the streams
                                 // right away, before the server's audio list comes back.
-                                if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && alsStreams.Count > 0)
-                                    ActivateInitialHlsAudioFromStreams(alsStreams);
+                                if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && audioStreams.Count > 0)
+                                    ActivateInitialHlsAudioFromStreams(audioStreams);
 
                                 if (MTDetail == null)
                                 {
@@ -586,9 +578,9 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 MbpInterface.MovieTV_audioAsync(MTDetail.box_type, MTDetail.id, VideoInfo?.fid ?? 0, Episode?.season ?? 0, Episode?.episode ?? 0)
                                         .ContinueWith(t =>
                                         {
-                                            var audioLst = alsStreams
+                                            var audioLst = audioStreams
                                                 .Cast<FlyleafLib.MediaFramework.MediaStream.AudioStream>()
-                                                .Select(media => vm.MediaToAudioModel(media))
+                                                .Select(media => MediaToAudioModel(media))
                                                 .ToList();
 
                                             var list = IFHandle.Analyze<List<AudioInfoModel>>(t.Result, out CodeMsgModel codeMsgModel, "audio_list");
@@ -598,16 +590,16 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                             {
                                                 // Each native track is stamped with the video's
                                                 // dateline as add_time, or 0 without VideoInfo.
-                                                audioLst.ForEach(x => { x.add_time = vm.VideoInfo?.dateline ?? 0; });
+                                                audioLst.ForEach(x => { x.add_time = VideoInfo?.dateline ?? 0; });
 
                                                 // 对原生音轨进行去重
-                                                var deduplicatedNativeAudios = vm.DeduplicateAudioTracks(audioLst);
+                                                var deduplicatedNativeAudios = DeduplicateAudioTracks(audioLst);
 
                                                 // 如果是HLS视频,尝试从m3u8解析获取音频列表来增强信息
-                                                if (vm.VideoInfo?.isHLS ?? false)
+                                                if (VideoInfo?.isHLS ?? false)
                                                 {
                                                     // 获取m3u8音频列表
-                                                    var m3u8AudioList = vm.GetM3U8AudioList();
+                                                    var m3u8AudioList = GetM3U8AudioList();
                                                     // An empty m3u8 audio list leaves the deduplicated
                                                     // native tracks unchanged.
                                                     if (m3u8AudioList.Count > 0)
@@ -617,10 +609,10 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                         {
                                                             // A native track with no matching m3u8 entry is kept
                                                             // with only its native details.
-                                                            var matchedM3U8 = vm.MatchAudioWithM3U8Item(nativeAudio, m3u8AudioList);
+                                                            var matchedM3U8 = MatchAudioWithM3U8Item(nativeAudio, m3u8AudioList);
                                                             if (matchedM3U8 != null)
                                                             {
-                                                                vm.EnhanceAudioInfoWithM3U8(nativeAudio, matchedM3U8);
+                                                                EnhanceAudioInfoWithM3U8(nativeAudio, matchedM3U8);
                                                             }
                                                         }
                                                     }
@@ -636,7 +628,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                             // The server-side audio list is only merged for
                                             // non-HLS sources. For HLS, the list is built only
                                             // from native streams plus m3u8 details.
-                                            if (vm.VideoInfo?.isHLS != true && list?.Count > 0)
+                                            if (VideoInfo?.isHLS != true && list?.Count > 0)
                                             {
                                                 foreach (var item in list)
                                                 {
@@ -674,7 +666,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
 
                                             // The HLS default is only chosen here when the stream
                                             // activation above did not already pick one.
-                                            if (vm.IsFlyleaf && (vm.VideoInfo?.isHLS ?? false) && !vm._initialHlsAudioActivated)
+                                            if (IsFlyleaf && (VideoInfo?.isHLS ?? false) && !_initialHlsAudioActivated)
                                             {
                                                 var defaultTrack = PickDefaultHlsAudioTrack(model.audio_list);
                                                 if (defaultTrack != null)
@@ -683,13 +675,13 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                     // Invoke (not InvokeAsync) waits until the selection
                                                     // is applied, so the published model already matches
                                                     // the engine's audio.
-                                                    Application.Current?.Dispatcher.Invoke(() => vm.ApplyHlsAudioSelection(defaultTrack));
+                                                    Application.Current?.Dispatcher.Invoke(() => ApplyHlsAudioSelection(defaultTrack));
                                                 }
                                             }
 
                                             // The finished list goes to the player view, which
                                             // shows it in the audio menu.
-                                            vm._eventAggregator.GetEvent<MessageSentEvent>()
+                                            _eventAggregator.GetEvent<MessageSentEvent>()
                                                 .Publish(new KeyDictionary(PrismManager.PlayerView,
                                                     new Dictionary<string, object>
                                                     {
