@@ -35,11 +35,10 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.Views
                 if (vs.ContainsKey("PopupMovielist")) { PopupMovielist.IsOpen = (vs["PopupMovielist"] as bool?) == true; return; }
                 if (vs.ContainsKey("SViewer"))
                 {
-                    var num = vs["SViewer"];
                     // A non-double value is ignored, so an int offset does nothing here.
-                    if (num is double)
+                    if (vs["SViewer"] is double offset)
                     {
-                        double x = (double)num; ScrollViewer.ScrollToVerticalOffset(x);
+                        ScrollViewer.ScrollToVerticalOffset(offset);
                     }
                 }
             }

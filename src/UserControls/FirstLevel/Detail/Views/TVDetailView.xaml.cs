@@ -35,10 +35,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.Views
             if (vs.ContainsKey("LstWatchPlan")) { LstWatchPlan.SelectedIndex = -1; return; }
             if (vs.ContainsKey("SViewer"))
             {
-                var num = vs["SViewer"];
-                if (num is double)
+                if (vs["SViewer"] is double offset)
                 {
-                    double x = (double)num; SViewer.ScrollToVerticalOffset(x);
+                    SViewer.ScrollToVerticalOffset(offset);
                 }
                 else { SViewer.ScrollToVerticalOffset(Border.ActualHeight + StkActor.ActualHeight); }
             }
