@@ -337,7 +337,7 @@ internal class DownloadLstViewModel : BindableBase, INavigationAware, IRegionMem
         {
             var psi = new ProcessStartInfo
             {
-                FileName = item.Id == 0 ? Path.Combine(item.FileInfo.Directory.FullName) : Path.Combine(item.FileInfo.DirectoryName),
+                FileName = item.Id == 0 ? item.FileInfo.Directory.FullName : item.FileInfo.DirectoryName,
                 UseShellExecute = true,
             };
 
