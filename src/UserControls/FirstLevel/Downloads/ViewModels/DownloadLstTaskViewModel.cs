@@ -250,7 +250,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Downloads.ViewModels
             }
 
             // The group button offers resume only when no item is still active.
-            IsPlay = DownloadingItems?.Any(x => x.Status < DownloadStatus.Stopped) == true ? false : true;
+            IsPlay = DownloadingItems?.Any(x => x.Status < DownloadStatus.Stopped) != true;
         }
     }
 }
