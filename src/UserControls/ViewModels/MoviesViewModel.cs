@@ -176,9 +176,9 @@ namespace DalroTia.Resources.UserControls.ViewModels
         {
             // Arriving with an FTDetailModel opens the list filtered to that category. FilterReset
             // reads CatListItem to preselect it, so CatListItem must be set first.
-            if (navigationContext.Parameters.GetValue<object>("value") is FTDetailModel emp)
+            if (navigationContext.Parameters.GetValue<object>("value") is FTDetailModel ftDetail)
             {
-                CatListItem = new CatListItem { id = emp.id };
+                CatListItem = new CatListItem { id = ftDetail.id };
                 FilterEdited = true;
                 FilterReset();
                 Top_list();
@@ -225,13 +225,13 @@ namespace DalroTia.Resources.UserControls.ViewModels
             {
                 MbpInterface.Cat_listAsync().ContinueWith(t =>
                 {
-                    var emp = IFHandle.Analyze<List<CatListItem>>(t.Result, out _);
-                    if (emp != null)
+                    var categories = IFHandle.Analyze<List<CatListItem>>(t.Result, out _);
+                    if (categories != null)
                     {
                         // The first category returned by the service is dropped before the list is
                         // stored.
-                        emp.Remove(emp.First());
-                        MTFilter.CatList = emp;
+                        categories.Remove(categories.First());
+                        MTFilter.CatList = categories;
                     }
                 });
             }
@@ -253,16 +253,16 @@ namespace DalroTia.Resources.UserControls.ViewModels
             {
                 MbpInterface.Movie_country_listAsync(1).ContinueWith(t =>
                 {
-                    var emp = IFHandle.Analyze<Country_list>(t.Result, out _);
-                    if (emp != null)
+                    var countries = IFHandle.Analyze<Country_list>(t.Result, out _);
+                    if (countries != null)
                     {
                         // An "All" entry is added at index 0. Other code treats the first country
                         // as the default, and "All" sends no country filter.
-                        emp.country_list?.Insert(0, new Country_listItem { IsSelected = true, country = "All", icon = "" });
+                        countries.country_list?.Insert(0, new Country_listItem { IsSelected = true, country = "All", icon = "" });
                         // The list of important countries is the first 10 entries, including
                         // "All".
-                        emp.country_list_important = emp.country_list?.GetRange(0, 10);
-                        MTFilter.CountryList = emp;
+                        countries.country_list_important = countries.country_list?.GetRange(0, 10);
+                        MTFilter.CountryList = countries;
                     }
                 });
             }
@@ -279,17 +279,17 @@ namespace DalroTia.Resources.UserControls.ViewModels
             {
                 MbpInterface.Top_listAsync(1).ContinueWith(t =>
                 {
-                    var emp = IFHandle.Analyze<List<TopListItem>>(t.Result, out _);
-                    if (emp != null)
+                    var topLists = IFHandle.Analyze<List<TopListItem>>(t.Result, out _);
+                    if (topLists != null)
                     {
                         int i = 0;
-                        foreach (var item in emp)
+                        foreach (var item in topLists)
                         {
                             // The brush resources repeat every 12 items, so item 12 uses
                             // Border.0.Background.
                             item.Brush = Application.Current.FindResource($"Border.{i++ % 12}.Background") as System.Windows.Media.LinearGradientBrush;
                         }
-                        TopList = emp;
+                        TopList = topLists;
                     }
                 });
             }
@@ -372,18 +372,18 @@ namespace DalroTia.Resources.UserControls.ViewModels
                     res = await MbpInterface.Movie_list_v2Async(++Loading.IndexPage, 50, orderby, movieRating, quality, year, category, country, imdb, tomato);
                 }
 
-                var emp = IFHandle.Analyze<ObservableCollection<MTDetailModel>>(res, out _);
-                if (emp != null)
+                var list = IFHandle.Analyze<ObservableCollection<MTDetailModel>>(res, out _);
+                if (list != null)
                 {
                     if (isMore)
                     {
-                        if (emp.Count > 0)
-                            LstMovies.AddRange(emp);
+                        if (list.Count > 0)
+                            LstMovies.AddRange(list);
                         else Loading.IsLastPage = true;
                     }
                     else
                     {
-                        LstMovies = emp;
+                        LstMovies = list;
                         Loading.IsLoading = false;
                     }
                 }
