@@ -25,7 +25,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
             this._dialog = dialog;
             this._eventAggregator = eventAggregator;
 
-            FeedbackProblemsCommand = new DelegateCommand<object>(p =>
+            CloseCommand = new DelegateCommand<object>(p =>
             {
                 RequestClose?.Invoke(new DialogResult(ButtonResult.No));
             });
@@ -135,9 +135,9 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
         }
 
         /// <summary>
-        /// 反馈问题
+        /// 关闭对话框
         /// </summary>
-        public DelegateCommand<object> FeedbackProblemsCommand { get; set; }
+        public DelegateCommand<object> CloseCommand { get; set; }
         public DelegateCommand<object> NavigateDetailCommand { get; set; }
         /// <summary>
         /// 滚动
