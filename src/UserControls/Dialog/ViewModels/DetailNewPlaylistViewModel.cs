@@ -10,14 +10,14 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
     /// </summary>
     internal class DetailNewPlaylistViewModel : BindableBase, IDialogAware
     {
-        private string? _textFeedback;
+        private string? _playlistName;
         private string? _title= string.Empty;
         public DelegateCommand? SaveCommand { get; set; }
         public DelegateCommand? CancelCommand { get; set; }
-        public string? TextFeedback
+        public string? PlaylistName
         {
-            get { return _textFeedback; }
-            set { SetProperty(ref _textFeedback, value); }
+            get { return _playlistName; }
+            set { SetProperty(ref _playlistName, value); }
         }
         public string? Title
         {
@@ -31,7 +31,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
             {
                 var dialogParameters = new DialogParameters()
                 {
-                    { "value", TextFeedback }
+                    { "value", PlaylistName }
                 };
                 RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, dialogParameters));
             });
