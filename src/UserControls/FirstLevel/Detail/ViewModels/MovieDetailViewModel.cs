@@ -37,7 +37,7 @@ class MovieDetailViewModel : BindableBase, INavigationAware
         FeedbackProblemsCommand = new DelegateCommand<object>(OnFeedbackProblems);
         FeedbackLikeCommand = new DelegateCommand<object>(OnFeedbackLike);
         FavoriteCommand = new DelegateCommand<object>(OnFavorite);
-        AddToMusiclistCommand = new DelegateCommand<object>(OnAddToMusiclist);
+        AddToMovielistCommand = new DelegateCommand<object>(OnAddToMovielist);
         DownloadCommand = new DelegateCommand<object>(OnDownload);
         CommentCommand = new DelegateCommand<object>(OnComment);
         LangSelectCommand = new DelegateCommand<object>(OnLangSelect);
@@ -78,7 +78,7 @@ class MovieDetailViewModel : BindableBase, INavigationAware
     public DelegateCommand<object> FeedbackProblemsCommand { get; set; }
     public DelegateCommand<object> FeedbackLikeCommand { get; set; }
     public DelegateCommand<object> FavoriteCommand { get; set; }
-    public DelegateCommand<object> AddToMusiclistCommand { get; set; }
+    public DelegateCommand<object> AddToMovielistCommand { get; set; }
     public DelegateCommand<object> DownloadCommand { get; set; }
     public DelegateCommand<object> CommentCommand { get; set; }
     public DelegateCommand<object> LangSelectCommand { get; set; }
@@ -515,10 +515,10 @@ class MovieDetailViewModel : BindableBase, INavigationAware
     }
 
     /// <summary>
-    /// 添加到歌单
+    /// 添加到片单
     /// </summary>
     /// <param name="p"></param>
-    private async void OnAddToMusiclist(object? p)
+    private async void OnAddToMovielist(object? p)
     {
         if (p is PlaylistDetailModel item)
         {

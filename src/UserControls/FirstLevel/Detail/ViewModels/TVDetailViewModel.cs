@@ -196,7 +196,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             FeedbackProblemsCommand = new DelegateCommand<object>(ExecuteFeedbackProblems);
             FeedbackLikeCommand = new DelegateCommand<object>(ExecuteFeedbackLike);
             FavoriteCommand = new DelegateCommand<object>(ExecuteFavorite);
-            AddToMusiclistCommand = new DelegateCommand<object>(ExecuteAddToMusiclist);
+            AddToMovielistCommand = new DelegateCommand<object>(ExecuteAddToMovielist);
             DownloadCommand = new DelegateCommand<object>(ExecuteDownload);
             CommentCommand = new DelegateCommand<object>(ExecuteComment);
             LangSelectCommand = new DelegateCommand<object>(ExecuteLangSelect);
@@ -271,7 +271,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         /// <summary>
         /// 添加所选播放命令
         /// </summary>
-        public DelegateCommand<object> AddToMusiclistCommand { get; set; }
+        public DelegateCommand<object> AddToMovielistCommand { get; set; }
         /// <summary>
         /// 下载命令
         /// </summary>
@@ -1013,7 +1013,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         /// 添加播放实际
         /// </summary>
         /// <param name="p"></param>
-        async void  ExecuteAddToMusiclist(object p)
+        async void  ExecuteAddToMovielist(object p)
         {
             if (p is PlaylistDetailModel item)
             {
