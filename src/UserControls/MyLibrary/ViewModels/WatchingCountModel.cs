@@ -85,8 +85,8 @@ public class WatchingCountModel
                 // E.g. last watched episode at index 2 of 10 gives SliderValue 3 and 30 percent.
                 season.Percentage = (int)(season.SliderValue * 100 / season.episode_list.Count());
             }
-            var last_season = gradientStops.LastOrDefault();
-            if (last_season > 0)
+            var lastStop = gradientStops.LastOrDefault();
+            if (lastStop > 0)
             {
                 gradientStops.Add(1);
             }
