@@ -371,13 +371,13 @@ class FeaturedLstViewModel : BindableBase, INavigationAware
 							
 							// The first row with an empty type is dropped before the advert row is
 							// added.
-							var oalone = lstFetured.FirstOrDefault((x) => { return string.IsNullOrWhiteSpace(x.type); });
-							if (oalone != null)
-								lstFetured.Remove(oalone);
-							string? local1 = App.Context.InterfaceGetValue("Advertisement_v3");
-							if (local1 != null)
+							var untypedRow = lstFetured.FirstOrDefault((x) => { return string.IsNullOrWhiteSpace(x.type); });
+							if (untypedRow != null)
+								lstFetured.Remove(untypedRow);
+							string? cachedAdverts = App.Context.InterfaceGetValue("Advertisement_v3");
+							if (cachedAdverts != null)
 							{
-								var LstAdvertisement = IFHandle.Analyze<List<FTDetailModel>?>(local1, out _);
+								var LstAdvertisement = IFHandle.Analyze<List<FTDetailModel>?>(cachedAdverts, out _);
 								if (LstAdvertisement != null)
 								{
 									// The adverts become row 0 with box_type 0, ahead of the
@@ -406,9 +406,9 @@ class FeaturedLstViewModel : BindableBase, INavigationAware
 					{
 						AppLogger.Info("成功解析首页数据", nameof(FeaturedLstViewModel));
 						
-						var oalone = lstFeturedOnline.FirstOrDefault((x) => { return string.IsNullOrWhiteSpace(x.type); });
-						if (oalone != null)
-							lstFeturedOnline.Remove(oalone);
+						var untypedRow = lstFeturedOnline.FirstOrDefault((x) => { return string.IsNullOrWhiteSpace(x.type); });
+						if (untypedRow != null)
+							lstFeturedOnline.Remove(untypedRow);
 						AppLogger.Info("开始调用 Advertisement_v3Async 接口", nameof(FeaturedLstViewModel));
 						var onlineAdvertisementResult = await Advertisement_v3Async();
 						AppLogger.Info($"Advertisement_v3Async 接口返回: {AppLogger.ResponseSummary(onlineAdvertisementResult)}", nameof(FeaturedLstViewModel));
