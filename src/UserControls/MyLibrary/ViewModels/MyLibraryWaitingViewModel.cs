@@ -417,27 +417,27 @@ internal class MyLibraryWaitingViewModel : BindableBase, INavigationAware, IRegi
                 // with seasons of 3 and 4 episodes, a value of 5 selects season 2, episode 2.
                 if (item.episode_progress_list?.Count > 0)
                 {
-                    int shzone = 0;
-                    // fpItem starts at the very first episode and ends as the last watched episode
+                    int episodeNumber = 0;
+                    // lastWatched starts at the very first episode and ends as the last watched episode
                     // at or before the selected one. It gives the start of the range when the
                     // selected episode is already watched.
-                    EpisodeItem fpItem = item.episode_progress_list.First().episode_list.First();
+                    EpisodeItem lastWatched = item.episode_progress_list.First().episode_list.First();
                     foreach (var a in item.episode_progress_list)
                     {
                         foreach (var b in a.episode_list)
                         {
                             if (b.over == 1)
                             {
-                                fpItem = b;
+                                lastWatched = b;
                             }
-                            // shzone is incremented before the compare, so the first episode is
+                            // episodeNumber is incremented before the compare, so the first episode is
                             // number 1. A value of 0 or one above the total matches nothing, and
                             // nothing is sent.
-                            if (item.SliderValue == ++shzone)
+                            if (item.SliderValue == ++episodeNumber)
                             {
                                 _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters {
                                 {"task",b.over==0? MbpInterface.TV_over_v2Async(1,item.id,1,1,b.season, b.episode,0):
-                                MbpInterface.TV_over_v2Async(1,item.id,fpItem.season, fpItem.episode,b.season, b.episode, 0) } }, args =>
+                                MbpInterface.TV_over_v2Async(1,item.id,lastWatched.season, lastWatched.episode,b.season, b.episode, 0) } }, args =>
                                 {
                                     if (args.Result == ButtonResult.Yes)
                                     {
@@ -498,21 +498,21 @@ internal class MyLibraryWaitingViewModel : BindableBase, INavigationAware, IRegi
                 MTDetailWaitingModel? itemTv = LstMoviesWaiting?.FirstOrDefault(x => x.episode_progress_list?.Contains(itemSeason) == true);
                 if (itemTv != null)
                 {
-                    int shzone = 0;
+                    int episodeNumber = 0;
                     // Counting restarts at 1 within this season only. For example, with a value of
                     // 2, the second episode of the season is the target.
-                    EpisodeItem fpItem = itemSeason.episode_list.First();
+                    EpisodeItem lastWatched = itemSeason.episode_list.First();
                     foreach (var b in itemSeason.episode_list)
                     {
                         if (b.over == 1)
                         {
-                            fpItem = b;
+                            lastWatched = b;
                         }
-                        if (itemSeason.SliderValue == ++shzone)
+                        if (itemSeason.SliderValue == ++episodeNumber)
                         {
                             _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters {
                             {"task",b.over==0? MbpInterface.TV_over_v2Async(1,itemTv.id,itemSeason.season,1,b.season, b.episode,1):
-                            MbpInterface.TV_over_v2Async(1,itemTv.id,fpItem.season, fpItem.episode,b.season, b.episode, 1) } }, args =>
+                            MbpInterface.TV_over_v2Async(1,itemTv.id,lastWatched.season, lastWatched.episode,b.season, b.episode, 1) } }, args =>
                             {
                                 if (args.Result == ButtonResult.Yes)
                                 {
