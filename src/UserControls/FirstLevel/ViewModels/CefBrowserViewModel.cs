@@ -375,9 +375,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
 
                             //download
                             case var _ when request.Contains("type=download"):
-                                var dicDw = request.Split('&').Select(x => x.Split('=')).ToDictionary(x => x.First(), x => x.Last());
+                                var downloadParams = request.Split('&').Select(x => x.Split('=')).ToDictionary(x => x.First(), x => x.Last());
 
-                                if (dicDw.TryGetValue("id", out string? id) && dicDw.TryGetValue("box_type", out string? boxType))
+                                if (downloadParams.TryGetValue("id", out string? id) && downloadParams.TryGetValue("box_type", out string? boxType))
                                 {
                                     var downloadList = App.Context.DownloadLstGet();
 
@@ -397,7 +397,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                     else
                                     {
                                         if (downloadList.Any(x => x.MTDetail.id == int.Parse(id))
-                                            && dicDw.TryGetValue("season", out string? strSeason) && dicDw.TryGetValue("episode", out string? strEpisode)
+                                            && downloadParams.TryGetValue("season", out string? strSeason) && downloadParams.TryGetValue("episode", out string? strEpisode)
                                             && downloadList.Any(x => x.Episode?.season == int.Parse(strSeason) && x.Episode?.episode == int.Parse(strEpisode)))
                                         {
                                             Application.Current.Dispatcher.Invoke(() => _dialog.ShowDialog(PrismManager.TooltipView,
@@ -410,14 +410,14 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                 // The check above only runs when both id and box_type are present.
                                 // Without them, the download dialog opens with no duplicate check.
                                 Application.Current.Dispatcher.Invoke(() =>
-                                    _dialog.ShowDialog(PrismManager.DetailDownloadView, new DialogParameters { { "BrowserDownload", dicDw } },
+                                    _dialog.ShowDialog(PrismManager.DetailDownloadView, new DialogParameters { { "BrowserDownload", downloadParams } },
                                         arg =>
                                         {
                                             if (arg.Result == ButtonResult.Yes)
                                             {
                                                 if (arg.Parameters.GetValue<QualityItemModel>("value") is { } qualityItem)
                                                 {
-                                                    var ef = new EntityDownloadItem()
+                                                    var downloadItem = new EntityDownloadItem()
                                                     {
                                                         MTDetail = arg.Parameters.GetValue<MTDetailModel>("MTDetail"),
                                                         Episode = arg.Parameters.GetValue<EpisodeItem>("Episode"),
@@ -426,8 +426,8 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                                     // The item is added to the download list before it
                                                     // starts, so it is already listed while the download
                                                     // runs.
-                                                    App.Context.DownloadAdd(ef);
-                                                    ef.DownloadStart();
+                                                    App.Context.DownloadAdd(downloadItem);
+                                                    downloadItem.DownloadStart();
                                                 }
                                             }
                                         }));

@@ -387,15 +387,15 @@ internal class SearchViewModel : BindableBase, INavigationAware, IRegionMemberLi
         {
             MbpInterface.Movie_country_listAsync(1).ContinueWith(t =>
             {
-                var mcl = IFHandle.Analyze<Country_list>(t.Result, out _);
-                if (mcl != null)
+                var countries = IFHandle.Analyze<Country_list>(t.Result, out _);
+                if (countries != null)
                 {
                     // An "All" entry is put at index 0 and starts selected; FilterReset and the
                     // edited check both expect the default country at that position. GetRange(0,
                     // 10) throws if the list then has fewer than 10 entries.
-                    mcl.country_list?.Insert(0, new Country_listItem { IsSelected = true, country = "All", icon = "" });
-                    mcl.country_list_important = mcl.country_list?.GetRange(0, 10);
-                    MTFilter.CountryListSingle = mcl;
+                    countries.country_list?.Insert(0, new Country_listItem { IsSelected = true, country = "All", icon = "" });
+                    countries.country_list_important = countries.country_list?.GetRange(0, 10);
+                    MTFilter.CountryListSingle = countries;
                 }
             });
         }

@@ -1088,11 +1088,11 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     {
                         if (arg.Result == ButtonResult.Yes)
                         {
-                            var rsf = arg.Parameters.GetValue<QualityItemModel>("value");
-                            if(rsf != null)
+                            var qualityItem = arg.Parameters.GetValue<QualityItemModel>("value");
+                            if(qualityItem != null)
                             {
                                 var newDownloadtem = new EntityDownloadItem()
-                                { MTDetail = MTDetail, Episode = item, QualityItem= rsf };
+                                { MTDetail = MTDetail, Episode = item, QualityItem= qualityItem };
 
                                 // The reference is set and the entry stored before the download
                                 // starts.

@@ -134,9 +134,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Movielists.ViewModels
                 LstMovielist = new ObservableCollection<MovielistItem>(Enumerable.Repeat(new MovielistItem { IsSkeletonScreen = true }, 35));
                 // If the first page fails to parse, the skeletons stay and IsLoading stays true,
                 // which also blocks any scroll-triggered loading.
-                if (IFHandle.Analyze<ObservableCollection<MovielistItem>>(await MbpInterface.Playlists_list_v4Async("user_playlists", ++Loading.IndexPage, 10, uid: Playlist.uid), out _) is { } slm)
+                if (IFHandle.Analyze<ObservableCollection<MovielistItem>>(await MbpInterface.Playlists_list_v4Async("user_playlists", ++Loading.IndexPage, 10, uid: Playlist.uid), out _) is { } movielists)
                 {
-                    LstMovielist = slm;
+                    LstMovielist = movielists;
                     Loading.IsLoading = false;
                 }
             }
