@@ -51,14 +51,14 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 {
                     // Opening only when the pointer moved less than the system drag thresholds on
                     // both axes keeps a drag or scroll of the list from opening a title.
-                    Point End = Mouse.GetPosition(null); var movev = End - Start; if (Math.Abs(movev.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(movev.Y) < SystemParameters.MinimumVerticalDragDistance)
+                    Point End = Mouse.GetPosition(null); var delta = End - Start; if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance)
                     {
-                        if (p is MTDetailModel vc)
+                        if (p is MTDetailModel detail)
                         {
                             // box_type 1 opens the movie page; every other value opens the TV
                             // page.
-                            string name = vc.box_type == 1 ? PrismManager.MovieDetailView : PrismManager.TVDetailView;
-                            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MainWindowViewModel, new Dictionary<string, object> { { PrismManager.MainViewRegionName, name }, { "value", vc } }));
+                            string name = detail.box_type == 1 ? PrismManager.MovieDetailView : PrismManager.TVDetailView;
+                            _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.MainWindowViewModel, new Dictionary<string, object> { { PrismManager.MainViewRegionName, name }, { "value", detail } }));
                         }
                     }
                 }
@@ -84,9 +84,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         {
             var model = navigationContext.Parameters.GetValue<object>("value");
             // Any other parameter type leaves the page empty with no error shown.
-            if (model is ActorModel vc)
+            if (model is ActorModel actor)
             {
-                var result = await MbpInterface.ActorAsync(vc.actor_id);
+                var result = await MbpInterface.ActorAsync(actor.actor_id);
                 var res = IFHandle.Analyze<ActorDetailModel>(result, out CodeMsgModel msg);
                 // On a failed parse the server message is shown, then the main window is asked to
                 // go back so an empty page is not left open.
