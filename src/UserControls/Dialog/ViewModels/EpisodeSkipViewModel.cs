@@ -384,9 +384,9 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                             // Both strips load together. The start strip goes through the loading
                             // dialog, while the end strip is fetched directly and is the only task
                             // awaited.
-                            var t3 = ThumbLoad(false);
+                            var endThumbsTask = ThumbLoad(false);
                             ThumbLoad(true);
-                            await t3;
+                            await endThumbsTask;
                         }
                     }
                 }

@@ -51,23 +51,23 @@ public partial class EpisodeSkipView : UserControl
     }
     private void OnMessageReceived(KeyDictionary message)
     {
-        var provider = message.Value;
-        if (provider == null) return;
+        var values = message.Value;
+        if (values == null) return;
 
         // A "Start" key takes priority over "End"; a non-int value keeps the old index but still
         // scrolls to it.
-        if (provider.ContainsKey("Start"))
+        if (values.ContainsKey("Start"))
         {
-            var value = provider.GetValueOrDefault("Start");
+            var value = values.GetValueOrDefault("Start");
             if (value is int index)
             {
                 IndexStart = index;
             }
             ScrollWheel();
         }
-        else if (provider.ContainsKey("End"))
+        else if (values.ContainsKey("End"))
         {
-            var value = provider.GetValueOrDefault("End");
+            var value = values.GetValueOrDefault("End");
             if (value is int index)
             {
                 IndexEnd = index;
