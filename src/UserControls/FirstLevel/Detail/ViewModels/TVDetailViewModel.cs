@@ -1075,7 +1075,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 var lst = App.Context.DownloadLstGet();
                 EntityDownloadItem existingDownloadItem = lst.FirstOrDefault(x => x.Episode?.id == item.id);
 
-                //修复本地DownloadItem在数据库中被删除，但是item的DownloadItem不为空的情况
+                //本地DownloadItem在数据库中已被删除时，清空item的DownloadItem
                 if (item.DownloadItem != null && existingDownloadItem == null) item.DownloadItem = null;
 
                 //item的DownloadItem为空或者数据库中没有相同的对象
