@@ -196,7 +196,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
             FeedbackProblemsCommand = new DelegateCommand<object>(ExecuteFeedbackProblems);
             FeedbackLikeCommand = new DelegateCommand<object>(ExecuteFeedbackLike);
             FavoriteCommand = new DelegateCommand<object>(ExecuteFavorite);
-            AddToMusiclistCommand = new DelegateCommand<object>(ExecuteAddToMusiclist);
+            AddToMovielistCommand = new DelegateCommand<object>(ExecuteAddToMovielist);
             DownloadCommand = new DelegateCommand<object>(ExecuteDownload);
             CommentCommand = new DelegateCommand<object>(ExecuteComment);
             LangSelectCommand = new DelegateCommand<object>(ExecuteLangSelect);
@@ -271,7 +271,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         /// <summary>
         /// 添加所选播放命令
         /// </summary>
-        public DelegateCommand<object> AddToMusiclistCommand { get; set; }
+        public DelegateCommand<object> AddToMovielistCommand { get; set; }
         /// <summary>
         /// 下载命令
         /// </summary>
@@ -1013,7 +1013,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
         /// 添加播放实际
         /// </summary>
         /// <param name="p"></param>
-        async void  ExecuteAddToMusiclist(object p)
+        async void  ExecuteAddToMovielist(object p)
         {
             if (p is PlaylistDetailModel item)
             {
@@ -1075,7 +1075,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 var lst = App.Context.DownloadLstGet();
                 EntityDownloadItem existingDownloadItem = lst.FirstOrDefault(x => x.Episode?.id == item.id);
 
-                //修复本地DownloadItem在数据库中被删除，但是item的DownloadItem不为空的情况
+                //本地DownloadItem在数据库中已被删除时，清空item的DownloadItem
                 if (item.DownloadItem != null && existingDownloadItem == null) item.DownloadItem = null;
 
                 //item的DownloadItem为空或者数据库中没有相同的对象
@@ -1088,11 +1088,11 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                     {
                         if (arg.Result == ButtonResult.Yes)
                         {
-                            var rsf = arg.Parameters.GetValue<QualityItemModel>("value");
-                            if(rsf != null)
+                            var qualityItem = arg.Parameters.GetValue<QualityItemModel>("value");
+                            if(qualityItem != null)
                             {
                                 var newDownloadtem = new EntityDownloadItem()
-                                { MTDetail = MTDetail, Episode = item, QualityItem= rsf };
+                                { MTDetail = MTDetail, Episode = item, QualityItem= qualityItem };
 
                                 // The reference is set and the entry stored before the download
                                 // starts.
