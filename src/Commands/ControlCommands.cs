@@ -61,15 +61,15 @@ namespace DalroTia.Resources.Commands
                         {
                             // Hand the wheel to the enclosing ScrollViewer so the outer page
                             // scrolls instead of the list.
-                            ScrollViewer? horizontalOffset = senderElement.FindParent<ScrollViewer>();
-                            if (horizontalOffset != null)
+                            ScrollViewer? scrollViewer = senderElement.FindParent<ScrollViewer>();
+                            if (scrollViewer != null)
                             {
                                 var value = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
                                 {
                                     RoutedEvent = UIElement.MouseWheelEvent,
                                     Source = sender
                                 };
-                                horizontalOffset.RaiseEvent(value);
+                                scrollViewer.RaiseEvent(value);
                                 e.Handled = true;
                             }
                         }
@@ -90,23 +90,23 @@ namespace DalroTia.Resources.Commands
                     {
                         if (sender is ListView senderElement)
                         {
-                            ScrollViewer? horizontalOffset = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
-                            if (horizontalOffset != null)
+                            ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
+                            if (scrollViewer != null)
                             {
-                                if (horizontalOffset != null)
+                                if (scrollViewer != null)
                                 {
                                     // Wheel up scrolls left, down scrolls right, one line per
                                     // notch; any vertical offset is reset to the top.
                                     var line = e.Delta;
                                     if (line > 0)
                                     {
-                                        horizontalOffset.LineLeft();
+                                        scrollViewer.LineLeft();
                                     }
                                     if (line < 0)
                                     {
-                                        horizontalOffset.LineRight();
+                                        scrollViewer.LineRight();
                                     }
-                                    horizontalOffset.ScrollToTop();
+                                    scrollViewer.ScrollToTop();
                                 }
                             }
                         }
@@ -128,11 +128,11 @@ namespace DalroTia.Resources.Commands
                     {
                         if (sender is ListView senderElement)
                         {
-                            ScrollViewer? horizontalOffset = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
-                            if (horizontalOffset != null)
+                            ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
+                            if (scrollViewer != null)
                             {
                                 Start = e.GetPosition(senderElement);
-                                HorizontalOffset = horizontalOffset.HorizontalOffset;
+                                HorizontalOffset = scrollViewer.HorizontalOffset;
                             }
                         }
                     };
@@ -144,11 +144,11 @@ namespace DalroTia.Resources.Commands
                         {
                             if (sender is ListView senderElement)
                             {
-                                ScrollViewer? horizontalOffset = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
-                                if (horizontalOffset != null)
+                                ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
+                                if (scrollViewer != null)
                                 {
                                     Start = e.GetPosition(senderElement);
-                                    HorizontalOffset = horizontalOffset.HorizontalOffset;
+                                    HorizontalOffset = scrollViewer.HorizontalOffset;
                                 }
                             }
                         }
@@ -159,13 +159,13 @@ namespace DalroTia.Resources.Commands
                         {
                             if (sender is ListView senderElement)
                             {
-                                ScrollViewer? horizontalOffset = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
-                                if (horizontalOffset != null)
+                                ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
+                                if (scrollViewer != null)
                                 {
                                     // Dragging right moves content right: offset = start offset −
                                     // dx. Example: start 300, cursor moved +40 gives 260.
                                     var vt = e.GetPosition(senderElement) - Start;
-                                    horizontalOffset.ScrollToHorizontalOffset(-vt.X + HorizontalOffset);
+                                    scrollViewer.ScrollToHorizontalOffset(-vt.X + HorizontalOffset);
                                 }
                             }
                         }
@@ -174,15 +174,15 @@ namespace DalroTia.Resources.Commands
                     {
                         if (sender is ListView senderElement)
                         {
-                            ScrollViewer? horizontalOffset = senderElement.FindParent<ScrollViewer>();
-                            if (horizontalOffset != null)
+                            ScrollViewer? scrollViewer = senderElement.FindParent<ScrollViewer>();
+                            if (scrollViewer != null)
                             {
                                 var value = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
                                 {
                                     RoutedEvent = UIElement.MouseWheelEvent,
                                     Source = sender
                                 };
-                                horizontalOffset.RaiseEvent(value);
+                                scrollViewer.RaiseEvent(value);
                                 e.Handled = true;
                             }
                         }
@@ -194,10 +194,10 @@ namespace DalroTia.Resources.Commands
         {
             if (p is ListView element)
             {
-                ScrollViewer? horizontalOffset = element.FindChildren<ScrollViewer>().FirstOrDefault();
-                if (horizontalOffset != null)
+                ScrollViewer? scrollViewer = element.FindChildren<ScrollViewer>().FirstOrDefault();
+                if (scrollViewer != null)
                 {
-                    horizontalOffset.PageLeft();
+                    scrollViewer.PageLeft();
                 }
             }
         });
@@ -205,10 +205,10 @@ namespace DalroTia.Resources.Commands
         {
             if (p is ListView element)
             {
-                ScrollViewer? horizontalOffset = element.FindChildren<ScrollViewer>().FirstOrDefault();
-                if (horizontalOffset != null)
+                ScrollViewer? scrollViewer = element.FindChildren<ScrollViewer>().FirstOrDefault();
+                if (scrollViewer != null)
                 {
-                    horizontalOffset.PageRight();
+                    scrollViewer.PageRight();
                 }
             }
         });
