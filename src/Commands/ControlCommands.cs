@@ -255,11 +255,9 @@ namespace DalroTia.Resources.Commands
         public static DelegateCommand<object> LeftClickContextMenuCommand => new DelegateCommand<object>(p =>
         {
             //鼠标左击，触发右键依附要显示的窗口
-            int MOUSEEVENTF_RIGHTDOWN = 0x8;
-            int MOUSEEVENTF_RIGHTUP = 0x10;
             // Sends a synthetic right press and release at the cursor, opening the context menu on
             // a left click.
-            User32Class.mouse_event(MOUSEEVENTF_RIGHTDOWN | MOUSEEVENTF_RIGHTUP, 0, 0, 0, 0);
+            User32Class.mouse_event((int)(MouseMessage.MOUSEEVENTF_RIGHTDOWN | MouseMessage.MOUSEEVENTF_RIGHTUP), 0, 0, 0, 0);
         });
     }
 }
