@@ -207,7 +207,7 @@ namespace DalroTia.Resources.Models
         {
             // An unset interface language becomes "en" on first read and is then cached in the
             // field.
-            get => _countryCode ?? (_countryCode = "en");
+            get => _countryCode ?? (_countryCode = DefaultCountryCode);
             set
             {
                 // Canonicalize before the equality test. An unknown code keeps
