@@ -424,27 +424,27 @@ public class QualityLstModel : BindableBase
                                             // 1024 in long arithmetic to avoid int overflow. For
                                             // example, 5000 gives 5,120,000, which is 5,120,000 /
                                             // 1,048,576 ≈ 4.88, formatted as "4.9MB/s".
-                                            var kbps = bitstreamInt * 1024L;
+                                            var bytesPerSecond = bitstreamInt * 1024L;
                                             double size;
                                             string unit;
-                                            if (kbps >= 1024 * 1024 * 1024)
+                                            if (bytesPerSecond >= 1024 * 1024 * 1024)
                                             {
-                                                size = kbps / (1024.0 * 1024 * 1024);
+                                                size = bytesPerSecond / (1024.0 * 1024 * 1024);
                                                 unit = "GB";
                                             }
-                                            else if (kbps >= 1024 * 1024)
+                                            else if (bytesPerSecond >= 1024 * 1024)
                                             {
-                                                size = kbps / (1024.0 * 1024);
+                                                size = bytesPerSecond / (1024.0 * 1024);
                                                 unit = "MB";
                                             }
-                                            else if (kbps >= 1024)
+                                            else if (bytesPerSecond >= 1024)
                                             {
-                                                size = kbps / 1024.0;
+                                                size = bytesPerSecond / 1024.0;
                                                 unit = "KB";
                                             }
                                             else
                                             {
-                                                size = kbps;
+                                                size = bytesPerSecond;
                                                 unit = "Bytes";
                                             }
                                             // Invariant culture keeps the decimal point as "."
@@ -671,27 +671,27 @@ public class QualityLstModel : BindableBase
                                     var bitstreamInt = orgFile["bitstream"]!.ToObject<int>();
                                     if (bitstreamInt > 0)
                                     {
-                                        var kbps = bitstreamInt * 1024L;
+                                        var bytesPerSecond = bitstreamInt * 1024L;
                                         double size;
                                         string unit;
-                                        if (kbps >= 1024 * 1024 * 1024)
+                                        if (bytesPerSecond >= 1024 * 1024 * 1024)
                                         {
-                                            size = kbps / (1024.0 * 1024 * 1024);
+                                            size = bytesPerSecond / (1024.0 * 1024 * 1024);
                                             unit = "GB";
                                         }
-                                        else if (kbps >= 1024 * 1024)
+                                        else if (bytesPerSecond >= 1024 * 1024)
                                         {
-                                            size = kbps / (1024.0 * 1024);
+                                            size = bytesPerSecond / (1024.0 * 1024);
                                             unit = "MB";
                                         }
-                                        else if (kbps >= 1024)
+                                        else if (bytesPerSecond >= 1024)
                                         {
-                                            size = kbps / 1024.0;
+                                            size = bytesPerSecond / 1024.0;
                                             unit = "KB";
                                         }
                                         else
                                         {
-                                            size = kbps;
+                                            size = bytesPerSecond;
                                             unit = "Bytes";
                                         }
                                         orgFileModel.bitstream = string.Format(CultureInfo.InvariantCulture, "{0:F1}{1}/s", size, unit);
@@ -716,27 +716,27 @@ public class QualityLstModel : BindableBase
                                         var bitstreamInt = qualityObj["bitstream"]!.ToObject<int>();
                                         if (bitstreamInt > 0)
                                         {
-                                            var kbps = bitstreamInt * 1024L;
+                                            var bytesPerSecond = bitstreamInt * 1024L;
                                             double size;
                                             string unit;
-                                            if (kbps >= 1024 * 1024 * 1024)
+                                            if (bytesPerSecond >= 1024 * 1024 * 1024)
                                             {
-                                                size = kbps / (1024.0 * 1024 * 1024);
+                                                size = bytesPerSecond / (1024.0 * 1024 * 1024);
                                                 unit = "GB";
                                             }
-                                            else if (kbps >= 1024 * 1024)
+                                            else if (bytesPerSecond >= 1024 * 1024)
                                             {
-                                                size = kbps / (1024.0 * 1024);
+                                                size = bytesPerSecond / (1024.0 * 1024);
                                                 unit = "MB";
                                             }
-                                            else if (kbps >= 1024)
+                                            else if (bytesPerSecond >= 1024)
                                             {
-                                                size = kbps / 1024.0;
+                                                size = bytesPerSecond / 1024.0;
                                                 unit = "KB";
                                             }
                                             else
                                             {
-                                                size = kbps;
+                                                size = bytesPerSecond;
                                                 unit = "Bytes";
                                             }
                                             qualityModel.bitstream = string.Format(CultureInfo.InvariantCulture, "{0:F1}{1}/s", size, unit);
