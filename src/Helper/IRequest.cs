@@ -5,9 +5,9 @@ using CefSharp;
 
 namespace DalroTia.Resources.Helper;
 
-public class IRequest : IRequestHandler
+public class BrowserRequestHandler : IRequestHandler
 {
-    public bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, CefSharp.IRequest request, bool userGesture, bool isRedirect)
+    public bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect)
     {
         if (App.GlobalVariable.SettingConstant.IsOld)
         {
@@ -31,7 +31,7 @@ public class IRequest : IRequestHandler
         return false;
     }
 
-    public IResourceRequestHandler GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, CefSharp.IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling)
+    public IResourceRequestHandler GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling)
     {
         return default!;
     }

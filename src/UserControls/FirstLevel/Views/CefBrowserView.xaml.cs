@@ -31,7 +31,7 @@ public partial class CefBrowserView : UserControl
 
         // Custom context menu and request handling replace the browser defaults.
         CefBrowser.MenuHandler = new MenuHandler();
-        CefBrowser.RequestHandler = new Helper.IRequest();
+        CefBrowser.RequestHandler = new Helper.BrowserRequestHandler();
 
         _eventAggregator = eventAggregator;
         // Only messages keyed to this view are handled, on the publishing thread.
