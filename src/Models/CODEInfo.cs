@@ -5,7 +5,7 @@ namespace DalroTia.Resources.Models
     /// <summary>
     /// Article_list 返回的 data
     /// </summary>
-    class CODEInfo
+    class ArticleListData
     {
         public List<ArticleModel> article_list { get; set; }
     }

@@ -29,7 +29,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
         {
             // Only the first page of up to 100 articles is requested. If the response does not
             // yield a list, ArticleLst stays as it was.
-            if (IFHandle.Analyze<List<ArticleModel>>(await MbpInterface.Article_listAsync(1, 100), out CodeMsgModel cmm, nameof(CODEInfo.article_list)) is List<ArticleModel> lst)
+            if (IFHandle.Analyze<List<ArticleModel>>(await MbpInterface.Article_listAsync(1, 100), out CodeMsgModel cmm, nameof(ArticleListData.article_list)) is List<ArticleModel> lst)
                 ArticleLst = lst;
         }
     }
