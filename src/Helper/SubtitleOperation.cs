@@ -8,15 +8,15 @@ namespace DalroTia.Resources.Helper;
 
 internal class SubtitleOperation
 {
-    public static List<SrtModel> ParseSrtLine(string line)
+    public static List<SrtModel> ParseSrt(string content)
     {
         List<SrtModel> ret = new List<SrtModel>();
-        if (string.IsNullOrWhiteSpace(line))
+        if (string.IsNullOrWhiteSpace(content))
         {
             return ret;
         }
 
-        var normalized = NormalizeSrtPayload(line);
+        var normalized = NormalizeSrtPayload(content);
         // Each match is parsed on its own, so one bad cue is skipped without losing the rest.
         foreach (System.Text.RegularExpressions.Match match in CueRegex.Matches(normalized))
         {
@@ -87,16 +87,16 @@ internal class SubtitleOperation
         @"(?<order>\d+)\n(?<start>[\d:,.]+)\s+-{2}>\s+(?<end>[\d:,.]+)\n(?<text>[\s\S]*?(?=\n{2,}|$))",
         RegexOptions.Compiled);
 
-    public static List<string> ParseSrtRegular(string line)
+    public static List<string> ParseSrtRegular(string content)
     {
         try
         {
-            if (string.IsNullOrWhiteSpace(line))
+            if (string.IsNullOrWhiteSpace(content))
             {
                 return new List<string>();
             }
 
-            return CueRegex.Matches(NormalizeSrtPayload(line)).Cast<Match>()
+            return CueRegex.Matches(NormalizeSrtPayload(content)).Cast<Match>()
                 .Select(math => math.Value)
                 .ToList();
         }
@@ -106,9 +106,9 @@ internal class SubtitleOperation
         }
     }
 
-    private static string NormalizeSrtPayload(string line)
+    private static string NormalizeSrtPayload(string content)
     {
-        var normalized = line.TrimStart('\uFEFF')
+        var normalized = content.TrimStart('\uFEFF')
             .Replace("\n\r\n", "\n\n", StringComparison.Ordinal)
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n');

@@ -77,7 +77,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         if (args.Result == ButtonResult.Yes)
                         {
                             string msg = args.Parameters.GetValue<string>("request");
-                            SubtitleContent = SubtitleOperation.ParseSrtLine(msg);
+                            SubtitleContent = SubtitleOperation.ParseSrt(msg);
                         }
                     });
                 }

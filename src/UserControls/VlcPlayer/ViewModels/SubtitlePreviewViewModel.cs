@@ -169,7 +169,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             // Reads the file synchronously on the publisher's thread; a missing or
                             // locked file throws here.
                             Property.ContentText = File.ReadAllText(Property.Item.file_path);
-                            Property.Content = SubtitleOperation.ParseSrtLine(Property.ContentText);
+                            Property.Content = SubtitleOperation.ParseSrt(Property.ContentText);
                         }
                     }
                 }
@@ -224,7 +224,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                     ApplyConvertResult(Property.Item, resultObj);
 
                 Property.ContentText = resultObj.srt_content;
-                Property.Content = SubtitleOperation.ParseSrtLine(Property.ContentText);
+                Property.Content = SubtitleOperation.ParseSrt(Property.ContentText);
             }
 
             // Without an application dispatcher there is no UI thread to marshal to, so Apply runs

@@ -147,7 +147,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                 // Both the raw text and the parsed lines are stored on the item.
                                 // The raw text is what gets cached, and the lines are what the
                                 // preview shows.
-                                subtitleEncodingItem.Content = SubtitleOperation.ParseSrtLine(res.srt_content);          //字幕
+                                subtitleEncodingItem.Content = SubtitleOperation.ParseSrt(res.srt_content);          //字幕
                                 if (!string.IsNullOrWhiteSpace(res.srt_name))
                                 {
                                     SubtitleItem.srt_name = res.srt_name;
@@ -252,7 +252,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                             if (convertRes is not null)
                                             {
                                                 subtitleEncodingItem.ContentText = convertRes.srt_content;
-                                                subtitleEncodingItem.Content = SubtitleOperation.ParseSrtLine(convertRes.srt_content);          //字幕
+                                                subtitleEncodingItem.Content = SubtitleOperation.ParseSrt(convertRes.srt_content);          //字幕
                                                 if (!string.IsNullOrWhiteSpace(convertRes.srt_name))
                                                 {
                                                     SubtitleItem.srt_name = convertRes.srt_name;

@@ -190,7 +190,7 @@ internal class SubtitleTranslateViewModel : BindableBase
         // as empty, so later readers of the property see no null.
         var contentList = subtitleProperty.Content?.Count > 0
             ? subtitleProperty.Content
-            : SubtitleOperation.ParseSrtLine(subtitleProperty.ContentText ?? (subtitleProperty.ContentText = string.Empty));
+            : SubtitleOperation.ParseSrt(subtitleProperty.ContentText ?? (subtitleProperty.ContentText = string.Empty));
         // The original lines are kept as a separate copy. Each new run restarts from them, and
         // streamed edits to Content never touch them.
         _originalContent = CloneSrtList(contentList);
@@ -325,7 +325,7 @@ internal class SubtitleTranslateViewModel : BindableBase
                 return;
             }
 
-            var parsed = SubtitleOperation.ParseSrtLine(content);
+            var parsed = SubtitleOperation.ParseSrt(content);
             _translatedItem = existing;
             _translatedContentText = content;
             Content = parsed;
@@ -736,7 +736,7 @@ internal class SubtitleTranslateViewModel : BindableBase
                     RunOnUi(dispatcher, () => HandleFailed("Translate failed", version));
                     return;
                 }
-                var parsedSrt = SubtitleOperation.ParseSrtLine(result);
+                var parsedSrt = SubtitleOperation.ParseSrt(result);
                 if (parsedSrt.Count == 0)
                 {
                     RunOnUi(dispatcher, () => HandleFailed("Translate failed", version));

@@ -100,7 +100,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                          if (dr.Result == ButtonResult.Yes)
                          {
                              Property.ContentText = dr.Parameters.GetValue<string>("request");
-                             Property.Content = Helper.SubtitleOperation.ParseSrtLine(Property.ContentText);
+                             Property.Content = Helper.SubtitleOperation.ParseSrt(Property.ContentText);
                          }
                      });
                     return;

@@ -584,7 +584,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                     {
                                         {"Item",subtitleItem},
                                         {"ContentText",t.Result},
-                                        {"Content", SubtitleOperation.ParseSrtLine(t.Result)}
+                                        {"Content", SubtitleOperation.ParseSrt(t.Result)}
                                     }));
                                 });
 
@@ -636,7 +636,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                         {
                                             {"Item",subtitleItem},
                                             {"ContentText",t.Result},
-                                            {"Content", SubtitleOperation.ParseSrtLine(t.Result)}
+                                            {"Content", SubtitleOperation.ParseSrt(t.Result)}
                                         }));
                                     });
                                 }
@@ -1759,7 +1759,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                         {
                             {"Item", toSelect},
                             {"ContentText", contentText},
-                            {"Content", SubtitleOperation.ParseSrtLine(contentText)}
+                            {"Content", SubtitleOperation.ParseSrt(contentText)}
                         }));
                     }
                 }
