@@ -14,7 +14,7 @@ public class StringToCapitalLettersConverter : IValueConverter
         try
         {
             // Any failure yields an empty string rather than breaking the binding.
-            return new string($"{value}".Split(" ").ToList().Cast<string>().Select(str => str.FirstOrDefault()).ToArray());
+            return new string($"{value}".Split(" ").Select(str => str.FirstOrDefault()).ToArray());
         }
         catch
         {
