@@ -20,9 +20,7 @@ namespace DalroTia.Resources.Helper
             var features = item as FeaturedLstModel;
             if (features != null)
             {
-                // Formats box_type as text and parses it, so any box_type value that is not an
-                // integer throws FormatException here.
-                switch (int.Parse($"{features.box_type}"))
+                switch (features.box_type)
                 {
                     // -1 marks a placeholder item shown while loading.
                     case -1:
