@@ -49,7 +49,7 @@ namespace DalroTia.Resources.Helper
                 return false;
 
             // A qly with the enum's default value is also treated as ORG.
-            if (item.original == 1 || item.qly == default(VideoQualityEnum))
+            if (item.original == 1 || item.qly == VideoQualityEnum.ORG)
                 return true;
 
             return !string.IsNullOrWhiteSpace(item.quality) &&
