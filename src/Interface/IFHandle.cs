@@ -225,8 +225,8 @@ namespace DalroTia.Resources.Interface
                 var host = requestHost;
                 // The host of the actual request wins over the base URL host. A redirect to
                 // another host is then checked against its own name.
-                if (sender is HttpRequestMessage req && req.RequestUri is { } runi)
-                    host = runi.Host;
+                if (sender is HttpRequestMessage req && req.RequestUri is { } sentUri)
+                    host = sentUri.Host;
                 // Pinning needs an X509Certificate2. A plain X509Certificate is wrapped, and null
                 // stays null for the validator.
                 var cert2 = certificate as X509Certificate2
@@ -421,16 +421,16 @@ namespace DalroTia.Resources.Interface
                 // request rotated it in the meantime, and a plain resend with the new key is
                 // enough.
                 var keyAtSend = SessionStore.GetCredentialSnapshot()?.SessionKey;
-                var requestStr = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
+                var responseText = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
 
                 if (IsDeviceLoggedOut)
                 {
-                    return requestStr;
+                    return responseText;
                 }
 
                 // session_key 无效时尝试恢复后重放请求；skipTokenRefresh 的调用不参与恢复。
                 if (!skipTokenRefresh
-                    && TokenRefresher.IsSessionInvalid(requestStr)
+                    && TokenRefresher.IsSessionInvalid(responseText)
                     && App.GlobalVariable.UserInfo != null)
                 {
                     // 快速路径: 另一条请求可能刚完成轮换，本地 key 已换新；立即用新 key 重试一次
@@ -440,10 +440,10 @@ namespace DalroTia.Resources.Interface
                     if (!string.IsNullOrEmpty(currentKey) && !string.Equals(currentKey, keyAtSend, StringComparison.Ordinal))
                     {
                         AppLogger.Warning($"session_key 已轮换，立即用新 key 重试: {dic.GetValueOrDefault("module")}");
-                        requestStr = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
-                        if (!TokenRefresher.IsSessionInvalid(requestStr))
+                        responseText = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
+                        if (!TokenRefresher.IsSessionInvalid(responseText))
                         {
-                            return requestStr;
+                            return responseText;
                         }
 
                         // From here on, `keyAtSend` holds the key that was actually used last, so
@@ -459,13 +459,13 @@ namespace DalroTia.Resources.Interface
                         // meanwhile, the invalid response is returned without resending.
                         if (IsDeviceLoggedOut || App.GlobalVariable.UserInfo == null)
                         {
-                            return requestStr;
+                            return responseText;
                         }
 
-                        requestStr = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
-                        if (!TokenRefresher.IsSessionInvalid(requestStr))
+                        responseText = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
+                        if (!TokenRefresher.IsSessionInvalid(responseText))
                         {
-                            return requestStr;
+                            return responseText;
                         }
 
                         // The key is re-read after the delayed retry, because a rotation may have
@@ -476,16 +476,16 @@ namespace DalroTia.Resources.Interface
                     // session_key 失效不登出；可复用已轮换或进行中的刷新结果时再重放一次。
                     if (await TokenRefresher.TryReuseRotatedOrInFlightAsync(keyAtSend) == true)
                     {
-                        requestStr = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
+                        responseText = await ExecuteEncryptRequestAsync(dic, requestUrl, path, name, contentType);
                     }
 
-                    if (TokenRefresher.IsSessionInvalid(requestStr))
+                    if (TokenRefresher.IsSessionInvalid(responseText))
                     {
                         AppLogger.Warning($"session_key invalid 恢复后仍失败，仅提示错误不登出: {dic.GetValueOrDefault("module")}");
                     }
                 }
 
-                return requestStr;
+                return responseText;
             }
             catch (Exception ex)
             {
@@ -553,24 +553,24 @@ namespace DalroTia.Resources.Interface
 
             var response = await ExecuteWithNetworkRetryAsync(optionsFactory, request);
 
-            string requestStr;
+            string responseText;
             if (response.IsSuccessful)
             {
-                requestStr = response.Content ?? "";
+                responseText = response.Content ?? "";
 
                 // 调试日志: 记录请求成功（URL 做脱敏）
                 AppLogger.Debug($"接口调用成功: {dic.GetValueOrDefault("module")}, URL: {AppLogger.SafeUrl(url)}");
 
                 // 检查设备是否被登出
-                CheckDeviceLoggedOut(requestStr);
+                CheckDeviceLoggedOut(responseText);
                 if (IsDeviceLoggedOut)
                 {
-                    return requestStr;
+                    return responseText;
                 }
             }
             else
             {
-                requestStr = response.ErrorMessage ?? "";
+                responseText = response.ErrorMessage ?? "";
 
                 // 错误日志: 记录请求失败
                 AppLogger.Error($"接口调用失败: {dic.GetValueOrDefault("module")}");
@@ -607,13 +607,13 @@ namespace DalroTia.Resources.Interface
                         App.Context.InterfaceAdd(new EntityInterfaceItem
                         {
                             Module = $"{dic.GetValueOrDefault("module")}",
-                            Request = requestStr,
+                            Request = responseText,
                             Created = DateTime.Now
                         });
                     }
                 }
             });
-            return requestStr;
+            return responseText;
         }
 
         /// <summary>
@@ -793,19 +793,19 @@ namespace DalroTia.Resources.Interface
                         ConfigureMessageHandler = _ => CreateSocketsHandler(url, null, useSystemProxy)
                     }, request);
 
-                string requestStr = string.Empty;
+                string responseText = string.Empty;
                 if (response.IsSuccessful)
                 {
-                    requestStr = response.Content ?? "";
+                    responseText = response.Content ?? "";
 
                     // 调试日志: 记录请求成功
                     AppLogger.Debug($"接口调用成功: {dic.GetValueOrDefault("module")}, URL: {AppLogger.SafeUrl(url)}");
 
                     // 检查设备是否被登出
-                    CheckDeviceLoggedOut(requestStr);
+                    CheckDeviceLoggedOut(responseText);
                     if (IsDeviceLoggedOut)
                     {
-                        return requestStr;
+                        return responseText;
                     }
 
                     // This path caches synchronously, for any module including Userinfo, under the
@@ -816,14 +816,14 @@ namespace DalroTia.Resources.Interface
                         App.Context.InterfaceAdd(new EntityInterfaceItem
                         {
                             Module = $"{dic.GetValueOrDefault("module")}",
-                                Request = requestStr,
+                                Request = responseText,
                             Created = DateTime.Now
                         });
                     }
                 }
                 else
                 {
-                    requestStr = response.ErrorMessage ?? "";
+                    responseText = response.ErrorMessage ?? "";
 
                     // 错误日志: 记录请求失败
                     AppLogger.Error($"接口调用失败: {dic.GetValueOrDefault("module")}");
@@ -837,7 +837,7 @@ namespace DalroTia.Resources.Interface
                     }
                 }
 
-                return requestStr;
+                return responseText;
             }
             catch (Exception e)
             {
