@@ -151,10 +151,10 @@ namespace DalroTia.Resources.Context
                     this.ContextSave();
                 }
 
-                DirectoryInfo? index = item.FileInfo.Directory;
-                if (index != null)
+                DirectoryInfo? itemDirectory = item.FileInfo.Directory;
+                if (itemDirectory != null)
                 {
-                    var sub = Path.Combine(index.FullName, "Subtitle");
+                    var sub = Path.Combine(itemDirectory.FullName, "Subtitle");
                     if (Directory.Exists(sub))
                     {
                         try
@@ -167,11 +167,11 @@ namespace DalroTia.Resources.Context
                     // the series folder can go.
                     if (item.Episode == null)
                     {
-                        FileHelper.DirectoryFileFolderDeleteTraversal(index);
+                        FileHelper.DirectoryFileFolderDeleteTraversal(itemDirectory);
                     }
                     else
                     {
-                        FileHelper.DirectoryFileFolderDeleteTraversal(index);
+                        FileHelper.DirectoryFileFolderDeleteTraversal(itemDirectory);
                         // 检查是否有其他集数引用同一个 MovieDetailModel
                         bool hasOtherEpisodes = DownloadLstGet().Any(x => 
                             x.MTDetail != null && x.MTDetail.id == item.MTDetail!.id && x.Episode != null);
