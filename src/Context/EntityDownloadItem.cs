@@ -242,8 +242,7 @@ namespace DalroTia.Resources.Context
                                         // The final size is estimated from the rate so far and is
                                         // never less than what is already on disk. For example,
                                         // 400 MB received at 40% gives 400 / 0.40 = 1000 MB.
-                                        var estimatedFinalSize = (long)Math.Max(ReceivedBytesSize / (ProgressPercentage / 100.0), currentFileSize);
-                                        return estimatedFinalSize;
+                                        return (long)Math.Max(ReceivedBytesSize / (ProgressPercentage / 100.0), currentFileSize);
                                     }
                                     
                                     // With a known audio track, the size is video plus audio, but

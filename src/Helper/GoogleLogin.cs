@@ -139,8 +139,7 @@ namespace DalroTia.Resources.Helper
                 using (var reader = new StreamReader((await tokenRequest.GetResponseAsync()).GetResponseStream()))
                 {
                     var tokenEndpointDecoded = await reader.ReadToEndAsync();
-                    var tokenResponse = JsonOperation.DeserializeObject<Dictionary<string, string>>(tokenEndpointDecoded);
-                    return tokenResponse;
+                    return JsonOperation.DeserializeObject<Dictionary<string, string>>(tokenEndpointDecoded);
                 }
             }
             catch (WebException ex)

@@ -259,8 +259,7 @@ namespace DalroTia.Resources.Helper
                 return wantedGroupId;
 
             // fall back to the first group that carries audio renditions.
-            var otherGroup = audios.Select(a => a.GroupId).FirstOrDefault(g => !string.IsNullOrEmpty(g));
-            return otherGroup;
+            return audios.Select(a => a.GroupId).FirstOrDefault(g => !string.IsNullOrEmpty(g));
         }
 
         /// <summary>
@@ -305,12 +304,11 @@ namespace DalroTia.Resources.Helper
 
             foreach (var code in languagePriority)
             {
-                var langCode = code;
                 // Blank codes are skipped so they cannot match every track.
-                if (string.IsNullOrWhiteSpace(langCode)) continue;
+                if (string.IsNullOrWhiteSpace(code)) continue;
 
                 var matched = audios
-                    .Where(a => HlsAudioTrackMatcher.MatchesLanguageCode(a.Language, a.Name, langCode))
+                    .Where(a => HlsAudioTrackMatcher.MatchesLanguageCode(a.Language, a.Name, code))
                     .ToList();
                 if (matched.Count == 0) continue;
 

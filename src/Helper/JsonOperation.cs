@@ -21,7 +21,6 @@ namespace DalroTia.Resources.Helper
 
         private static void HandleDeserializationError(object sender, ErrorEventArgs errorArgs)
         {
-            var currentError = errorArgs.ErrorContext.Error.Message;
             errorArgs.ErrorContext.Handled = true;
         }
     }

@@ -189,11 +189,10 @@ namespace DalroTia.Resources.Helper
 
         public static HttpClient CreateHttpClient(TimeSpan? timeout = null, bool useSystemProxy = true)
         {
-            var client = new HttpClient(CreateSocketsHttpHandler(useSystemProxy))
+            return new HttpClient(CreateSocketsHttpHandler(useSystemProxy))
             {
                 Timeout = timeout ?? TimeSpan.FromSeconds(30)
             };
-            return client;
         }
 
         private static IWebProxy GetSystemProxy()

@@ -77,8 +77,7 @@ public static class TokenRefresher
         var snapshot = _inFlight;
         if (snapshot is not null)
         {
-            var refreshed = await snapshot;
-            return refreshed;
+            return await snapshot;
         }
         return null;
     }

@@ -961,9 +961,8 @@ namespace DalroTia.Resources.Interface
         {
             // A body that parses to null is turned into code -1 with the raw text as msg, so
             // callers always get a CodeMsgModel.
-            var tempCodeMsg = JsonOperation.DeserializeObject<CodeMsgModel>(strJson)
+            codeMsg = JsonOperation.DeserializeObject<CodeMsgModel>(strJson)
                 ?? new CodeMsgModel { code = -1, msg = strJson };
-            codeMsg = tempCodeMsg;
             // Every non-success code is checked for forced logout, which also covers responses
             // parsed by callers instead of by this class.
             if (codeMsg.code != 1)
