@@ -62,7 +62,7 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// The members are those of BrowserRequestHandler in Helper/IRequest.cs, the project's implementation.
+    /// The members are those of BrowserRequestHandler in Helper/BrowserRequestHandler.cs, the project's implementation.
     /// </summary>
     public interface IRequestHandler
     {

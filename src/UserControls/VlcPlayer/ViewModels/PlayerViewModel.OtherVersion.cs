@@ -1009,7 +1009,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
         }
     }
 
-        // FinishQualityHotSwap as it stood in PlayerViewModel.6.cs. The built copy there keeps the
+        // FinishQualityHotSwap as it stood in PlayerViewModel.QualityHotSwap.cs. The built copy there keeps the
         // parts this version calls; the audio re-apply without a track, the history log, the
         // quality log and the browser fallback (ApplyHlsAudioSelection(null), DbHistoryHelper,
         // WriteQualityLog, QualityHotSwapStrategy, SeekBackwardForHotSwap) are this other version's.
