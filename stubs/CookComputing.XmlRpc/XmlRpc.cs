@@ -1,5 +1,5 @@
 // Stand-in for the XML-RPC types of Kveer.XmlRPC (package not served): only the attributes,
-// proxy interface and struct type that Models/IMemsetAPI.cs names. No proxy is generated.
+// proxy interface and struct type that Models/IOpenSubtitlesApi.cs names. No proxy is generated.
 using System.Collections;
 
 namespace CookComputing.XmlRpc

@@ -6,7 +6,7 @@ namespace DalroTia.Resources.Models
     /// OpenSubtitles XML-RPC 服務端點
     /// </summary>
     [XmlRpcUrl("https://api.opensubtitles.org/xml-rpc")]
-    public interface IMemsetAPI : IXmlRpcProxy
+    public interface IOpenSubtitlesApi : IXmlRpcProxy
     {
         /// <summary>
         /// These strings are the remote method names sent to the server, so they must match
