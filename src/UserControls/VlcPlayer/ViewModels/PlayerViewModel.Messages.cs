@@ -1512,9 +1512,9 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                                                 var episode_skip = App.Context.RecordGet("EpisodeSkip");
                                                 if (episode_skip == null || bool.Parse(episode_skip))
                                                 {
-                                                    // Awaited here, unlike the other branches, so an
-                                                    // intro-end start point found by the lookup is in
-                                                    // seconds before the play command is sent.
+                                                    // Awaited here, as in the downloaded-file branch, so
+                                                    // an intro-end start point found by the lookup is
+                                                    // in seconds before the play command is sent.
                                                     var titleResult = await MbpInterface.TV_episode_title_getAsync(MTDetail.id, Episode.season,
                                                         Episode.episode);
                                                     var episode_title =
