@@ -384,7 +384,6 @@ namespace DalroTia.Resources.UserControls.ViewModels
                     else
                     {
                         LstMovies = list;
-                        Loading.IsLoading = false;
                     }
                 }
                 else --Loading.IndexPage;
