@@ -173,8 +173,14 @@ namespace DalroTia.Resources.Context
                     {
                         FileHelper.DirectoryFileFolderDeleteTraversal(itemDirectory);
                         // 检查是否有其他集数引用同一个 MovieDetailModel
-                        bool hasOtherEpisodes = DownloadLstGet().Any(x => 
-                            x.MTDetail != null && x.MTDetail.id == item.MTDetail!.id && x.Episode != null);
+                        // The list is read directly, not through DownloadLstGet, so a failed query
+                        // throws and keeps the series folder instead of reading as "no other episodes".
+                        bool hasOtherEpisodes;
+                        lock (monitor)
+                        {
+                            hasOtherEpisodes = DownloadLst.ToList().Any(x => 
+                                x.MTDetail != null && x.MTDetail.id == item.MTDetail!.id && x.Episode != null);
+                        }
                         
                         if (!hasOtherEpisodes && item.MTDetail != null)
                         {
