@@ -321,7 +321,9 @@ public partial class App : PrismApplication
             Context.DownloadLst.Load();
             Context.InterfaceLst.Load();
         }
-        catch
+        // SQLite's busy (5), locked (6), I/O (10) and can't-open (14) errors leave the file as it
+        // is and stop start-up; only other failures, such as an older schema, recreate it.
+        catch (Exception ex) when (ex is not Microsoft.Data.Sqlite.SqliteException { SqliteErrorCode: 5 or 6 or 10 or 14 })
         {
             Context.Database.EnsureDeleted();
             Context.Database.EnsureCreated();
