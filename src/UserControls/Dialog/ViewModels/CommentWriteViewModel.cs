@@ -181,13 +181,15 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                     // post begins.
                     _eventAggregator.GetEvent<MessageSentEvent>().Publish(new KeyDictionary(PrismManager.CommentWriteView, new Dictionary<string, object> { { "BtnSend", null }, }));
                     List<string> img_ids = new();
+                    bool imagesUploaded = true;
                     if (Images?.Count > 0)
                         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", Images.Cast<string>().Select(path => MbpInterface.Comment_uploadAsync(Detail, new FileInfo(path))).ToArray() } }, args =>
                         {
+                            imagesUploaded = args.Result == ButtonResult.Yes;
                             if (args.Result == ButtonResult.Yes)
                             {
                                 // A single failed upload shows its code and stops processing the
-                                // rest of the results.
+                                // rest of the results; the comment is then not posted.
                                 foreach (var result in args.Parameters.GetValue<string[]>("requests"))
                                 {
                                     var img = IFHandle.Analyze<ImglistItem>(result, out var code, "img");
@@ -201,11 +203,16 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                                         {
                                             _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters { { "Msg", code } });
                                         });
+                                        imagesUploaded = false;
                                         return;
                                     }
                                 }
                             }
                         });
+                    // A failed or cancelled upload keeps the draft open instead of posting it
+                    // without its images.
+                    if (!imagesUploaded)
+                        return;
 
                     string str = string.Empty;
                     foreach (var block in rtb.Document.Blocks.ToList())
