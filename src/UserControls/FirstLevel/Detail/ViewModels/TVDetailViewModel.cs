@@ -1166,6 +1166,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                                 Lang = item.lang;
                                 MTDetail = mTDetailModel;
                                 BindEpisodeListFromDetail();
+                                SyncEpisodeDownloadItems();
                                 ApplyEpisodeFilterOnDetailLoad();
                             }
                             else
@@ -1289,7 +1290,7 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 });
             }
             //排序按钮
-            MTDetail.episode = Order ? MTDetail.episode.OrderByDescending(x => x.episode).ToList() : MTDetail.episode.OrderBy(x => x.episode).ToList();
+            MTDetail.episode = Order ? MTDetail.episode?.OrderByDescending(x => x.episode).ToList() : MTDetail.episode?.OrderBy(x => x.episode).ToList();
             // Grouping is rebuilt from scratch, so lists under 30 leave EpisodeGroup null.
             EpisodeGroup = null;
             if (MTDetail.episode != null)
@@ -1512,8 +1513,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                 MbpInterface.TV_over_v2Async(dataitem.over == 1 ? 0 : 1, MTDetail.id, dataitem.season, dataitem.episode).ContinueWith(t =>
                 {
                     IFHandle.Analyze<object>(t.Result, out var msg, "");
+                    // Off the UI thread here, so the tooltip opens through the dispatcher.
                     if (msg.code == 1) PlanWatchUpdate();
-                    else _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } });
+                    else Application.Current.Dispatcher.Invoke(() => _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } }));
 
                     // The loading flag is reset whether or not the request succeeded.
                     Waiting.IsLoading = false;
@@ -1548,8 +1550,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                         MbpInterface.TV_over_v2Async(1, MTDetail.id, sea, epi, item.season, item.episode, 1).ContinueWith(t =>
                         {
                             IFHandle.Analyze<object>(t.Result, out var msg, "");
+                            // Off the UI thread here, so the tooltip opens through the dispatcher.
                             if (msg.code == 1) PlanWatchUpdate();
-                            else _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } });
+                            else Application.Current.Dispatcher.Invoke(() => _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } }));
 
                             Waiting.IsLoading = false;
                         });
@@ -1581,8 +1584,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.Detail.ViewModels
                                 MbpInterface.TV_over_v2Async(1, MTDetail.id, sea, epi, item2.season, item2.episode, 0).ContinueWith(t =>
                                 {
                                     IFHandle.Analyze<object>(t.Result, out var msg, "");
+                                    // Off the UI thread here, so the tooltip opens through the dispatcher.
                                     if (msg.code == 1) PlanWatchUpdate();
-                                    else _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } });
+                                    else Application.Current.Dispatcher.Invoke(() => _dialog.ShowDialog(PrismManager.TooltipView, new DialogParameters() { { "Msg", msg } }));
 
                                     Waiting.IsLoading = false;
                                 });
