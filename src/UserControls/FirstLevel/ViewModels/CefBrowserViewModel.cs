@@ -383,8 +383,9 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
 
                                     // For box_type 1, an entry counts as already downloaded when
                                     // its id matches. For any other box_type, the season and
-                                    // episode must also be present and match, so that other
-                                    // episodes of the same show can still be queued.
+                                    // episode must also be present and one entry must match id,
+                                    // season and episode together, so that other episodes of the
+                                    // same show can still be queued.
                                     if (int.Parse(boxType) == 1)
                                     {
                                         if (downloadList.Any(x => x.MTDetail.id == int.Parse(id)))
@@ -396,9 +397,8 @@ namespace DalroTia.Resources.UserControls.FirstLevel.ViewModels
                                     }
                                     else
                                     {
-                                        if (downloadList.Any(x => x.MTDetail.id == int.Parse(id))
-                                            && downloadParams.TryGetValue("season", out string? strSeason) && downloadParams.TryGetValue("episode", out string? strEpisode)
-                                            && downloadList.Any(x => x.Episode?.season == int.Parse(strSeason) && x.Episode?.episode == int.Parse(strEpisode)))
+                                        if (downloadParams.TryGetValue("season", out string? strSeason) && downloadParams.TryGetValue("episode", out string? strEpisode)
+                                            && downloadList.Any(x => x.MTDetail.id == int.Parse(id) && x.Episode?.season == int.Parse(strSeason) && x.Episode?.episode == int.Parse(strEpisode)))
                                         {
                                             Application.Current.Dispatcher.Invoke(() => _dialog.ShowDialog(PrismManager.TooltipView,
                                                 new DialogParameters { { "Msg", new CodeMsgModel { code = -1, msg = "Video is already in the download list." } } }, null));
