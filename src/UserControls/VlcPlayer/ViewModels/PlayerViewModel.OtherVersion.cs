@@ -653,6 +653,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                             QualityLst = new QualityLstModel
                             {
                                 qualityitems = convertedList,
+                                hlsGroupedFiles = QualityLst.hlsGroupedFiles,
                                 subtitle = QualityLst.subtitle,
                                 videoinfo = VideoInfo
                             };
@@ -721,7 +722,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 }
 
                 // 🔥 MPV/非MPV都需要解析HLS音轨信息，将埋在quality_lst_hls中的音轨提取到QualityLst.audiolist
-                if (QualityLst.hlsGroupedFiles?.Count > 0)
+                if (QualityLst?.hlsGroupedFiles?.Count > 0)
                 {
                     var m3u8AudioListForAll = new List<M3U8Item>();
                     
@@ -907,7 +908,7 @@ namespace DalroTia.Resources.UserControls.VlcPlayer.ViewModels
                 {
                     case "EndSub":
                         var subtitle = Episode.subtitle.Find(x=>x.isChecked);
-                        if (subtitle?.path.IsNullOrEmptyOrWhiteSpace() == true)
+                        if (subtitle?.path.IsNullOrEmptyOrWhiteSpace() == false)
                         {
                             WindowPublish(new Dictionary<string, object>() { { "CaptionFile", DownloadManager.SubFile(subtitle) } });
                         }
