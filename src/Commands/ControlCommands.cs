@@ -86,34 +86,38 @@ namespace DalroTia.Resources.Commands
             {
                 if (r.Source is ListView element)
                 {
-                    element.PreviewMouseWheel += delegate (object sender, MouseWheelEventArgs e)
-                    {
-                        if (sender is ListView senderElement)
-                        {
-                            ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
-                            if (scrollViewer != null)
-                            {
-                                if (scrollViewer != null)
-                                {
-                                    // Wheel up scrolls left, down scrolls right, one line per
-                                    // notch; any vertical offset is reset to the top.
-                                    var line = e.Delta;
-                                    if (line > 0)
-                                    {
-                                        scrollViewer.LineLeft();
-                                    }
-                                    if (line < 0)
-                                    {
-                                        scrollViewer.LineRight();
-                                    }
-                                    scrollViewer.ScrollToTop();
-                                }
-                            }
-                        }
-                    };
+                    // Loaded fires again each time the list re-enters the visual tree; the handler
+                    // is taken off first so the list keeps one and scrolls one line per notch.
+                    element.PreviewMouseWheel -= LstPreviewMouseWheelHorizontal;
+                    element.PreviewMouseWheel += LstPreviewMouseWheelHorizontal;
                 }
             }
         });
+        static void LstPreviewMouseWheelHorizontal(object sender, MouseWheelEventArgs e)
+        {
+            if (sender is ListView senderElement)
+            {
+                ScrollViewer? scrollViewer = senderElement.FindChildren<ScrollViewer>().FirstOrDefault();
+                if (scrollViewer != null)
+                {
+                    if (scrollViewer != null)
+                    {
+                        // Wheel up scrolls left, down scrolls right, one line per
+                        // notch; any vertical offset is reset to the top.
+                        var line = e.Delta;
+                        if (line > 0)
+                        {
+                            scrollViewer.LineLeft();
+                        }
+                        if (line < 0)
+                        {
+                            scrollViewer.LineRight();
+                        }
+                        scrollViewer.ScrollToTop();
+                    }
+                }
+            }
+        }
 
         /// <summary>
         /// 拖动列表
