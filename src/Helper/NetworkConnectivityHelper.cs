@@ -69,14 +69,14 @@ namespace DalroTia.Resources.Helper
                 _lastChangeTicks = now;
             }
 
-            RefreshSystemProxy();
-
             // When a system proxy is on again after a network change, the earlier choice to go
-            // direct is cleared, so the next refresh can use the new proxy.
+            // direct is cleared before the refresh, so this refresh already uses the new proxy.
             if (IsInternetExplorerProxyEnabled())
             {
                 Interlocked.Exchange(ref _preferDirect, 0);
             }
+
+            RefreshSystemProxy();
 
             BumpGeneration();
             try
