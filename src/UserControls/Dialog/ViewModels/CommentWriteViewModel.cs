@@ -186,7 +186,7 @@ namespace DalroTia.Resources.UserControls.Dialog.ViewModels
                         _dialog.ShowDialog(PrismManager.LoadingView, new DialogParameters { { "task", Images.Cast<string>().Select(path => MbpInterface.Comment_uploadAsync(Detail, new FileInfo(path))).ToArray() } }, args =>
                         {
                             imagesUploaded = args.Result == ButtonResult.Yes;
-                            if (args.Result == ButtonResult.Yes)
+                            if (imagesUploaded)
                             {
                                 // A single failed upload shows its code and stops processing the
                                 // rest of the results; the comment is then not posted.
